@@ -1,0 +1,1 @@
+namespace Welmelio.Common.Communication{class BackupConfig{public BackupConfig(){}}}

@@ -1,0 +1,9 @@
+namespace Welmelio.Common.GlobalSearch {
+  /// <summary>
+  /// Whether a search looks for files or for directories.
+  /// </summary>
+  public enum SearchType {
+    File,
+    Directory
+  }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Xml;
+
+namespace Welmelio.Common.InfoSystem
+{
+	/// <summary>
+	/// Represents a single entry from the information feed
+	/// </summary>
+	public class FeedEntry
+	{
+		private DateTime updated;
+		private XmlNode node;
+
+		/// <summary>
+		/// Instansierar ett informationsmeddelande baserat på en innehålls-node
+		/// </summary>
+		public FeedEntry(XmlNode n)
+		{
+			this.updated = DateTime.Parse(n["updated"].InnerText);
+			this.node = n;
+		}
+
+		/// <summary>
+		/// Mottagandedatum för informations feeden
+		/// </summary>
+		public DateTime Updated
+		{
+			get
+			{
+				return this.updated;
+			}
+		}
+
+		/// <summary>
+		/// Titel på informations feed
+		/// </summary>
+		public string Title
+		{
+			get
+			{
+				return this.node["title"].InnerText.Trim();
+			}
+		}
+
+		/// <summary>
+		/// Sammanfattning av information (strippade eventuella TAB karaktärer)
+		/// </summary>
+		public string Summary
+		{
+			get
+			{
+				string s = this.node["summary"].InnerText;
+
+				while (s.Contains("\t"))
+				{
+					int i = s.IndexOf('\t');
+					s = s.Remove(i, 1);
+				}
+
+				return s.Trim();
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Welmelio.Common.Settings {
+  /// <summary>
+  /// How updates are applied; values start at 1, so 0 is not a valid method.
+  /// </summary>
+  public enum AutoUpdaterMethod {
+    AutoUpdate = 1,
+    AskMeFirst = 2,
+    NeverUpdate = 3
+  }
+}
