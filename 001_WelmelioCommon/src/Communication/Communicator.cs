@@ -410,9 +410,9 @@ namespace Welmelio.Common.Communication
 						}
 						else
 						{
-							// Any other value type is sent as its ToString text. A null value
-							// would fail here.
-							AddPostData(postdata, key, value.ToString());
+							// Any other value type is sent as its ToString text; a null value
+							// (such as an environment variable missing on this system) as "".
+							AddPostData(postdata, key, Convert.ToString(value));
 						}
 					}
 				}
@@ -465,7 +465,7 @@ namespace Welmelio.Common.Communication
 				bool EnterpriseLogin = false;
 				// The enterprise request is also logged in in verify-only mode, and the original
 				// request is sent again afterwards.
-				if (request == "GetEnterpriceConfig")
+				if (request == "Enterpriselogin")
 				{
 					verifyOnly = true;
 					EnterpriseLogin = true;

@@ -4,8 +4,8 @@ namespace Welmelio.Common.GlobalSearch {
   /// </summary>
   public enum SearchState {
     Idle,
-    TraversingFolders,
-    GettingFiles,
+    TraversingFolders, Buildning = TraversingFolders,
+    GettingFiles, Fetching = GettingFiles,
     Searching
   }
 }

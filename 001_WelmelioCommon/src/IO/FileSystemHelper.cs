@@ -340,6 +340,10 @@ namespace Welmelio.Common.IO
                 text2 = text2.Substring(1, text2.Substring(1).IndexOf(Path.DirectorySeparatorChar));
                 text = path.Substring(0, num + 2) + @"\" + text2 + @"\";
             }
+            else if (path.StartsWith("/"))
+            {
+                text = "/";
+            }
             else
             {
                 if (path.Length <= 2 || path[1] != ':')

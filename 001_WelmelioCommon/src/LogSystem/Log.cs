@@ -360,6 +360,12 @@ namespace Welmelio.Common.LogSystem
                             {
                             }
                         }
+                        // Log.txt holds every level's lines; GetMessages and Clear read it.
+                        if (File.Exists(logFileName) == false)
+                        {
+                            File.WriteAllText(logFileName, DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------" + Environment.NewLine);
+                        }
+                        File.AppendAllText(logFileName, DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value + Environment.NewLine);
                         UnlockFile();
                     }
                 }
@@ -574,10 +580,11 @@ namespace Welmelio.Common.LogSystem
                 }
             }
 
+            // No entry assembly when called from an installer or a test runner's domain.
             InnerWriteLine(
                 level,
                 value,
-                Assembly.GetEntryAssembly().GetName().Name,
+                Assembly.GetEntryAssembly() == null ? "MSI Installer" : Assembly.GetEntryAssembly().GetName().Name,
                 Assembly.GetCallingAssembly().GetName().Name);
         }
 

@@ -3,12 +3,13 @@ namespace Welmelio.Common.LogSystem {
   /// Gaps between values leave room for further levels; higher values are more severe.
   /// </summary>
   public enum LogLevel {
-    Trace = 0,
-    Debug = 1,
-    Info = 10,
-    Notice = 20,
-    Warning = 30,
-    Critical = 40,
+    Trace = 0, Verbose = Trace, VERBOSE = Trace,
+    Debug = 1, DEBUG = Debug,
+    Info = 10, Information = Info, INFORMATION = Info, INFO = Info,
+    Notice = 20, NOTICE = Notice, MessageImportant = Notice,
+    Warning = 30, WARNING = Warning,
+    Error = 35, ERROR = Error,
+    Critical = 40, CRITICAL = Critical, FATAL = Critical,
     Exceptions = 50,
   }
 }

@@ -2,9 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Runtime.Remoting;
 using System.Windows.Forms;
-using Welmelio.Common.Forms;
-using Welmelio.Common.Encryption;
-using Welmelio.Common.Explorer;
 
 
 

@@ -8,12 +8,15 @@ namespace Welmelio.Common.Presentation {
   public enum DisplayOptions {
     None = 0,
     Normal = 1,
-    CanExpand = 2,
+    CanExpand = 2, AllowExpansion = CanExpand,
     Hidden = 4,
-    Missing = 8,
-    Denied = 16,
-    Exclude = 32,
+    Missing = 8, DirectoryMissing = Missing,
+    Denied = 16, AccessDenied = Denied,
+    Exclude = 32, BOLD = Exclude,
     ShadowCopy = 64,
-    Custom = 32768
+    CanDelete = 128, ContentMenu = 256, EnableView = 512, Expired = 1024, InBackupAndKeepHistory = 2048,
+    LazyExpand = 4096, ShowLazyLoadingOption = LazyExpand, NotInBackup = 8192, ReadOnly = 16384,
+    Custom = 32768,
+    NOT_SELECTABLE = 65536, SHOW_MASK_IMAGE = 131072, ShowCheckbox = 262144, ShowIcon = 524288
   }
 }

@@ -13,14 +13,14 @@ namespace Welmelio.Common.Report
         {
             Information,
             Warning,
-            Error
+            Error, Failure = Error, ErrorMessage = Error
         }
 
         public enum SeverityLevel
         {
-            Low,
-            Medium,
-            High
+            Low, Notice = Low,
+            Medium, Error = Medium,
+            High, CriticalError = High
         }
 
         private DetailType type;

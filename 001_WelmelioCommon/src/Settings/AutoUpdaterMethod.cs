@@ -3,8 +3,8 @@ namespace Welmelio.Common.Settings {
   /// How updates are applied; values start at 1, so 0 is not a valid method.
   /// </summary>
   public enum AutoUpdaterMethod {
-    AutoUpdate = 1,
-    AskMeFirst = 2,
-    NeverUpdate = 3
+    AutoUpdate = 1, Automatic = AutoUpdate,
+    AskMeFirst = 2, Ask = AskMeFirst, None = AskMeFirst,
+    NeverUpdate = 3, Never = NeverUpdate
   }
 }

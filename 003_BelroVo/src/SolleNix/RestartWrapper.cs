@@ -384,13 +384,14 @@ namespace SolleNix
         {
             fileWatcher.EnableRaisingEvents = false;
             EventHandler handler = null;
+            String val;
             do
             {
                 if (RestartSelf == null && UpdateAvailable == null && GoAhead == null)
                 {
                     break;
                 }
-                String val = "";
+                val = "";
                 try
                 {
                     fileMutex.WaitOne();
@@ -428,7 +429,7 @@ namespace SolleNix
                 {
                     handler = GoAhead;
                 }
-            } while (handler == null);
+            } while (handler == null && val == "");
             if (handler != null)
             {
                 handler(this, null);

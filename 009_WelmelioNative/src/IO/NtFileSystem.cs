@@ -95,9 +95,9 @@ namespace Welmelio.Native.IO {
 				// 0x80070005. Values that are zero or negative as Int32 pass through unchanged.
 				Marshal.ThrowExceptionForHR((Int32)err <= 0 ? (Int32)err : (Int32)((err & 0xFFFF) | 0x80070000));
 			} else {
-				// The SafeFileHandle owns the native handle, so closing the stream also closes the
-				// handle.
-				fs = new FileStream(new SafeFileHandle((IntPtr)fh, true), access);
+				// The stream owns the native handle, so closing the stream also closes the handle
+				// (Mono's FileStream never closes a SafeFileHandle it is given).
+				fs = new FileStream((IntPtr)fh, access, true);
 				// Append is opened as open-always, so the stream is moved to the end here.
 				if((mode & FileMode.Append) == FileMode.Append && fs.CanSeek) {
 					fs.Seek(0, SeekOrigin.End);
@@ -232,7 +232,7 @@ namespace Welmelio.Native.IO {
 					err = NtFileSystemImports.GetLastError();
 					Marshal.ThrowExceptionForHR((Int32)err <= 0 ? (Int32)err : (Int32)((err & 0xFFFF) | 0x80070000));
 				} else {
-					src = new FileStream(new SafeFileHandle((IntPtr)ps, true), FileAccess.Read);
+					src = new FileStream((IntPtr)ps, FileAccess.Read, true);
 					// FileMode.Create truncates an existing destination.
 					dest = NtFileSystem.Open(destination, FileMode.Create, FileAccess.Write, FileShare.Read);
 					buf = new Byte[32768];

@@ -2,9 +2,9 @@ namespace Welmelio.Common.Settings
 {
     public enum AutoUpdaterMethod
     {
-        AutoUpdate = 1,
-        AskMeFirst = 2,
-        NeverUpdate = 3
+        AutoUpdate = 1, Automatic = AutoUpdate,
+        AskMeFirst = 2, Ask = AskMeFirst, None = AskMeFirst,
+        NeverUpdate = 3, Never = NeverUpdate
     }
 
     public enum BandwidthLimitMethod
