@@ -93,6 +93,13 @@ namespace Welmelio
                 // Waits ten seconds before applying install settings.
                 System.Threading.Thread.Sleep(10000);
 
+                // The update method given on the command line is stored before either install path.
+                if (hasUpdateMethod)
+                {
+                    Welmelio.Common.Settings.SettingsManager.AutoUpdaterMethod = updateMethod;
+                    Welmelio.Common.Settings.SettingsManager.Save();
+                }
+
                 if (enterpriseKey.Length > 0)
                 {
                     Welmelio.Common.LogSystem.Log.Instance.WriteLine(Common.LogSystem.LogLevel.Information, "doing enterprise settings key");

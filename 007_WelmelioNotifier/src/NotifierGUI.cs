@@ -96,6 +96,7 @@ namespace WelmelioNotifier
 
         private void timer_Tick(object sender, EventArgs e)
         {
+            this.menuShowCredentialsDialog.Visible = SettingsManager.IsEnterprise && SettingsManager.CredentialsRequired;
             if (SettingsManager.IsEnterprise && !NotifierGUI.HideCredentialsDialog)
             {
                 checkCurrentUserIsDetected();
@@ -124,29 +125,35 @@ namespace WelmelioNotifier
             }
             else if(FirstRun && SettingsManager.IsEnterprise)
             {
-                EnterpriseConfig conf = Communicator.GetEnterpriseConfig();
-                if (conf.DetectRedirectedFolder())
+                try
                 {
-                    // Saving the flag sends every later tick into the credential check above.
-                    SettingsManager.CredentialsRequired = true;
-                    SettingsManager.Save();
+                    EnterpriseConfig conf = Communicator.GetEnterpriseConfig();
+                    if (conf.DetectRedirectedFolder())
+                    {
+                        // Saving the flag sends every later tick into the credential check above.
+                        SettingsManager.CredentialsRequired = true;
+                        SettingsManager.Save();
+                    }
+                    // FirstRun is cleared only after the enterprise config lookup returns, so the
+                    // redirected-folder check runs once per process. If the lookup throws, the flag
+                    // stays set and the next tick tries again.
+                    FirstRun = false;
                 }
-                // FirstRun is cleared only after the enterprise config lookup returns, so the
-                // redirected-folder check runs once per process. If the lookup throws, the flag
-                // stays set.
-                FirstRun = false;
+                catch (CommunicationException)
+                {
+                }
             }
         }
 
         private void checkCurrentUserIsDetected()
         {
             string username = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
-            string[] users = SettingsManager.getUsers();
+            List<string> users = SettingsManager.getUsers();
             foreach (string user in users)
             {
-                // The comparison is exact and case-sensitive. Until the settings list contains the
-                // name, each tick asks the monitor service to add the user again.
-                if(username.Equals(user))
+                // The settings list holds the names lower-cased, so case is ignored. Until the list
+                // contains the name, each tick asks the monitor service to add the user again.
+                if(username.Equals(user, StringComparison.OrdinalIgnoreCase))
                     return;
             }
             IMonitorReceiver receiver = WCFRemote.getMonitor();
@@ -392,6 +399,12 @@ namespace WelmelioNotifier
 
         private void fileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
+            // The balloon is shown from the UI thread; from the watcher's thread it never appears.
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new FileSystemEventHandler(this.fileWatcher_Changed), sender, e);
+                return;
+            }
             // A click on this balloon opens the report.
             this.tipState = BalloonTipState.ShowReport;
             SynchReportManager.Instance.LoadFromXml();
@@ -436,6 +449,8 @@ namespace WelmelioNotifier
 
         private void InitUpdateWatcher()
         {
+            if (restartWrapper != null)
+                restartWrapper.Dispose();
             restartWrapper = new RestartWrapper();
             restartWrapper.UpdateAvailable += new EventHandler(this.restartWrapper_UpdateAvailable);
             restartWrapper.RestartSelf += new EventHandler(this.restartWrapper_RestartSelf);
@@ -451,6 +466,11 @@ namespace WelmelioNotifier
 
         private void restartWrapper_UpdateAvailable(object sender, EventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new EventHandler(this.restartWrapper_UpdateAvailable), sender, e);
+                return;
+            }
             this.tipState = BalloonTipState.ShowUpdate;
             this.notifyIcon.ShowBalloonTip(5000, "Updatering tillgänglig", "Klicka här för att starta uppdatering av Welmelio.", ToolTipIcon.Info);
             Log.Instance.WriteLine(LogLevel.Info, "Uppdatering tillgänglig");

@@ -225,6 +225,8 @@ namespace MSSQLExpressPlugin
                 {
                     chunkSize = length - l;
                 }
+                byte[] chunk = new byte[chunkSize];
+                Array.Copy(buf, l, chunk, 0, chunkSize);
                 // Each chunk is tried up to six times (limit 5 down to 0). After the last failure
                 // the rest of the file is abandoned with only a log entry, and no exception is
                 // raised.
@@ -234,7 +236,7 @@ namespace MSSQLExpressPlugin
                     {
                         // The end offset is inclusive, so a chunk covers l through l + chunkSize -
                         // 1.
-                        Communicator.UploadFileChunk(fileId, l, l + chunkSize - 1, buf, (int)chunkSize);
+                        Communicator.UploadFileChunk(fileId, l, l + chunkSize - 1, chunk, (int)chunkSize);
                     }
                     catch (Exception)
                     {

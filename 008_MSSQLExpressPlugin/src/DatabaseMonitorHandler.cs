@@ -24,7 +24,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
     private bool anythingatalltodo = false;
 
     private string statusmessage = "";
-    public event PluginEventHandler StatusMessageChanged;
+    public event PluginEventHandler StatusMessageChanged = delegate {};
 
     /// <summary>
     /// Weekday (0 = Sunday, as DayOfWeek) of the weekly full backup; an unparsable or out-of-range
@@ -59,8 +59,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
         }
         private set {
             statusmessage = value;
-            // Raises the event without a null check, so a handler must be attached before the
-            // status is first set.
+            // The event starts with an empty delegate, so it can be raised without a listener.
             StatusMessageChanged(this, new PluginEventArgs(this));
             Log.Instance.WriteLine(LogLevel.Debug, "Status message changed to: " + statusmessage);
         }

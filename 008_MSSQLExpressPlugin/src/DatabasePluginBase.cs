@@ -8,7 +8,6 @@ using System.Reflection;
 using Welmelio.Common.Presentation;
 using Welmelio.Common.PluginSystem;
 using Welmelio.Common.Communication;
-using Welmelio.Common.Utility;
 using Welmelio.Common.Security;
 using Welmelio.Common.IO;
 using Welmelio.Common.Settings;

@@ -36,8 +36,8 @@ namespace MSSQLExpressPlugin
 			this.reload();
 		}
 		/// <summary>
-		/// Values are merged into the existing dictionaries: atomic keys are overwritten, but list
-		/// items are appended, so calling reload twice doubles every list.
+		/// Values are merged into the existing dictionaries: atomic keys are overwritten, and the
+		/// lists are read anew from the file.
 		/// </summary>
 		public void reload()
 		{
@@ -50,6 +50,7 @@ namespace MSSQLExpressPlugin
 				this.save();
 			}
 			xmlDocument.Load(this.filename);
+			this.listsettings.Clear();
 			// LastChild is used as the root element because the XML declaration comes first.
 			if (xmlDocument.LastChild["atomic"] != null)
 			{

@@ -348,9 +348,8 @@ namespace MSSQLExpressPlugin
 
         private bool isValidFileName(string filename)
         {
-            // Blocks \ / * ? " < > |, which also rejects any path with a backslash, so only a bare
-            // file name passes.
-            System.Text.RegularExpressions.Regex containsABadCharacter = new System.Text.RegularExpressions.Regex("[\\/*?\"<>|]");
+            // Blocks * ? " < > |; the path separators \ and / pass, as the file is a full path.
+            System.Text.RegularExpressions.Regex containsABadCharacter = new System.Text.RegularExpressions.Regex("[*?\"<>|]");
             if (containsABadCharacter.IsMatch(filename))
                 return false;
             else

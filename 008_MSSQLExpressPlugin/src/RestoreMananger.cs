@@ -75,9 +75,9 @@ namespace MSSQLExpressPlugin
 			{
 				notOlderThan = this.when.Value;
 			}
-			XmlDocument fileList = CommHelper.GetFileList(notOlderThan, new ulong?(this.dbpb.GetDefaultRoot()));
 			try
 			{
+				XmlDocument fileList = CommHelper.GetFileList(notOlderThan, new ulong?(this.dbpb.GetDefaultRoot()));
 				// serverGUID is placed inside the XPath literal, so a value containing an
 				// apostrophe breaks the query and lands in the catch below.
 				XmlNode node = fileList["filelist"].SelectSingleNode("child::directory[@name='" + this.serverGUID + "']");
@@ -113,7 +113,8 @@ namespace MSSQLExpressPlugin
 			{
 				Thread.Sleep(100);
 			}
-			if (!this.progress.abort)
+			// A failed download leaves no file, so there is nothing to copy or restore.
+			if (!this.progress.abort && this.progress.restoredToFile != null)
 			{
 				if (this.progress.doRestoreToFile != null && this.progress.doRestoreToFile.Length > 0)
 				{

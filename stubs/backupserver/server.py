@@ -259,12 +259,17 @@ class Store:
 
     def listing(self, date, path):
         live = self.live(date)
-        if path is not None and (path not in live or self.s["nodes"][str(path)]["kind"] != "directory"):
+        # A file's id (any of its versions) lists that file alone, as it was at date.
+        node = self.s["ids"].get(str(path)) if path is not None else None
+        single = node is not None and self.s["nodes"][str(node)]["kind"] == "file"
+        if single and node not in live:
+            raise Fail(ERR_NOTFOUND, "Filen finns inte")
+        if path is not None and not single and (path not in live or self.s["nodes"][str(path)]["kind"] != "directory"):
             raise Fail(ERR_NOTFOUND, "Katalogen finns inte")
         out = []
         for k in sorted(live):
             h = live[k]
-            if h["parent"] != path:
+            if (k != node) if single else (h["parent"] != path):
                 continue
             if self.s["nodes"][str(k)]["kind"] == "directory":
                 out.append("<directory name=%s fileListId=\"%d\" date=\"%s\" />" % (quoteattr(h["name"]), k, h["date"]))

@@ -559,7 +559,7 @@ namespace Welmelio.Common.LogSystem
             InnerWriteLine(
                 level,
                 sb.ToString(),
-                Assembly.GetEntryAssembly().GetName().Name,
+                Assembly.GetEntryAssembly() == null ? "MSI Installer" : Assembly.GetEntryAssembly().GetName().Name,
                 Assembly.GetCallingAssembly().GetName().Name);
         }
 

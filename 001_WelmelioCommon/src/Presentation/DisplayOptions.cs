@@ -15,7 +15,7 @@ namespace Welmelio.Common.Presentation {
     Exclude = 32, BOLD = Exclude,
     ShadowCopy = 64,
     CanDelete = 128, ContentMenu = 256, EnableView = 512, Expired = 1024, InBackupAndKeepHistory = 2048,
-    LazyExpand = 4096, ShowLazyLoadingOption = LazyExpand, NotInBackup = 8192, ReadOnly = 16384,
+    LazyExpand = CanExpand, ShowLazyLoadingOption = LazyExpand, NotInBackup = 8192, ReadOnly = 16384,
     Custom = 32768,
     NOT_SELECTABLE = 65536, SHOW_MASK_IMAGE = 131072, ShowCheckbox = 262144, ShowIcon = 524288
   }

@@ -33,7 +33,7 @@ namespace AlveRa.Common
 			{
 				try
 				{
-					Communicator.DeleteEntry(ulong.Parse(node.Attributes["fileId"].Value));
+					Communicator.DeleteEntry(ulong.Parse(node.Attributes["fileListId"].Value));
 				}
 				catch (Exception)
 				{

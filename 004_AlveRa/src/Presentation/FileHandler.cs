@@ -2,9 +2,6 @@ namespace AlveRa.Presentation
 {
     using System;
     using System.Collections.Generic;
-    using Welmelio.Common.Presentation.Backup;
-    using Welmelio.Common.Settings.Container;
-    using Welmelio.Common.Settings.Includes;
     using Welmelio.Native.Security;
     using AlveRa.Common;
     using AlveRa.Settings;

@@ -193,7 +193,7 @@ namespace AlveRa.Presentation
 							// part.
 							desc.Name = ((CustomDataContainer)desc.CustomData).FullName;
 							
-							if((folderSettings.Options | FolderOptions.RemotelyAdministered) == FolderOptions.RemotelyAdministered)
+							if((folderSettings.Options & FolderOptions.RemotelyAdministered) == FolderOptions.RemotelyAdministered)
 							{
 								// This folder is remotely administered
 								desc.remotelyManaged = true;

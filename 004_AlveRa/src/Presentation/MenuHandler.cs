@@ -199,7 +199,7 @@ namespace AlveRa.Presentation
                             {
                                 // Drive types other than fixed, removable or network, for example
                                 // CD-ROM or RAM disk, are rejected.
-                                DriveInfo di = new DriveInfo(FileSystemHelper.GetDriveName(folderName));
+                                DriveInfo di = new DriveInfo(FileSystemHelper.GetDriveName(folderName) ?? Path.GetPathRoot(folderName));
                                 if (di.DriveType == DriveType.Removable)
                                     options = FolderOptions.RemovableMedia;
                                 else if (di.DriveType == DriveType.Network)
@@ -295,7 +295,7 @@ namespace AlveRa.Presentation
                     // the path components are compared one by one. For C:\Data against C:\Data2,
                     // "Data" differs from "Data2" and the loop breaks, so the folder is not
                     // treated as covered.
-                    currentFolders = CoreSettings.Instance.GetFolders();
+                    currentFolders = CoreSettings.Instance.GetFolders(null);
                     foreach (FolderSettings fs in currentFolders)
                     {
                         if (folderName.StartsWith(fs.FolderName) &&

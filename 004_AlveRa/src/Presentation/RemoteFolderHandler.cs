@@ -120,8 +120,9 @@ namespace AlveRa.Presentation
                     if (parent == localFoldersRoot && name.Length > 1)
                     {
                         // A local root is a drive path, where the second character is the volume
-                        // separator, as in "C:", or a path that Utilities.isRedirected accepts.
-                        if (name[1] == Path.VolumeSeparatorChar || Utilities.isRedirected(name))
+                        // separator, as in "C:", a rooted Unix path, or a path that
+                        // Utilities.isRedirected accepts.
+                        if (name[1] == Path.VolumeSeparatorChar || name[0] == '/' || Utilities.isRedirected(name))
                         {
                             nodes.Add(GetFolderDescriptor(directory, parent));
                         }
@@ -171,7 +172,7 @@ namespace AlveRa.Presentation
 
                 // Each chosen folder gets its own folder picker; cancelling any one of them
                 // abandons the whole restore and returns false without downloading.
-                if (dialog.RecreateFolderMethod == RecreateFolderMethod.PromptDialogForEachFolder)
+                if (dialog.RecreateFolderMethod == RecreateFolderMethod.ChooseFolder)
                 {
                     int i = 1;
                     foreach (TreeNodeDescriptor folder in dialog.ChosenFolders)
@@ -212,7 +213,7 @@ namespace AlveRa.Presentation
 
                         if (FileSystemHelper.Exists(sourcePath))
                         {
-                            string path = sourcePath + @"\" + folder.Name;
+                            string path = sourcePath;
                             FileSystemHelper.CreateDirectory(path);
 
                             FileSystemEntry dest = FileSystemHelper.GetDirectory(path);

@@ -90,6 +90,7 @@ namespace AlveRa.Settings
             // Concatenated directly with "AlveRa.xml" below, so this path has to end with a
             // directory separator.
             this.settingsPath = SettingsManager.PluginDataPath;
+            Directory.CreateDirectory(this.settingsPath);
             
             this.folderSettings = new Dictionary<string,FolderSettings>();
             this.newFolders = new Dictionary<string,FolderSettings>();

@@ -336,6 +336,9 @@ namespace AlveRa.Synch
 			if (!retrying)
 				return true;
 
+			// The backslash that marks a folder stands for the system's separator when paths are compared.
+			Func<string, string> folder = p => p.EndsWith(@"\") ? p.Substring(0, p.Length - 1) + Path.DirectorySeparatorChar : p;
+			fullPath = folder(fullPath);
 			foreach (string file in retryList)
 			{
 				//File
@@ -351,7 +354,7 @@ namespace AlveRa.Synch
 				else
 				{
 					//Retry folder or file inside folder
-					if (fullPath.StartsWith(file))
+					if (fullPath.StartsWith(folder(file)))
 						return true;
 				}
 			}

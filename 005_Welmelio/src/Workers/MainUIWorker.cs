@@ -57,8 +57,8 @@ namespace Welmelio.Workers
         }
 
         /// <summary>
-        /// Running is set only by the worker thread, so two Start calls before it runs would start
-        /// the same Thread twice and throw.
+        /// Running is set here before the thread starts, so a second Start does nothing and a Stop
+        /// right after Start still ends the thread.
         /// </summary>
         public void Start()
         {
@@ -66,6 +66,7 @@ namespace Welmelio.Workers
             {
                 if(this.running == false)
                 {
+                    this.running = true;
                     this.thread.Start();
                 }
             }
@@ -137,11 +138,6 @@ namespace Welmelio.Workers
         
         private void Main()
         {
-            lock(this)
-            {
-                this.running = true;
-            }
-
             // Running is read here without the lock; the locked check after the wait is the one
             // that ends the loop.
             while (this.running)

@@ -103,9 +103,9 @@ namespace Welmelio
                                 Thread.Sleep(1000);
                             }
 
-                            System.Console.WriteLine("Starting ZaldeVio service");
+                            System.Console.WriteLine("Starting WelmelioMonitor service");
 
-                            ServiceController mService = new ServiceController("ZaldeVio");
+                            ServiceController mService = new ServiceController("WelmelioMonitor");
 
                             // Start only from Stopped, since Start on a service that is already
                             // running or pending throws.
@@ -119,7 +119,7 @@ namespace Welmelio
                         catch (Exception ex)
                         {
                             Log.Instance.WriteLine(LogLevel.ERROR, "Fel vid installation: " + ex.Message);
-                            System.Windows.Forms.MessageBox.Show("Ett fel uppstod när ZaldeVio skulle installera", "Installationsfel", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            System.Windows.Forms.MessageBox.Show("Ett fel uppstod när WelmelioMonitor skulle installera", "Installationsfel", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
 
                         // Returns after installing, so the process never goes on to run as the
@@ -133,7 +133,7 @@ namespace Welmelio
                         {
                             // The service is stopped first because uninstalling a running service
                             // leaves it marked for deletion until it stops.
-                            ServiceController mService = new ServiceController("ZaldeVio");
+                            ServiceController mService = new ServiceController("WelmelioMonitor");
 
                             // Only stop the service if it is running
                             if (mService.Status == ServiceControllerStatus.Running)
@@ -167,7 +167,7 @@ namespace Welmelio
                         catch (Exception ex)
                         {
                             Log.Instance.WriteLine(LogLevel.ERROR, "Fel vid avinstallation: " + ex.Message);
-                            System.Windows.Forms.MessageBox.Show("Ett fel uppstod när ZaldeVio skulle avinstallera", "Avinstallationsfel", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            System.Windows.Forms.MessageBox.Show("Ett fel uppstod när WelmelioMonitor skulle avinstallera", "Avinstallationsfel", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
 
                         return;
@@ -177,7 +177,7 @@ namespace Welmelio
                         // Abort the service if running
                         try
                         {
-                            ServiceController mService = new ServiceController("ZaldeVio");
+                            ServiceController mService = new ServiceController("WelmelioMonitor");
 
                             // Only stop the service if it is running
                             if (mService.Status == ServiceControllerStatus.Running)
@@ -197,12 +197,12 @@ namespace Welmelio
 
                             mService.Close();
 
-                            Console.WriteLine("ZaldeVio är nu stannad");
+                            Console.WriteLine("WelmelioMonitor är nu stannad");
                         }
                         catch (Exception ex)
                         {
-                            Log.Instance.WriteLine(Welmelio.Common.LogSystem.LogLevel.CRITICAL, "Kunde inte stanna ZaldeVio", ex);
-                            MessageBox.Show("Ett fel uppstod när ZaldeVio skulle avslutas", "Felmeddelande", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            Log.Instance.WriteLine(Welmelio.Common.LogSystem.LogLevel.CRITICAL, "Kunde inte stanna WelmelioMonitor", ex);
+                            MessageBox.Show("Ett fel uppstod när WelmelioMonitor skulle avslutas", "Felmeddelande", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
 
                         return;

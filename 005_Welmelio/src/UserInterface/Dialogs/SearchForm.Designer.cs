@@ -112,6 +112,7 @@ namespace Welmelio.UserInterface.Dialogs
 			// dateTimePicker
 			// 
 			this.dateTimePicker.CustomFormat = "yyyy-MM-dd HH:mm";
+			this.dateTimePicker.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
 			this.dateTimePicker.Location = new System.Drawing.Point(193, 3);
 			this.dateTimePicker.Name = "dateTimePicker";
 			this.dateTimePicker.Size = new System.Drawing.Size(179, 20);

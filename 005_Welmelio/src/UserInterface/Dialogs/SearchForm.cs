@@ -61,6 +61,16 @@ namespace Welmelio.UserInterface.Dialogs
 			pluginChooser.Enabled = false;
 		}
 
+		/// <summary>
+		/// The finder is static and outlives the form, so its handlers are removed on close.
+		/// </summary>
+		protected override void OnFormClosed(FormClosedEventArgs e)
+		{
+			finder.NewResultsAvailable -= finder_NewResultsAvailable;
+			finder.ProgressChanged -= finder_ProgressChanged;
+			base.OnFormClosed(e);
+		}
+
 		protected override void OnShown(EventArgs e)
 		{
 			// MaxDate (today 23:59) is set before Value because a Value above MaxDate throws.

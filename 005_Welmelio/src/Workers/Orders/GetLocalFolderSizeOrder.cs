@@ -48,6 +48,8 @@ namespace Welmelio.Workers.Orders
             this.eventHandler = (WorkerSizeEventHandler)eventHandler;
 
             this.thread = new Thread(new ThreadStart(Run));
+            // A background thread, so a long size count does not keep the program alive at exit.
+            this.thread.IsBackground = true;
             this.thread.Start();
         }
 

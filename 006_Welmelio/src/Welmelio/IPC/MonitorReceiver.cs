@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Threading;
 using Welmelio.Common.Settings;
-using Welmelio.Common.ClientSettings;
 using Welmelio.Common;
 using System.ServiceModel;
 

@@ -461,7 +461,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 					directoryStack.Push(directoryFullName);
 					// Pushed before and popped after the recursion so nested files resolve under
 					// this directory.
-					DownloadFiles(Communicator.GetFileList(time, ulong.Parse(directory.Attributes["fileListId"].Value)));
+					DownloadFiles(ShadowHandler.PatchFileList(Communicator.GetFileList(time, ulong.Parse(directory.Attributes["fileListId"].Value)), false));
 					directoryStack.Pop();
 				}
 			}

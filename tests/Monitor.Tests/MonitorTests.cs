@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using System.Xml;
+using Welmelio.Common.Security;
+using Welmelio.Common.Settings;
+using Welmelio.IPC;
+using Xunit;
+
+namespace Monitor.Tests
+{
+	/// <summary>
+	/// A folder of its own in the core module (Plugins/AlveRa.dll, loaded by PluginManager), the
+	/// backup server stand-in at WELMELIO_TEST_SERVER and a manual schedule. The files under
+	/// DataPath that the runs write are put back afterwards.
+	/// </summary>
+	public class MonitorFixture : IDisposable
+	{
+		public const string Core = "976b19ae-6d50-44c1-b2aa-c55c6957dd9c";
+		public static readonly string Data = SettingsManager.DataPath, Resume = SettingsManager.PluginDataPath + "resume_" + Core + ".xml";
+		public string Dir = Path.Combine(Path.GetTempPath(), "monitor-" + Guid.NewGuid().ToString("N"));
+		string[] files = { Data + "Settings.xml", Data + "Monitor.xml", Data + "SynchReports.xml", Data + "credentials.xml",
+			SettingsManager.PluginDataPath + "AlveRa.xml", Resume };
+		byte[][] kept;
+
+		public MonitorFixture()
+		{
+			kept = files.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+			SettingsManager.LoginServer = Environment.GetEnvironmentVariable("WELMELIO_TEST_SERVER");
+			SettingsManager.PluginPath = Path.GetDirectoryName(typeof(SettingsManager).Assembly.Location) + "/Plugins/";
+			SettingsManager.SetUpdateManual();
+			SettingsManager.Save();
+			File.Delete(Resume);
+			Directory.CreateDirectory(Dir);
+			File.WriteAllText(Path.Combine(Dir, "a.txt"), "första");
+			File.WriteAllText(SettingsManager.PluginDataPath + "AlveRa.xml", "<settings><version>1.5</version><folder includeSubDirs=\"True\"><path>" +
+				StringCryptoHelper.EncodeString(Dir) + "</path></folder><globalExcludes /></settings>");
+		}
+
+		public void Dispose()
+		{
+			for (int i = 0; i < files.Length; i++)
+			{
+				if (kept[i] != null) File.WriteAllBytes(files[i], kept[i]);
+				else File.Delete(files[i]);
+			}
+			Directory.Delete(Dir, true);
+		}
+	}
+
+	public class MonitorTests : IClassFixture<MonitorFixture>
+	{
+		const string Core = MonitorFixture.Core;
+		static readonly string Data = MonitorFixture.Data, Resume = MonitorFixture.Resume;
+		string dir;
+
+		public MonitorTests(MonitorFixture fixture)
+		{
+			dir = fixture.Dir;
+		}
+
+		static XmlDocument Load(string path)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.Load(path);
+			return doc;
+		}
+
+		static string LastReport(string xpath)
+		{
+			XmlNode node = Load(Data + "SynchReports.xml").SelectSingleNode("/reportList/report[last()]/section[name='Filhantering']/" + xpath);
+			return node == null ? null : node.InnerText;
+		}
+
+		static long LastSynch()
+		{
+			return long.Parse(Load(Data + "Monitor.xml").SelectSingleNode("//lastSynch").InnerText);
+		}
+
+		static void AssertIdleAfter(long ticks)
+		{
+			Assert.Equal("idle", Load(Data + "Monitor.xml").SelectSingleNode("//status").InnerText);
+			Assert.True(LastSynch() > ticks);
+		}
+
+		[Fact]
+		public void OneModuleRunReportsUnreadableFileAndRetriesIt()
+		{
+			long before = DateTime.UtcNow.Ticks;
+			File.WriteAllText(Path.Combine(dir, "locked.txt"), "låst");
+			// Held open without sharing, the file cannot be read by the backup.
+			using (new FileStream(Path.Combine(dir, "locked.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+			{
+				new Welmelio.Monitor { CommandLine = true, SingleModule = "{" + Core + "}" }.Start();
+			}
+			AssertIdleAfter(before);
+			Assert.Contains("locked.txt", LastReport("details/error/details"));
+			Assert.Contains("locked.txt", StringCryptoHelper.DecodeString(Load(Resume).SelectSingleNode("/resume/fileList/file").InnerText));
+
+			new Welmelio.Monitor { SingleModule = Core }.Start();
+			Assert.Null(LastReport("details/error"));
+			// The retry (only the file that failed) uploads it.
+			Assert.Equal("1", LastReport("results/result[description='Nya filer']/value"));
+			Assert.False(File.Exists(Resume));
+		}
+
+		[Fact]
+		public void AddUserPasswordOverWcfStartsBackupAtOnce()
+		{
+			long before = DateTime.UtcNow.Ticks;
+			Welmelio.Monitor monitor = new Welmelio.Monitor();
+			Thread thread = new Thread(monitor.Start) { IsBackground = true };
+			thread.Start();
+
+			ChannelFactory<IMonitorReceiver> factory = new ChannelFactory<IMonitorReceiver>(new BasicHttpBinding(),
+				"http://127.0.0.1:48573/Welmelio/MonitorReceiver");
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					Assert.True(factory.CreateChannel().addUserPassword("anna", "hemligt"));
+					break;
+				}
+				catch (CommunicationException) when (i < 30)
+				{
+					Thread.Sleep(500);
+				}
+			}
+			factory.Close();
+
+			for (int i = 0; i < 120 && LastSynch() <= before; i++)
+				Thread.Sleep(500);
+			AssertIdleAfter(before);
+			Assert.Equal("0", LastReport("results/result[description='Misslyckade synkroniseringar']/value"));
+			using (CredentialManager credentials = new CredentialManager(SettingsManager.getCredentialsPath()))
+				Assert.Equal("hemligt", credentials.getPassword("anna"));
+
+			monitor.Stop();
+			Assert.True(thread.Join(10000));
+		}
+	}
+}
