@@ -51,9 +51,8 @@ namespace GUI.Tests
             // Stop right after Start ends the worker thread (it used to keep running).
             MainUIWorker quick = new MainUIWorker();
             quick.Start();
-            Thread stopper = new Thread(quick.Stop);
-            stopper.Start();
-            Assert.True(stopper.Join(5000));
+            quick.Stop();
+            Assert.False(((Thread)typeof(MainUIWorker).GetField("thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(quick)).IsAlive);
         }
 
         [Fact]

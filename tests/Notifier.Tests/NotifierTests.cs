@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using SolleNix;
 using Welmelio.Common.Report;
 using Welmelio.Common.Settings;
@@ -30,29 +31,50 @@ namespace Notifier.Tests
             }
         }
 
-        [Fact]
-        public void NewReportAndUpdateSignalSetWhatTheBalloonOpens()
+        private static object Field(NotifierGUI gui, string name)
         {
+            return typeof(NotifierGUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gui);
+        }
+
+        private static bool Until(Func<bool> done)
+        {
+            return SpinWait.SpinUntil(() => { Application.DoEvents(); return done(); }, 10000);
+        }
+
+        [Fact]
+        public void ReportUpdateSignalAndKillFileReachTheNotifier()
+        {
+            // What the test touches under DataPath is put back as it was found.
+            string[] files = { "Settings.xml", "SynchReports.xml", "lbupdateripc.dat", "lbipc.dat" };
+            byte[][] kept = Array.ConvertAll(files, f => File.Exists(SettingsManager.DataPath + f) ? File.ReadAllBytes(SettingsManager.DataPath + f) : null);
             SettingsManager.Init();
-            string reports = SettingsManager.DataPath + "SynchReports.xml";
-            byte[] kept = File.Exists(reports) ? File.ReadAllBytes(reports) : null;
-            FieldInfo tip = typeof(NotifierGUI).GetField("tipState", BindingFlags.NonPublic | BindingFlags.Instance);
             using (NotifierGUI gui = new NotifierGUI(false))
             {
+                // With its handle made, the form takes the watchers' events on this thread.
+                IntPtr handle = gui.Handle;
                 try
                 {
                     SynchReportManager.Instance.AddReport(SynchReportManager.Instance.CreateReport());
                     SynchReportManager.Instance.SaveToXml();
-                    Assert.True(SpinWait.SpinUntil(() => (BalloonTipState)tip.GetValue(gui) == BalloonTipState.ShowReport, 10000));
+                    Assert.True(Until(() => (BalloonTipState)Field(gui, "tipState") == BalloonTipState.ShowReport));
                     using (RestartWrapper wrapper = new RestartWrapper())
                         wrapper.SignalUpdateAvailable();
-                    Assert.True(SpinWait.SpinUntil(() => (BalloonTipState)tip.GetValue(gui) == BalloonTipState.ShowUpdate, 10000));
+                    Assert.True(Until(() => (BalloonTipState)Field(gui, "tipState") == BalloonTipState.ShowUpdate));
+                    File.WriteAllText(SettingsManager.DataPath + "lbipc.dat", "stop");
+                    Assert.True(Until(() => !((NotifyIcon)Field(gui, "notifyIcon")).Visible));
                 }
                 finally
                 {
-                    if (kept != null) File.WriteAllBytes(reports, kept);
-                    else File.Delete(reports);
-                    File.WriteAllText(SettingsManager.DataPath + "lbupdateripc.dat", "IPC");
+                    // The form leaves its watchers running; stopped so that putting the files back
+                    // reaches no disposed form.
+                    ((FileSystemWatcher)Field(gui, "fileWatcher")).EnableRaisingEvents = false;
+                    ((FileSystemWatcher)Field(gui, "killWatcher")).EnableRaisingEvents = false;
+                    ((RestartWrapper)Field(gui, "restartWrapper")).Dispose();
+                    for (int i = 0; i < files.Length; i++)
+                    {
+                        if (kept[i] != null) File.WriteAllBytes(SettingsManager.DataPath + files[i], kept[i]);
+                        else File.Delete(SettingsManager.DataPath + files[i]);
+                    }
                 }
             }
         }
