@@ -249,7 +249,7 @@ namespace Welmelio.UserInterface
 			this.folderTree.TabIndex = 0;
 			this.folderTree.BeforeExpand += new System.Windows.Forms.TreeViewCancelEventHandler(this.folderTree_BeforeExpand);
 			this.folderTree.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.folderTree_AfterSelect);
-			this.folderTree.NodeMouseClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.folderTree_NodeMouseClick);
+			this.folderTree.MouseDown += new System.Windows.Forms.MouseEventHandler(this.folderTree_MouseDown);
 			// 
 			// treeImages
 			// 
@@ -274,7 +274,7 @@ namespace Welmelio.UserInterface
 			this.fileList.View = System.Windows.Forms.View.Details;
 			this.fileList.SelectedIndexChanged += new System.EventHandler(this.fileList_SelectedIndexChanged);
 			this.fileList.DoubleClick += new System.EventHandler(this.fileList_DoubleClick);
-			this.fileList.MouseClick += new System.Windows.Forms.MouseEventHandler(this.fileList_MouseClick);
+			this.fileList.MouseDown += new System.Windows.Forms.MouseEventHandler(this.fileList_MouseDown);
 			// 
 			// nameColumn
 			// 

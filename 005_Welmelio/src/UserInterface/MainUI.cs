@@ -691,35 +691,39 @@ namespace Welmelio.UserInterface
 			UpdateButtons();
 		}
 
-		private void folderTree_NodeMouseClick(object sender, TreeNodeMouseClickEventArgs e)
+		/// <summary>
+		/// A right click selects the node and sets its plug-in menu as the tree's context menu, so
+		/// the menu finds the tree in SourceControl and the node in the tree's Tag.
+		/// </summary>
+		private void folderTree_MouseDown(object sender, MouseEventArgs e)
 		{
-			TreeNodeDescriptor descriptor = e.Node.Tag as TreeNodeDescriptor;
-
-			if (e.Button == MouseButtons.Right && descriptor != null)
+			if (e.Button == MouseButtons.Right)
 			{
-				this.folderTree.SelectedNode = e.Node;
-				this.folderTree.Tag = e.Node;
+				TreeNode node = this.folderTree.GetNodeAt(e.X, e.Y);
+				TreeNodeDescriptor descriptor = (node != null) ? node.Tag as TreeNodeDescriptor : null;
 
-				if (descriptor.ContextMenu != null)
+				if (node != null)
 				{
-					descriptor.ContextMenu.Show(this.folderTree, e.Location);
+					this.folderTree.SelectedNode = node;
+					this.folderTree.Tag = node;
 				}
+
+				this.folderTree.ContextMenuStrip = (descriptor != null) ? descriptor.ContextMenu : null;
 			}
 		}
 
-		private void fileList_MouseClick(object sender, MouseEventArgs e)
+		private void fileList_MouseDown(object sender, MouseEventArgs e)
 		{
-			ListViewItem item = this.fileList.GetItemAt(e.X, e.Y);
-
-			if (e.Button == MouseButtons.Right && item != null)
+			if (e.Button == MouseButtons.Right)
 			{
-				item.Selected = true;
-				ListViewItemDescriptor descriptor = (ListViewItemDescriptor)item.Tag;
+				ListViewItem item = this.fileList.GetItemAt(e.X, e.Y);
 
-				if (descriptor.ContextMenu != null)
+				if (item != null)
 				{
-					descriptor.ContextMenu.Show(this.fileList, e.Location);
+					item.Selected = true;
 				}
+
+				this.fileList.ContextMenuStrip = (item != null) ? ((ListViewItemDescriptor)item.Tag).ContextMenu : null;
 			}
 		}
 

@@ -416,6 +416,7 @@ namespace Welmelio.UserInterface.Dialogs
 			this.cancelButton.Text = "Avbryt";
 			this.cancelButton.UseVisualStyleBackColor = true;
 			this.cancelButton.Name = "cancelButton";
+			this.cancelButton.Click += new System.EventHandler(this.cancelButton_Click);
 			// 
 			// SettingsDialog
 			// 

@@ -174,6 +174,14 @@ namespace Welmelio.UserInterface.Dialogs {
             this.proxyServerBox.Enabled = this.proxyUserBox.Enabled = this.proxyPasswordBox.Enabled = this.useProxyBox.Checked;
         }
 
+        /// <summary>
+        /// Closes also when the dialog is the program's main window (install step), where the
+        /// button's DialogResult alone does not close it.
+        /// </summary>
+        private void cancelButton_Click(object sender, EventArgs e) {
+            this.Close();
+        }
+
         private void okButton_Click(object sender, EventArgs e) {
             this.StoreSettings();
 
