@@ -333,8 +333,10 @@ namespace MSSQLExpressPlugin
 		/// </summary>
 		public static bool isPartialBackup_AndIfSo_FetchFullFromServer(DateTime notOlderThan, string serverGUID, string savetofile, ProgressCallback pcb)
 		{
+			// The root is created on the first run; the listing time is taken after, so it is seen.
+			ulong root = DatabasePluginBase.Instance.GetDefaultRoot();
 			DateTime utcNow = DateTime.UtcNow;
-			XmlDocument fileList = CommHelper.GetFileList(utcNow, new ulong?(DatabasePluginBase.Instance.GetDefaultRoot()));
+			XmlDocument fileList = CommHelper.GetFileList(utcNow, new ulong?(root));
 			Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlDocument doc: " + fileList.ToString());
 			Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlDocument doc: " + fileList.InnerXml.ToString());
 			bool result;
