@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 using System.Threading;
 using System.Xml;
 using Welmelio.Common.Security;
@@ -114,8 +115,10 @@ namespace Monitor.Tests
 			Thread thread = new Thread(monitor.Start) { IsBackground = true };
 			thread.Start();
 
+			// The address the monitor's app.config gives its WCF host.
+			ServicesSection services = (ServicesSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/services");
 			ChannelFactory<IMonitorReceiver> factory = new ChannelFactory<IMonitorReceiver>(new BasicHttpBinding(),
-				"http://127.0.0.1:48573/Welmelio/MonitorReceiver");
+				services.Services[0].Endpoints[0].Address.ToString());
 			for (int i = 0; ; i++)
 			{
 				try
