@@ -313,6 +313,39 @@ namespace Welmelio.Common.LogSystem
         }
 
         /// <summary>
+        /// Appends a line to a log file, first creating it with a header line. Must have called
+        /// LockFile() first!
+        /// </summary>
+        void WriteToFile(string fileName, string value)
+        {
+            if (File.Exists(fileName) == false)
+            {
+                FileInfo logFile = new FileInfo(fileName);
+
+                StreamWriter fs = logFile.CreateText();
+
+                // also write a line to the log about creating the file
+                fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
+
+                fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
+
+                fs.Close();
+            }
+            else
+            {
+                try
+                {
+                    StreamWriter fs = File.AppendText(fileName);
+                    fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
+                    fs.Close();
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
         /// Inner write line function for the log
         /// </summary>
         /// <remarks>
@@ -335,37 +368,9 @@ namespace Welmelio.Common.LogSystem
                         }
 
                         string logLevelFileName = levelDir + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
-                        if (File.Exists(logLevelFileName) == false)
-                        {
-                            FileInfo logFile = new FileInfo(logLevelFileName);
-
-                            StreamWriter fs = logFile.CreateText();
-
-                            // also write a line to the log about creating the file
-                            fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
-
-                            fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
-
-                            fs.Close();
-                        }
-                        else
-                        {
-                            try
-                            {
-                                StreamWriter fs = File.AppendText(logLevelFileName);
-                                fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
-                                fs.Close();
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
+                        WriteToFile(logLevelFileName, value);
                         // Log.txt holds every level's lines; GetMessages and Clear read it.
-                        if (File.Exists(logFileName) == false)
-                        {
-                            File.WriteAllText(logFileName, DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------" + Environment.NewLine);
-                        }
-                        File.AppendAllText(logFileName, DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value + Environment.NewLine);
+                        WriteToFile(logFileName, value);
                         UnlockFile();
                     }
                 }

@@ -152,11 +152,8 @@ namespace BelroVo
         private static Version InstalledVersion(string fileName)
         {
             string path = SettingsManager.InstallPath + fileName;
-            if (!File.Exists(path) || FileVersionInfo.GetVersionInfo(path).FileVersion == null)
-            {
-                return new Version(0, 0);
-            }
-            return new Version(FileVersionInfo.GetVersionInfo(path).FileVersion);
+            string version = File.Exists(path) ? FileVersionInfo.GetVersionInfo(path).FileVersion : null;
+            return version == null ? new Version(0, 0) : new Version(version);
         }
 
         private void Install(List<UpdateComponent> updates)
