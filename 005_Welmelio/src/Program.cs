@@ -93,11 +93,11 @@ namespace Welmelio
                 // Waits ten seconds before applying install settings.
                 System.Threading.Thread.Sleep(10000);
 
-                // The update method given on the command line is stored before either install path.
+                // The update method given on the command line is set before either install path; the
+                // path's own save stores it.
                 if (hasUpdateMethod)
                 {
                     Welmelio.Common.Settings.SettingsManager.AutoUpdaterMethod = updateMethod;
-                    Welmelio.Common.Settings.SettingsManager.Save();
                 }
 
                 if (enterpriseKey.Length > 0)

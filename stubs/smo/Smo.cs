@@ -34,8 +34,15 @@ namespace Microsoft.SqlServer.Management.Smo
                 udp.EnableBroadcast = true;
                 udp.Client.ReceiveTimeout = 2000;
                 byte[] request = new byte[] { 0x02 }; // CLNT_BCAST_EX
-                udp.Send(request, 1, new IPEndPoint(IPAddress.Broadcast, 1434));
                 udp.Send(request, 1, new IPEndPoint(IPAddress.Loopback, 1434));
+                try
+                {
+                    udp.Send(request, 1, new IPEndPoint(IPAddress.Broadcast, 1434));
+                }
+                catch (SocketException)
+                {
+                    // No route to the network: the instances on this machine are still listed.
+                }
                 DateTime until = DateTime.Now.AddSeconds(2);
                 while (DateTime.Now < until)
                 {

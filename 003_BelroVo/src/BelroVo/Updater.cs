@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.ServiceProcess;
 using System.Threading;
@@ -161,6 +162,7 @@ namespace BelroVo
             string workingPath = SettingsManager.TempPath + "BelroVo" + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(workingPath);
             bool restartSelf = false;
+            List<string> replaced = new List<string>();
             foreach (UpdateComponent component in updates)
             {
                 foreach (FileComponent file in component.FileList)
@@ -178,14 +180,40 @@ namespace BelroVo
                         StopService(file.ServiceName);
                     }
                     restartSelf |= file.RestartSelf;
+                    if (!file.RestartSelf)
+                    {
+                        replaced.Add(file.Name);
+                    }
                     restartWrapper.RunRestartWrapper(workingPath, file.Name, file.ServiceName, true, file.RestartSelf);
                 }
             }
-            restartWrapper.SignalStart();
+            // A helper hears only a "Go ahead" written once its watcher is up, a moment after its
+            // start; so the signal is written each second until every helper has put its file in
+            // place, for at most half a minute (this service's own file is put in place only after
+            // it has stopped).
+            DateTime until = DateTime.Now.AddSeconds(30);
+            do
+            {
+                restartWrapper.SignalStart();
+                Thread.Sleep(1000);
+            }
+            while (DateTime.Now < until && replaced.Exists(name => !InPlace(workingPath + name, SettingsManager.InstallPath + name)));
             if (restartSelf && !foreground)
             {
                 // The helper waits a minute before it replaces this service and starts it again.
                 Stop();
+            }
+        }
+
+        private static bool InPlace(string downloaded, string installed)
+        {
+            try
+            {
+                return File.ReadAllBytes(downloaded).SequenceEqual(File.ReadAllBytes(installed));
+            }
+            catch (IOException)
+            {
+                return false;
             }
         }
 

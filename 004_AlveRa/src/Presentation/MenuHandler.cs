@@ -144,8 +144,9 @@ namespace AlveRa.Presentation
                     using (new NtPrivileges(NtPrivilege.SE_BACKUP_NAME))
                     {
                         // UNC paths (starting with two backslashes) are not run through
-                        // GetTruePath; only drive-letter paths are normalised.
-                        if (!folderName.StartsWith(@"\\"))
+                        // GetTruePath; only existing drive-letter paths are normalised, and a
+                        // missing one is refused below.
+                        if (!folderName.StartsWith(@"\\") && FileSystemHelper.Exists(folderName))
                         {
                             using (new NtPrivileges(NtPrivilege.SE_RESTORE_NAME))
                             {
@@ -438,12 +439,12 @@ namespace AlveRa.Presentation
 
                     // The path is escaped so that backslashes, dots and the like match literally.
                     // Two patterns are added: one for the folder itself and one for entries under
-                    // it. For C:\a the patterns are C:\\a$ and C:\\a\\\.*$.
+                    // it. For C:\a the patterns are C:\\a$ and C:\\a\\.*$.
                     folderName = Regex.Escape(folderName);
                     // These folder patterns have no ^ anchor, unlike the single-file pattern
                     // below, so they can match at any position in a path.
                     setting.ExcludeList.Add(folderName + "$");
-                    setting.ExcludeList.Add(folderName + @"\\\.*$");
+                    setting.ExcludeList.Add(folderName + Regex.Escape(Path.DirectorySeparatorChar.ToString()) + ".*$");
                     CoreSettings.Instance.UpdateFolder(setting.FolderName, setting.Options, setting.UserName, setting.Password, setting.IncludeList, setting.ExcludeList);
                 }
             }

@@ -38,7 +38,7 @@ namespace AlveRa.Presentation
             descriptor.OpenIconKey = "folder_open";
             descriptor.ClosedIcon = closedFolderIcon;
             descriptor.ClosedIconKey = "folder_closed";
-            descriptor.DisplayOptions = Welmelio.Common.Presentation.DisplayOptions.Hidden | Welmelio.Common.Presentation.DisplayOptions.ContentMenu;
+            descriptor.DisplayOptions = Welmelio.Common.Presentation.DisplayOptions.Hidden | Welmelio.Common.Presentation.DisplayOptions.ContentMenu | Welmelio.Common.Presentation.DisplayOptions.AllowExpansion;
 
             // Top-level folders under the three roots keep their decoded name as the full path;
             // deeper folders append their name to the parent's full path.

@@ -217,7 +217,7 @@ namespace Welmelio.UserInterface
 		private void SetTimeBounds()
 		{
 			DateTime min = DateTimePicker.MinimumDateTime;
-			DateTime max = DateTime.Now.Date.AddDays(1).AddMinutes(-1);
+			DateTime max = DateTime.Now.Date.AddDays(1).AddTicks(-1);
 
 			foreach (Guid guid in this.pluginGuids)
 			{

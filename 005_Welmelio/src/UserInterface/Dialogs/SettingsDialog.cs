@@ -166,6 +166,8 @@ namespace Welmelio.UserInterface.Dialogs {
                 Log.Instance.WriteLine(LogLevel.Info, "Licenskontroll misslyckades: " + ex.Message);
                 this.licenseStatusLabel.Text = "Licensen kunde inte bekräftas:" + Environment.NewLine + ex.Message;
             } finally {
+                // The typed values stay in the dialog only; OK stores them.
+                SettingsManager.LoadSettings();
                 this.Cursor = Cursors.Default;
             }
         }
