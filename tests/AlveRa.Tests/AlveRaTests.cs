@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -33,6 +34,9 @@ namespace AlveRa.Tests
 		byte[][] kept;
 		Type settings;
 		object coreSettings;
+
+		/// <summary>The plug-in's CoreSettings.</summary>
+		public dynamic Settings { get { return coreSettings; } }
 
 		public BackupFixture()
 		{
@@ -84,7 +88,7 @@ namespace AlveRa.Tests
 			Synchronize();
 		}
 
-		void Synchronize()
+		public void Synchronize()
 		{
 			XmlDocument resume = new XmlDocument();
 			resume.LoadXml("<resume/>");
@@ -117,11 +121,13 @@ namespace AlveRa.Tests
 
 	/// <summary>
 	/// Answers the plug-in's dialogs as a user would: the folder picker gets Target, a form with an
-	/// enabled "okButton" is confirmed, other forms (DownloadDialog) close themselves.
+	/// enabled "okButton" is confirmed (in the restore dialog once Choose, if given, returns true for
+	/// its tree), other forms (DownloadDialog) close themselves.
 	/// </summary>
 	class TestUI : IMainUI
 	{
 		public string Target;
+		public Func<TreeView, bool> Choose;
 
 		public void Shutdown() { }
 
@@ -143,11 +149,11 @@ namespace AlveRa.Tests
 			{
 				timer.Tick += delegate
 				{
-					Control[] ok = dialog.Controls.Find("okButton", false);
-					if (ok.Length > 0 && ok[0].Enabled)
-						((Button)ok[0]).PerformClick();
-					else if (DateTime.Now > end)
+					Control[] ok = dialog.Controls.Find("okButton", false), tree = dialog.Controls.Find("remoteTreeView", false);
+					if (DateTime.Now > end)
 						dialog.Close();
+					else if ((Choose == null || tree.Length == 0 || Choose((TreeView)tree[0])) && ok.Length > 0 && ok[0].Enabled)
+						((Button)ok[0]).PerformClick();
 				};
 				timer.Start();
 				return dialog.ShowDialog();
@@ -164,14 +170,14 @@ namespace AlveRa.Tests
 			f = fixture;
 		}
 
-		TreeNodeDescriptor RemoteFolder(DateTime time)
+		TreeNodeDescriptor RemoteFolder(DateTime time, string name = null)
 		{
-			return f.Gui.GetRemoteFolders(time, f.Gui.GetRemoteFolders(time, null)[0]).Single(d => d.Name == f.Dir);
+			return f.Gui.GetRemoteFolders(time, f.Gui.GetRemoteFolders(time, null)[0]).Single(d => d.Name == (name ?? f.Dir));
 		}
 
-		string Restore(Func<bool> restore)
+		string Restore(Func<bool> restore, Func<TreeView, bool> choose = null)
 		{
-			TestUI ui = new TestUI { Target = Path.Combine(f.Work, Guid.NewGuid().ToString("N")) };
+			TestUI ui = new TestUI { Target = Path.Combine(f.Work, Guid.NewGuid().ToString("N")), Choose = choose };
 			Directory.CreateDirectory(ui.Target);
 			f.Gui.SetMainUI(ui);
 			Assert.True(restore());
@@ -225,6 +231,90 @@ namespace AlveRa.Tests
 			Assert.Equal("andra versionen", File.ReadAllText(Path.Combine(copy, "a.txt")));
 			Assert.Equal(f.Big, File.ReadAllBytes(Path.Combine(copy, "sub", "b.bin")));
 			Assert.False(File.Exists(Path.Combine(copy, "skip.tmp")));
+		}
+
+		[Fact]
+		public void RestoresASubFolderOpenedAndTickedInTheDialog()
+		{
+			// Asked for the backed-up folder, the user unticks it, opens it and ticks its sub-folder.
+			string target = Restore(() => f.Gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { RemoteFolder(DateTime.Now) }), tree =>
+			{
+				TreeNode data = tree.Nodes.Cast<TreeNode>().Where(n => n.Text == "Lokala kataloger").Select(n => n.Nodes[f.Dir]).FirstOrDefault();
+				if (data == null)
+					return false;
+				if (data.Checked)
+					data.Checked = false;
+				data.Expand();
+				if (data.Nodes["sub"] == null)
+					return false;
+				data.Nodes["sub"].Checked = true;
+				return true;
+			});
+			Assert.Equal(new[] { Path.Combine(target, "sub") }, Directory.GetFileSystemEntries(target));
+			Assert.Equal(f.Big, File.ReadAllBytes(Path.Combine(target, "sub", "b.bin")));
+		}
+
+		[Fact]
+		public void RestoresASubFolderAskedForAsTheDialogOpensAndTicksIt()
+		{
+			// As from the server view or a search: the sub-folder itself is asked for.
+			TreeNodeDescriptor sub = f.Gui.GetRemoteFolders(DateTime.Now, RemoteFolder(DateTime.Now)).Single();
+			string target = Restore(() => f.Gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { sub }));
+			Assert.Equal(new[] { Path.Combine(target, "sub") }, Directory.GetFileSystemEntries(target));
+			Assert.Equal(f.Big, File.ReadAllBytes(Path.Combine(target, "sub", "b.bin")));
+		}
+
+		[Fact]
+		public void AddsAFolderFromTheMenuRefusingAMissingOneAndRemovesIt()
+		{
+			string missing = Path.Combine(f.Work, "saknas"), dir = Path.Combine(f.Work, "ny");
+			Directory.CreateDirectory(dir);
+			using (MainWindow w = new MainWindow())
+			{
+				w.Add(missing);
+				Assert.Equal(new[] { "Felaktig sökväg: Vald katalog existerar inte" }, w.Messages);
+				w.Add(dir);
+				Assert.Equal("LocalFolder, IncludeSubDirs", f.Settings.GetFolder(dir).Options.ToString());
+
+				w.Remove("Lokala kataloger", dir);
+				w.Wait(() => f.Settings.GetFolder(dir) == null);
+				Assert.Equal("Ta bort katalog: Är du säker på att du vill ta bort \"" + dir + "\"?", w.Messages.Last());
+			}
+		}
+
+		[Fact]
+		public void ExcludesAFolderAFileAndAFileTypeFromTheMenusAndTheBackup()
+		{
+			string dir = Path.Combine(f.Work, "exkl"), skip = Path.Combine(dir, "bort");
+			Directory.CreateDirectory(skip);
+			File.WriteAllBytes(Path.Combine(skip, "stor.bin"), new byte[5000]);
+			foreach (string name in new[] { "kvar.txt", "ej.txt", "logg.log" })
+				File.WriteAllText(Path.Combine(dir, name), name);
+			try
+			{
+				using (MainWindow w = new MainWindow())
+				{
+					w.Add(dir);
+					long size = f.Gui.GetBackupSize();
+					w.Menu(w.Tree, w.Node("Lokala kataloger", dir, "bort").Bounds, "Exkludera katalog");
+					Assert.Equal(size - 5000, f.Gui.GetBackupSize());
+					w.Menu(w.Files, w.File("ej.txt", "Lokala kataloger", dir).Bounds, "Exkludera denna fil");
+					// A file selected before the right-click does not take the clicked file's place.
+					w.File("kvar.txt", "Lokala kataloger", dir).Selected = true;
+					w.Menu(w.Files, w.File("logg.log", "Lokala kataloger", dir).Bounds, "Exkludera filer av denna typ");
+				}
+				string e = Regex.Escape(skip);
+				Assert.Equal(new[] { e + "$", e + "/.*$", "^" + Regex.Escape(Path.Combine(dir, "ej.txt")) + "$", @"^.*\.log$" }, (List<string>)f.Settings.GetFolder(dir).ExcludeList);
+
+				f.Synchronize();
+				TreeNodeDescriptor remote = RemoteFolder(DateTime.Now, dir);
+				Assert.Equal(new[] { "kvar.txt" }, f.Gui.GetRemoteFiles(DateTime.Now, remote).Select(d => d.Name));
+				Assert.Empty(f.Gui.GetRemoteFolders(DateTime.Now, remote));
+			}
+			finally
+			{
+				f.Settings.RemoveFolder(dir);
+			}
 		}
 	}
 }

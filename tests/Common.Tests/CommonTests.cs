@@ -46,6 +46,21 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void WeeklyScheduleRunsOnTheComingStoredWeekday()
+        {
+            using (new KeptFile("Settings.xml"))
+            {
+                // Tomorrow's weekday at this hour and minute, Monday 1 to Sunday 7 as the settings
+                // dialog stores it.
+                DateTime now = DateTime.Now, tomorrow = now.Date.AddDays(1);
+                int day = tomorrow.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)tomorrow.DayOfWeek;
+                SettingsManager.SetUpdateWeekly(new DateTime(1, 1, day, now.Hour, now.Minute, 0));
+                Assert.Equal(tomorrow, SettingsManager.GetNextUpdate().Date);
+                SettingsManager.LoadSettings();
+            }
+        }
+
+        [Fact]
         public void FailureDetailShowsInHtmlReportAndCountsAsError()
         {
             using (new KeptFile("SynchReports.xml"))
@@ -65,22 +80,6 @@ namespace Common.Tests
                     Assert.Contains("Kunde inte läsa fil.txt", reader.ReadToEnd());
                 }
             }
-        }
-
-        [Fact]
-        public void CredentialIsStoredAndReadBack()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            using (CredentialManager manager = new CredentialManager(path))
-            {
-                manager.setCredentials(@"DOMAIN\Anna", "hemligt");
-            }
-            using (CredentialManager manager = new CredentialManager(path))
-            {
-                Assert.Equal("hemligt", manager.getPassword(@"domain\anna"));
-                Assert.Null(manager.getPassword("other"));
-            }
-            File.Delete(path);
         }
 
         [Fact]

@@ -1,10 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.Threading;
 using System.Xml;
+using Common.Tests;
 using Welmelio.Common.Security;
 using Welmelio.Common.Settings;
 using Welmelio.IPC;
@@ -86,6 +88,17 @@ namespace Monitor.Tests
 			Assert.True(LastSynch() > ticks);
 		}
 
+		/// <summary>A file as the file module stores it on the server: in the module's root, under its folder's full path.</summary>
+		static XmlNode RemoteFile(string folder, string name)
+		{
+			Welmelio.Common.Communication.Communicator.GetHomeServer();
+			Func<ulong?, XmlDocument> list = parent => Welmelio.Common.Communication.Communicator.GetFileList(DateTime.Now, parent);
+			ulong? id = null;
+			foreach (string part in new[] { "{" + Core + "}", folder })
+				id = ulong.Parse(list(id).SelectSingleNode("/filelist/directory[@name='" + StringCryptoHelper.EncodeString(part) + "']/@fileListId").Value);
+			return list(id).SelectSingleNode("/filelist/file[@name='" + StringCryptoHelper.EncodeString(name) + "']");
+		}
+
 		[Fact]
 		public void OneModuleRunReportsUnreadableFileAndRetriesIt()
 		{
@@ -105,6 +118,45 @@ namespace Monitor.Tests
 			// The retry (only the file that failed) uploads it.
 			Assert.Equal("1", LastReport("results/result[description='Nya filer']/value"));
 			Assert.False(File.Exists(Resume));
+		}
+
+		[Fact]
+		public void ForegroundMonitorBacksUpOnItsTimeSchedule()
+		{
+			long before = DateTime.UtcNow.Ticks;
+			File.WriteAllText(Path.Combine(dir, "schemalagd.txt"), "enligt schemat");
+			using (new KeptFile("Settings.xml"))
+			{
+				SettingsManager.SetUpdateTime(TimeSpan.FromSeconds(10));
+				SettingsManager.Save();
+				SettingsManager.SetUpdateManual(); // this process keeps the fixture's schedule; the monitor reads the file
+				// Started as the README starts it: no -onlymodule and no call over WCF, only the schedule.
+				Process monitor = Process.Start(new ProcessStartInfo("mono", Path.GetDirectoryName(typeof(Welmelio.Monitor).Assembly.Location) + "/WelmelioMonitor.exe -cl")
+					{ UseShellExecute = false, RedirectStandardOutput = true });
+				try
+				{
+					monitor.BeginOutputReadLine();
+					for (int i = 0; i < 90; i++)
+					{
+						Assert.False(monitor.HasExited);
+						Thread.Sleep(500);
+						try
+						{
+							if (LastSynch() > before && Load(Data + "Monitor.xml").SelectSingleNode("//status").InnerText == "idle")
+								break;
+						}
+						catch (XmlException) { } // being written
+					}
+					AssertIdleAfter(before);
+				}
+				finally
+				{
+					// -cl has no stop command: it is ended while idle, before the next run 10 s on.
+					monitor.Kill();
+					monitor.WaitForExit();
+				}
+			}
+			Assert.Equal("true", RemoteFile(dir, "schemalagd.txt").Attributes["complete"].Value);
 		}
 
 		[Fact]

@@ -718,8 +718,11 @@ namespace Welmelio.UserInterface
 			{
 				ListViewItem item = this.fileList.GetItemAt(e.X, e.Y);
 
-				if (item != null)
+				// A right-click on an item outside the selection selects that item alone, so the
+				// menu acts on the item clicked.
+				if (item != null && !item.Selected)
 				{
+					this.fileList.SelectedItems.Clear();
 					item.Selected = true;
 				}
 

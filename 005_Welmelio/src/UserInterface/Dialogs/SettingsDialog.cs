@@ -73,7 +73,7 @@ namespace Welmelio.UserInterface.Dialogs {
                     break;
                 case UpdateIntervalMethod.Weekly:
                     this.weeklyRadio.Checked = true;
-                    // Monday is 1 and Sunday 8, as GetNextUpdate counts the weekdays.
+                    // Monday is 1 and Sunday 7, as GetNextUpdate counts the weekdays.
                     this.weekdayBox.SelectedIndex = (updateTime.Day >= 7) ? 6 : updateTime.Day - 1;
                     this.weeklyTime.Value = DateTime.Today.AddHours(updateTime.Hour).AddMinutes(updateTime.Minute);
                     break;
@@ -124,7 +124,7 @@ namespace Welmelio.UserInterface.Dialogs {
             } else if (this.dailyRadio.Checked) {
                 SettingsManager.SetUpdateDaily(new DateTime(1, 1, 1, this.dailyTime.Value.Hour, this.dailyTime.Value.Minute, 0, DateTimeKind.Local));
             } else if (this.weeklyRadio.Checked) {
-                int day = (this.weekdayBox.SelectedIndex == 6) ? 8 : this.weekdayBox.SelectedIndex + 1;
+                int day = this.weekdayBox.SelectedIndex + 1;
                 SettingsManager.SetUpdateWeekly(new DateTime(1, 1, day, this.weeklyTime.Value.Hour, this.weeklyTime.Value.Minute, 0, DateTimeKind.Local));
             } else {
                 SettingsManager.SetUpdateDefault();

@@ -1391,14 +1391,13 @@ namespace Welmelio.Common.Settings
                     now = now.AddMinutes(Instance.dayInterval.Minute);
                     break;
                 case UpdateIntervalMethod.Weekly:
-                    // Sunday (0) is mapped to 8 so it sorts after the other weekdays, Monday 1 to
+                    // Sunday (0) is mapped to 7 so it sorts after the other weekdays, Monday 1 to
                     // Saturday 6. The stored Day of dayInterval is compared against this number.
                     int wd = (int)now.DayOfWeek;
-                    if (wd == 0) wd = 8;
-                    // The last clause is not tied to the weekday, so whenever the hour equals the
-                    // stored hour and the minute has been reached, the branch that moves to the
-                    // next week is taken.
-                    if (wd > Instance.dayInterval.Day || (wd == Instance.dayInterval.Day && now.Hour > Instance.dayInterval.Hour) || (now.Hour == Instance.dayInterval.Hour && now.Minute >= Instance.dayInterval.Minute))
+                    if (wd == 0) wd = 7;
+                    // On the stored weekday, once the stored hour and minute have been reached,
+                    // the branch that moves to the next week is taken.
+                    if (wd > Instance.dayInterval.Day || (wd == Instance.dayInterval.Day && now.Hour > Instance.dayInterval.Hour) || (wd == Instance.dayInterval.Day && now.Hour == Instance.dayInterval.Hour && now.Minute >= Instance.dayInterval.Minute))
                     {
                         // dd is how many days have passed since the stored weekday. Example: today
                         // is Thursday (4) and the stored day is 2, so dd is 2 and the result is 5
