@@ -16,9 +16,9 @@ namespace Welmelio.UserInterface.Dialogs
 	{
 		/// <summary>
 		/// Static, so the restore point, pattern and plugin are kept between dialogs; OnShown reads
-		/// the restore point back. It starts at today 23:59 (1439 minutes = 23 h 59 min).
+		/// the restore point back. It starts at the end of today.
 		/// </summary>
-		private static GlobalFinder finder = new GlobalFinder(DateTime.Now.Date.AddMinutes(1439));
+		private static GlobalFinder finder = new GlobalFinder(DateTime.Now.Date.AddDays(1).AddTicks(-1));
 
 		// initializers
 		public SearchForm()
@@ -73,8 +73,8 @@ namespace Welmelio.UserInterface.Dialogs
 
 		protected override void OnShown(EventArgs e)
 		{
-			// MaxDate (today 23:59) is set before Value because a Value above MaxDate throws.
-			dateTimePicker.MaxDate = DateTime.Now.Date.AddDays(1).AddMinutes(-1);
+			// MaxDate (the end of today) is set before Value because a Value above MaxDate throws.
+			dateTimePicker.MaxDate = DateTime.Now.Date.AddDays(1).AddTicks(-1);
 			dateTimePicker.Value = finder.GetRestorePoint();
 			base.OnShown(e);
 		}
