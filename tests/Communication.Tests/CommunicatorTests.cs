@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Xml;
@@ -35,7 +36,17 @@ namespace Welmelio.Common.Tests
 				// The first call signs in (challenge, login, session cookie).
 				Assert.Equal(server, Communicator.GetHomeServer());
 				Assert.Equal(LicenseStatus.Invalid, Communicator.VerifyClient());
-				Assert.Equal(new List<Guid> { new Guid("{976B19AE-6D50-44c1-B2AA-C55C6957DD9C}") }, Communicator.GetActivePlugins());
+				// The stand-in keeps one list of paid add-ons for all tests and never takes a mark back
+				// (the SQL Server tests mark theirs), so this test marks that module paid itself: the
+				// list is the core module, which the client adds, and the paid module only.
+				Guid sql = new Guid("{16a6c13c-6841-4d8b-a19f-b367fec402be}");
+				string b = Guid.NewGuid().ToString("N"), part = "--" + b + "\r\nContent-Disposition: form-data; name=";
+				using (WebClient http = new WebClient())
+				{
+					http.Headers["Content-Type"] = "multipart/form-data; boundary=" + b;
+					http.UploadString("https://" + server + "/", part + "\"request\"\r\n\r\nTestSetPaidPlugin\r\n" + part + "\"plugin\"\r\n\r\n" + sql.ToString("B") + "\r\n--" + b + "--\r\n");
+				}
+				Assert.Equal(new List<Guid> { new Guid("{976B19AE-6D50-44c1-B2AA-C55C6957DD9C}"), sql }, Communicator.GetActivePlugins());
 
 				ulong dir = Communicator.CreateDirectory(StringCryptoHelper.EncodeString(Guid.NewGuid().ToString("B")), null);
 				DateTime beforeUpload = DateTime.Now;
