@@ -250,33 +250,6 @@ namespace GUI.Tests
         }
     }
 
-    /// <summary>
-    /// Answers the core module's restore dialogs as a user would: the folder picker gets Target, the
-    /// download dialog closes itself when done.
-    /// </summary>
-    class RestoreUI : IMainUI
-    {
-        public string Target;
-
-        public void Shutdown() { }
-
-        public DialogResult ShowMessageBox(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
-        {
-            throw new Exception(caption + ": " + text);
-        }
-
-        public DialogResult ShowDialog(CommonDialog dialog)
-        {
-            ((FolderBrowserDialog)dialog).SelectedPath = Target;
-            return DialogResult.OK;
-        }
-
-        public DialogResult ShowForm(Form dialog)
-        {
-            return dialog.ShowDialog();
-        }
-    }
-
     public class BackupTests : IClassFixture<BackupFixture>
     {
         readonly BackupFixture f;
@@ -328,7 +301,7 @@ namespace GUI.Tests
         {
             // As the main window does: the plug-ins loaded with it as their UI, the home server found.
             PluginManager.ReloadGUIPlugins();
-            RestoreUI ui = new RestoreUI { Target = Path.Combine(f.Work, "hit") };
+            AlveRa.Tests.TestUI ui = new AlveRa.Tests.TestUI { Target = Path.Combine(f.Work, "hit") };
             Directory.CreateDirectory(ui.Target);
             PluginManager.GetGUIPlugin(BackupFixture.Core).SetMainUI(ui);
             Communicator.GetHomeServer();
