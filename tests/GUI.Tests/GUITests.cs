@@ -74,6 +74,8 @@ namespace GUI.Tests
                     start();
                     Assert.InRange(hour(), 3, 5);
                     File.WriteAllText(path, "<settings><BackupStartTime>22</BackupStartTime></settings>");
+                    // The running one listens again a moment after each hand-over.
+                    Thread.Sleep(2000);
                     start();
                     Assert.Equal(22, hour());
                     Assert.True(first.IsAlive);
