@@ -158,10 +158,18 @@ namespace Welmelio
             
             if (dbLogSetup)
             {
-                // Unlike the install path, this sends command 188 without a status check or
-                // exception handling.
-                ServiceController sc = new ServiceController("WelmelioMonitor");
-                sc.ExecuteCommand(188);
+                // Unlike the install path, this sends command 188 without a status check; a
+                // failure, such as a stopped or missing service, gives exit code 1.
+                try
+                {
+                    ServiceController sc = new ServiceController("WelmelioMonitor");
+                    sc.ExecuteCommand(188);
+                }
+                catch (Exception ex)
+                {
+                    Welmelio.Common.LogSystem.Log.Instance.WriteLine(Common.LogSystem.LogLevel.Warning, "Kunde inte skicka kommandot till övervakningstjänsten: " + ex.Message);
+                    return 1;
+                }
 
                 return 0;
             }

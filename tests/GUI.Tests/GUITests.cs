@@ -176,6 +176,19 @@ namespace GUI.Tests
         }
 
         [Fact]
+        public void EnterpriseSetupWithoutTheMonitorServiceEndsWithAnError()
+        {
+            // Windows service control is missing here, as when the service is not installed.
+            Assert.Equal(1, new Program().Run(new[] { "-enterpriseSetup" }));
+        }
+
+        [Fact]
+        public void RestartWrapperTakesOverALeftLockAndWaitsIdleForItsSignal()
+        {
+            RestartWrapperChecks.Check(typeof(SolleNix.RestartWrapper));
+        }
+
+        [Fact]
         public void InstallStoresEnterpriseKeyAndUpdateMethod()
         {
             AutoUpdaterMethod method = SettingsManager.AutoUpdaterMethod;

@@ -160,6 +160,25 @@ namespace Monitor.Tests
 		}
 
 		[Fact]
+		public void CutOffStatusFileIsWrittenAnewAtStart()
+		{
+			// As a save that failed halfway leaves it.
+			File.WriteAllText(Data + "Monitor.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><monitorstatus><version>1.0</version><lastSy");
+			using (new KeptFile("LBMON_CrashDump.txt"))
+			{
+				Process monitor = Process.Start(new ProcessStartInfo("mono", Path.GetDirectoryName(typeof(Welmelio.Monitor).Assembly.Location) + "/WelmelioMonitor.exe -cl -onlymodule ingen") { UseShellExecute = false });
+				Assert.True(monitor.WaitForExit(60000));
+			}
+			Assert.Equal("idle", Load(Data + "Monitor.xml").SelectSingleNode("/monitorstatus/status").InnerText);
+		}
+
+		[Fact]
+		public void RestartWrapperTakesOverALeftLockAndWaitsIdleForItsSignal()
+		{
+			RestartWrapperChecks.Check(typeof(SolleNix.RestartWrapper));
+		}
+
+		[Fact]
 		public void AddUserPasswordOverWcfStartsBackupAtOnce()
 		{
 			long before = DateTime.UtcNow.Ticks;

@@ -123,6 +123,13 @@ namespace Updater.Tests
             Directory.Delete(install, true);
         }
 
+        [Fact]
+        public void UpdaterAndHelperTakeOverALeftLockAndWaitIdleForTheirSignal()
+        {
+            RestartWrapperChecks.Check(typeof(SolleNix.RestartWrapper));
+            RestartWrapperChecks.Check(System.Reflection.Assembly.LoadFrom(Bin + "SolleNix.exe").GetType("SolleNix.RestartWrapper"));
+        }
+
         [Theory]
         [InlineData(AutoUpdaterMethod.AskMeFirst, "9.0", "Update available")]
         [InlineData(AutoUpdaterMethod.AutoUpdate, "1.0", "IPC")]

@@ -47,7 +47,7 @@ namespace SolleNix
 
             MutexAccessRule rule = new MutexAccessRule(
                 new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                MutexRights.FullControl, AccessControlType.Allow);
+                MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
 
             MutexSecurity mSec = new MutexSecurity();
             mSec.AddAccessRule(rule);
@@ -58,7 +58,13 @@ namespace SolleNix
             {
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                    }
                     try
                     {
                         if (!File.Exists(IPC_FILE))
@@ -102,7 +108,13 @@ namespace SolleNix
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Update available");
@@ -128,7 +140,13 @@ namespace SolleNix
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Restart self");
@@ -154,7 +172,13 @@ namespace SolleNix
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Go ahead");
@@ -298,7 +322,13 @@ namespace SolleNix
                 string content = "";
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                    }
                     try
                     {
                         FileStream fs = File.Open(IPC_FILE, FileMode.Open, FileAccess.Read);
@@ -339,6 +369,11 @@ namespace SolleNix
                     eh(this, null!);
                     break;
                 }
+                else if (content != "")
+                {
+                    break;
+                }
+                Thread.Sleep(100);
             }
             fileWatcher.EnableRaisingEvents = true;
         }
@@ -346,7 +381,7 @@ namespace SolleNix
         private void SetFilePermissions()
         {
             bool systemFull = false;
-            bool usersFull = false;
+            bool usersRead = false;
 
             SecurityIdentifier systemSID = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             SecurityIdentifier usersSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -368,9 +403,9 @@ namespace SolleNix
                 else if (e.IdentityReference == usersSID)
                 {
                     usersPermissions = e;
-                    if ((e.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
+                    if ((e.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
                     {
-                        usersFull = true;
+                        usersRead = true;
                     }
                 }
             }
@@ -390,17 +425,17 @@ namespace SolleNix
                 }
                 changed = true;
             }
-            if (usersFull == false)
+            if (usersRead == false)
             { // not all right set, so remove current (that is not enough) and put new right
                 if (usersPermissions is null)
                 {
-                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.FullControl, AccessControlType.Allow));
+                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 else
                 {
                     fs.RemoveAccessRule(usersPermissions);
 
-                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.FullControl, AccessControlType.Allow));
+                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 changed = true;
             }

@@ -130,7 +130,7 @@ namespace SolleNix
 	    {
             bool createdNew;
             var mutexSec = new MutexSecurity();
-            var mutex = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+            var mutex = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
             mutexSec.AddAccessRule(mutex);
             fileMutex = new Mutex(false, @"Global\0E2DC123-FEB2-4455-807F-1EC8B15AD0A8", out createdNew, mutexSec);
 
@@ -138,7 +138,13 @@ namespace SolleNix
 			{
 				try
 				{
-					fileMutex.WaitOne();
+					try
+					{
+						fileMutex.WaitOne();
+					}
+					catch (AbandonedMutexException)
+					{
+					}
                     try
                     {
                         if (!File.Exists(IPC_FILE))
@@ -184,7 +190,13 @@ namespace SolleNix
 	    {
 	        try
 	        {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Update available");
@@ -212,7 +224,13 @@ namespace SolleNix
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Restart self");
@@ -240,7 +258,13 @@ namespace SolleNix
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes("Go ahead");
@@ -394,7 +418,13 @@ namespace SolleNix
                 val = "";
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                    }
                     try
                     {
                         FileStream stream = File.Open(IPC_FILE, FileMode.Open, FileAccess.Read);
@@ -428,6 +458,10 @@ namespace SolleNix
                 else if (val == "Go ahead")
                 {
                     handler = GoAhead;
+                }
+                else if (val == "")
+                {
+                    Thread.Sleep(100);
                 }
             } while (handler == null && val == "");
             if (handler != null)
@@ -480,7 +514,7 @@ namespace SolleNix
                 else if (rule.IdentityReference == everyoneIdent)
                 {
                     everyoneRule = rule;
-                    if ((rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
+                    if ((rule.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
                     {
                         adminSet = true;
                     }
@@ -504,12 +538,12 @@ namespace SolleNix
             {
                 if (everyoneRule == null)
                 {
-                    ac.AddAccessRule(new FileSystemAccessRule(everyoneIdent, FileSystemRights.FullControl, AccessControlType.Allow));
+                    ac.AddAccessRule(new FileSystemAccessRule(everyoneIdent, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 else
                 {
                     ac.RemoveAccessRule(everyoneRule);
-                    ac.AddAccessRule(new FileSystemAccessRule(everyoneIdent, FileSystemRights.FullControl, AccessControlType.Allow));
+                    ac.AddAccessRule(new FileSystemAccessRule(everyoneIdent, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 changed = true;
             }

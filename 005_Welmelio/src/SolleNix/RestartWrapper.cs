@@ -25,14 +25,16 @@ namespace SolleNix {
         public RestartWrapper() {
             bool createdNew;
 
-            MutexAccessRule accessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+            MutexAccessRule accessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
             MutexSecurity mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(accessRule);
 
             fileMutex = new Mutex(false, @"Global\0E2DC123-FEB2-4455-807F-1EC8B15AD0A8", out createdNew, mutexSecurity);
             while (true) {
                 try {
-                    fileMutex.WaitOne();
+                    try {
+                        fileMutex.WaitOne();
+                    } catch (AbandonedMutexException) { }
                     try {
                         //Create file
                         if (!File.Exists(IPC_FILE)) {
@@ -70,7 +72,9 @@ namespace SolleNix {
 
         public void SignalUpdateAvailable() {
             try {
-                fileMutex.WaitOne();
+                try {
+                    fileMutex.WaitOne();
+                } catch (AbandonedMutexException) { }
                 try {
                     byte[] buf = Encoding.ASCII.GetBytes("Update available");
 
@@ -92,7 +96,9 @@ namespace SolleNix {
 
         public void SignalSelfRestart() {
             try {
-                fileMutex.WaitOne();
+                try {
+                    fileMutex.WaitOne();
+                } catch (AbandonedMutexException) { }
                 try {
                     byte[] buf = Encoding.ASCII.GetBytes("Restart self");
 
@@ -114,7 +120,9 @@ namespace SolleNix {
 
         public void SignalStart() {
             try {
-                fileMutex.WaitOne();
+                try {
+                    fileMutex.WaitOne();
+                } catch (AbandonedMutexException) { }
                 try {
                     byte[] buf = Encoding.ASCII.GetBytes("Go ahead");
 
@@ -229,7 +237,9 @@ namespace SolleNix {
                 string ipc = "";
 
                 try {
-                    fileMutex.WaitOne();
+                    try {
+                        fileMutex.WaitOne();
+                    } catch (AbandonedMutexException) { }
                     try {
                         FileStream fs = File.Open(IPC_FILE, FileMode.Open, FileAccess.Read);
                         byte[] buf = new byte[fs.Length];
@@ -260,7 +270,10 @@ namespace SolleNix {
                 if (eventHandler != null) {
                     eventHandler(this, null);
                     break;
+                } else if (ipc != "") {
+                    break;
                 }
+                Thread.Sleep(100);
             }
 
             fileWatcher.EnableRaisingEvents = true;
@@ -268,7 +281,7 @@ namespace SolleNix {
 
         private void SetFilePermissions() {
             bool adminsFull = false;
-            bool everyoneFull = false;
+            bool everyoneRead = false;
 
             SecurityIdentifier AdminsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             SecurityIdentifier EveryoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -284,8 +297,8 @@ namespace SolleNix {
                     }
                 } else if (fsAccessRule.IdentityReference == EveryoneSid) {
                     EveryoneRule = fsAccessRule;
-                    if ((fsAccessRule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl) {
-                        everyoneFull = true;
+                    if ((fsAccessRule.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read) {
+                        everyoneRead = true;
                     }
                 }
             }
@@ -300,12 +313,12 @@ namespace SolleNix {
                 }
                 change = true;
             }
-            if (!everyoneFull) {
+            if (!everyoneRead) {
                 if (EveryoneRule == null) {
-                    accessControl.AddAccessRule(new FileSystemAccessRule(EveryoneSid, FileSystemRights.FullControl, AccessControlType.Allow));
+                    accessControl.AddAccessRule(new FileSystemAccessRule(EveryoneSid, FileSystemRights.Read, AccessControlType.Allow));
                 } else {
                     accessControl.RemoveAccessRule(EveryoneRule);
-                    accessControl.AddAccessRule(new FileSystemAccessRule(EveryoneSid, FileSystemRights.FullControl, AccessControlType.Allow));
+                    accessControl.AddAccessRule(new FileSystemAccessRule(EveryoneSid, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 change = true;
             }

@@ -42,7 +42,7 @@ namespace SolleNix
         {
             bool createdNew = false;
             // Create Mutex
-            MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+            MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
             MutexSecurity security = new MutexSecurity();
             security.AddAccessRule(rule);
 
@@ -53,7 +53,12 @@ namespace SolleNix
             {
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    { }
                     // Check if IPC file exists
                     try
                     {
@@ -106,7 +111,12 @@ namespace SolleNix
             // Write to file
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                { }
 
                 try
                 {
@@ -138,7 +148,12 @@ namespace SolleNix
             // Write to file
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                { }
 
                 try
                 {
@@ -170,7 +185,12 @@ namespace SolleNix
             // Write to file
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                { }
 
                 try
                 {
@@ -324,13 +344,18 @@ namespace SolleNix
         {
             fileWatcher.EnableRaisingEvents = false;
             EventHandler handler = null;
-            // Check change
-            while(handler == null && (RestartSelf != null || UpdateAvailable != null || GoAhead != null))
+            string content = "";
+            // Check change; only an empty or unreadable file is read again
+            while(handler == null && content == "" && (RestartSelf != null || UpdateAvailable != null || GoAhead != null))
             {
-                string content = "";
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    { }
                     try
                     {
                         FileStream stream = File.Open(IPC_FILE, FileMode.Open, FileAccess.Read);
@@ -367,6 +392,10 @@ namespace SolleNix
                     // Signal start for wrapper
                     handler = GoAhead;
                 }
+                else if (content == "")
+                {
+                    Thread.Sleep(100);
+                }
             }
             // Process what to do
             if (handler != null)
@@ -378,7 +407,7 @@ namespace SolleNix
         private void SetFilePermissions()
         {
             bool administratorFullAccessAllowed = false;
-            bool everyoneFullAccessAllowed = false;
+            bool everyoneReadAccessAllowed = false;
 
             SecurityIdentifier administratorsIdentity = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null);
             SecurityIdentifier everyoneIdentity = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -407,9 +436,9 @@ namespace SolleNix
                     // Our rule
                     everyoneAllowRule = item;
                     // Allow or deny
-                    if ((item.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
+                    if ((item.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
                     {
-                        everyoneFullAccessAllowed = true;
+                        everyoneReadAccessAllowed = true;
                     }
                 }
             }
@@ -431,16 +460,16 @@ namespace SolleNix
                 changed = true;
             }
 
-            if (!everyoneFullAccessAllowed)
+            if (!everyoneReadAccessAllowed)
             {
                 if (everyoneAllowRule == null)
                 {
-                    security.AddAccessRule(new FileSystemAccessRule(everyoneIdentity, FileSystemRights.FullControl, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(everyoneIdentity, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 else
                 {
                     security.RemoveAccessRule(everyoneAllowRule);
-                    security.AddAccessRule(new FileSystemAccessRule(everyoneIdentity, FileSystemRights.FullControl, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(everyoneIdentity, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 changed = true;
             }

@@ -47,7 +47,13 @@ namespace Welmelio
 
                 try
                 {
-                    fileMutex.WaitOne();
+                    try
+                    {
+                        fileMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                    }
                     file = null;
 
                     // Load the XML
@@ -86,10 +92,11 @@ namespace Welmelio
                 }
 
 
-                // Loading a corrupt or unreadable file rebuilds an empty document, which
-                // overwrites the old file on the next save.
+                // Loading a corrupt or unreadable file rebuilds an empty document (dropping what a
+                // failed load left in it), which overwrites the old file on the next save.
                 if (corrupt)
                 {
+                    xmlDoc = new XmlDocument();
                     InitializeXml();
                     return;
                 }
@@ -233,7 +240,13 @@ namespace Welmelio
         {
             try
             {
-                fileMutex.WaitOne();
+                try
+                {
+                    fileMutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
 
                 // Save the XML
                 try
