@@ -112,19 +112,25 @@ namespace AlveRa
             if (config != null)
             {
                 // The add, update and remove calls below run with InhibitSave set, and one
-                // explicit Save follows them before the flag is cleared.
+                // explicit Save follows them before the flag is cleared, also when one throws.
                 CoreSettings.Instance.InhibitSave = true;
-                // This must be set before AddRedirectedPaths, because redirectedPath reads
-                // RedirectPath to build each user's folder.
-                Welmelio.Common.Settings.SettingsManager.RedirectPath = config.redirectPath;
-                // Both path lists are gathered before RemoveExpiredPaths runs. Any folder missing
-                // from allPaths counts as expired, so pruning early would drop redirected folders.
-                List<string> allPaths = AddPaths(config);
-                allPaths.AddRange(AddRedirectedPaths(config));
-                RemoveExpiredPaths(allPaths);
-                SetFilters(config);
-                CoreSettings.Instance.Save();
-                CoreSettings.Instance.InhibitSave = false;
+                try
+                {
+                    // This must be set before AddRedirectedPaths, because redirectedPath reads
+                    // RedirectPath to build each user's folder.
+                    Welmelio.Common.Settings.SettingsManager.RedirectPath = config.redirectPath;
+                    // Both path lists are gathered before RemoveExpiredPaths runs. Any folder missing
+                    // from allPaths counts as expired, so pruning early would drop redirected folders.
+                    List<string> allPaths = AddPaths(config);
+                    allPaths.AddRange(AddRedirectedPaths(config));
+                    RemoveExpiredPaths(allPaths);
+                    SetFilters(config);
+                }
+                finally
+                {
+                    CoreSettings.Instance.Save();
+                    CoreSettings.Instance.InhibitSave = false;
+                }
             }
         }
 
@@ -165,9 +171,8 @@ namespace AlveRa
 
         /// <summary>
         /// Builds redirected Desktop and Documents paths for domain users only. Local users get
-        /// theirs from AddPaths. A user whose paths throw is logged and skipped, and their paths
-        /// stay out of the result. That means RemoveExpiredPaths then removes those folders,
-        /// including any that were just added.
+        /// theirs from AddPaths. A user whose paths throw is logged, and the user's redirected
+        /// folders stay in the result, so RemoveExpiredPaths keeps them.
         /// </summary>
         private List<string> AddRedirectedPaths(Welmelio.Common.Communication.EnterpriseConfig config)
         {
@@ -234,6 +239,8 @@ namespace AlveRa
                         }
                         catch (Exception ex)
                         {
+                            allPaths.Add(redirectedPath(u, "Desktop"));
+                            allPaths.Add(redirectedPath(u, "My Documents"));
                             Welmelio.Common.LogSystem.Log.Instance.WriteLine(Welmelio.Common.LogSystem.LogLevel.INFORMATION,
                                 "Managing paths for user " + u + " caused exception:" + ex.ToString());
                         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -77,9 +78,7 @@ namespace AlveRa.Tests
 			Gui = PluginManager.GetGUIPlugin(core);
 			settings = Gui.GetType().Assembly.GetType("AlveRa.Settings.CoreSettings");
 			coreSettings = settings.GetProperty("Instance").GetValue(null);
-			Type options = Gui.GetType().Assembly.GetType("AlveRa.Settings.FolderOptions");
-			settings.GetMethod("AddFolder").Invoke(coreSettings, new object[] {
-				Dir, Enum.Parse(options, "LocalFolder, IncludeSubDirs"), "", "", null, new List<string> { @"^.*\.tmp$" } });
+			AddFolder(Dir, @"^.*\.tmp$");
 
 			Synchronize();
 			BeforeChange = DateTime.Now;
@@ -88,16 +87,42 @@ namespace AlveRa.Tests
 			Synchronize();
 		}
 
+		/// <summary>A local folder with its sub-folders, the patterns excluded.</summary>
+		public void AddFolder(string dir, params string[] exclude)
+		{
+			Type options = Gui.GetType().Assembly.GetType("AlveRa.Settings.FolderOptions");
+			settings.GetMethod("AddFolder").Invoke(coreSettings, new object[] {
+				dir, Enum.Parse(options, "LocalFolder, IncludeSubDirs"), "", "", null, exclude.ToList() });
+		}
+
+		/// <summary>The plug-in's internal or private method name called on CoreSettings.</summary>
+		public object Call(string name, params object[] args)
+		{
+			return settings.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(coreSettings, args);
+		}
+
 		public void Synchronize()
 		{
 			XmlDocument resume = new XmlDocument();
 			resume.LoadXml("<resume/>");
-			Assert.True(Monitor.Synchronize(resume));
+			Assert.True(Synchronize(resume));
+		}
+
+		/// <summary>A backup run with its report kept in Reports.</summary>
+		public bool Synchronize(XmlDocument resume)
+		{
+			bool done = Monitor.Synchronize(resume);
 			SynchReport report = SynchReportManager.Instance.CreateReport();
 			Monitor.AddReportSection(report);
 			XmlDocument doc = new XmlDocument();
 			doc.AppendChild(report.GetXml(doc));
 			Reports.Add(doc);
+			return done;
+		}
+
+		public string Count(int run, string name)
+		{
+			return Reports[run].SelectSingleNode("//result[description='" + name + "']/value").InnerText;
 		}
 
 		public void Dispose()
@@ -135,11 +160,19 @@ namespace AlveRa.Tests
 
 		string Restore(Func<bool> restore, Func<TreeView, bool> choose = null)
 		{
-			TestUI ui = new TestUI { Target = Path.Combine(f.Work, Guid.NewGuid().ToString("N")), Choose = choose };
-			Directory.CreateDirectory(ui.Target);
-			f.Gui.SetMainUI(ui);
+			TestUI ui = UI();
+			ui.Choose = choose;
 			Assert.True(restore());
 			return ui.Target;
+		}
+
+		/// <summary>A new restore target, the answers given in turn to the restore's questions.</summary>
+		TestUI UI(params string[] answers)
+		{
+			TestUI ui = new TestUI { Target = Path.Combine(f.Work, Guid.NewGuid().ToString("N")), Answers = new Queue<string>(answers) };
+			Directory.CreateDirectory(ui.Target);
+			f.Gui.SetMainUI(ui);
+			return ui;
 		}
 
 		[Fact]
@@ -166,7 +199,7 @@ namespace AlveRa.Tests
 		[Fact]
 		public void ReportsTheCounts()
 		{
-			Func<int, string, string> count = (run, name) => f.Reports[run].SelectSingleNode("//result[description='" + name + "']/value").InnerText;
+			Func<int, string, string> count = f.Count;
 			Assert.Equal(new[] { "2", "2", "1", "0" }, new[] { count(0, "Nya filer"), count(0, "Nya kataloger"), count(0, "Filtrerade individuella filer"), count(0, "Misslyckade synkroniseringar") });
 			Assert.Equal(new[] { "0", "1" }, new[] { count(1, "Nya filer"), count(1, "Modifierade filer") });
 		}
@@ -273,6 +306,139 @@ namespace AlveRa.Tests
 			{
 				f.Settings.RemoveFolder(dir);
 			}
+		}
+
+		[Fact]
+		public void RestoresAFolderToItsOwnPlace()
+		{
+			string dir = Path.Combine(f.Work, "egen");
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "c.txt"), "egen fil");
+			f.AddFolder(dir);
+			try
+			{
+				f.Synchronize();
+				Directory.Delete(dir, true);
+				Restore(() => f.Gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { RemoteFolder(DateTime.Now, dir) }),
+					tree => ((RadioButton)tree.FindForm().Controls["radioButton2"]).Checked = true);
+				Assert.Equal(new[] { Path.Combine(dir, "c.txt") }, Directory.GetFileSystemEntries(dir));
+			}
+			finally
+			{
+				f.Settings.RemoveFolder(dir);
+			}
+		}
+
+		[Fact]
+		public void RestoresFilesRetryingAFailedOneUntilItIsSkippedOrEndingOnAFileListError()
+		{
+			// a.txt is a folder where the file is restored: Yes to overwrite, Retry after the error, then No.
+			List<ListViewItemDescriptor> files = f.Gui.GetRemoteFiles(DateTime.Now, RemoteFolder(DateTime.Now));
+			TestUI ui = UI("Ja", "Retry", "Nej");
+			Directory.CreateDirectory(Path.Combine(ui.Target, "a.txt"));
+			Assert.True(f.Gui.RestoreFiles(DateTime.Now, files));
+			Assert.Equal(new[] { "Skriva över?", "Fel vid återskapning", "Skriva över?" }, ui.Messages.Select(m => m.Substring(0, m.IndexOf(':'))));
+
+			// A file the server does not know: its file list fails on the restore's own thread.
+			ListViewItemDescriptor unknown = f.Gui.GetRemoteFiles(DateTime.Now, RemoteFolder(DateTime.Now)).Single();
+			unknown.FileID = 999999999;
+			ui = UI("OK");
+			Assert.False(f.Gui.RestoreFiles(DateTime.Now, new List<ListViewItemDescriptor> { unknown }));
+			Assert.StartsWith("Fel vid återskapning: ", Assert.Single(ui.Messages));
+		}
+
+		[Fact]
+		public void RestoresFoldersPastAFileInAFolderPlaceOnNoAndAbortsOnYes()
+		{
+			foreach (string answer in new[] { "No", "Yes" })
+			{
+				TestUI ui = UI(answer);
+				Directory.CreateDirectory(Path.Combine(ui.Target, "data"));
+				File.WriteAllText(Path.Combine(ui.Target, "data", "sub"), "en fil");
+				Assert.Equal(answer == "No", f.Gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { RemoteFolder(DateTime.Now) }));
+				Assert.Equal("Katalogfel", Assert.Single(ui.Messages).Substring(0, 10));
+				Assert.Equal("en fil", File.ReadAllText(Path.Combine(ui.Target, "data", "sub")));
+			}
+		}
+
+		[Fact]
+		public void CountsAndKeepsForRetryAChangedFileWhoseUploadFails()
+		{
+			string dir = Path.Combine(f.Work, "ändras"), file = Path.Combine(dir, "x.txt"), temp = SettingsManager.TempPath;
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(file, "ett");
+			f.AddFolder(dir);
+			try
+			{
+				f.Synchronize();
+				Thread.Sleep(1100);
+				File.WriteAllText(file, "två");
+				// A folder, not empty, takes the place of the upload's work file.
+				SettingsManager.TempPath = f.Work + Path.DirectorySeparatorChar;
+				Directory.CreateDirectory(Path.Combine(f.Work, "WelmelioWork.tmp", "upptagen"));
+				XmlDocument resume = new XmlDocument();
+				resume.LoadXml("<resume/>");
+				Assert.False(f.Synchronize(resume));
+				Assert.Equal("1", f.Count(f.Reports.Count - 1, "Misslyckade synkroniseringar"));
+				Assert.Equal(file, StringCryptoHelper.DecodeString(resume.SelectSingleNode("/resume/fileList/file").InnerText));
+			}
+			finally
+			{
+				SettingsManager.TempPath = temp;
+				f.Settings.RemoveFolder(dir);
+			}
+		}
+
+		[Fact]
+		public void KeepsTheGlobalIncludePatternsOverASaveAndALoad()
+		{
+			dynamic global = f.Call("GetGlobalSettings");
+			global.IncludeList = new List<string> { @"^.*\.txt$" };
+			try
+			{
+				f.Call("SetGlobalSettings", (object)global);
+				// Read again as a process that has none yet.
+				((dynamic)f.Call("GetGlobalSettings")).IncludeList = null;
+				f.Call("LoadSettings");
+				Assert.Equal(new[] { @"^.*\.txt$" }, (List<string>)((dynamic)f.Call("GetGlobalSettings")).IncludeList);
+			}
+			finally
+			{
+				global = f.Call("GetGlobalSettings");
+				global.IncludeList = null;
+				f.Call("SetGlobalSettings", (object)global);
+			}
+		}
+
+		[Fact]
+		public void SavesTheEnterpriseFoldersAddedBeforeAPathWithoutAColon()
+		{
+			string folder = @"C:\företag";
+			EnterpriseConfig config = new EnterpriseConfig { redirectPath = SettingsManager.RedirectPath, paths = new List<string> { @"c:\företag", "utan kolon" } };
+			try
+			{
+				Assert.Throws<ArgumentOutOfRangeException>(() => f.Gui.ApplyEnterpriseSettings(config));
+				Assert.Contains(StringCryptoHelper.EncodeString(folder), File.ReadAllText(SettingsManager.PluginDataPath + "AlveRa.xml"));
+				Assert.False(f.Settings.InhibitSave);
+			}
+			finally
+			{
+				f.Settings.InhibitSave = false;
+				f.Settings.RemoveFolder(folder);
+				f.Settings.Save();
+			}
+		}
+
+		[Fact]
+		public void LeavesTheFileMenusWithNoFileSelected()
+		{
+			using (MainWindow w = new MainWindow())
+			{
+				foreach (string item in new[] { "Exkludera denna fil", "Exkludera filer av denna typ" })
+					w.Menu(w.Files, w.File("a.txt", "Lokala kataloger", f.Dir).Bounds, item, () => w.Files.SelectedItems.Clear());
+				Assert.Empty(w.Messages);
+			}
+			Assert.Equal(new[] { @"^.*\.tmp$" }, (List<string>)f.Settings.GetFolder(f.Dir).ExcludeList);
 		}
 	}
 }

@@ -129,9 +129,9 @@ namespace AlveRa.Tests
 		/// A right click inside bounds of the control as the mouse gives it (pointer there, button
 		/// down and up on the part under it: a list's items lie on Mono's inner item control; the up
 		/// opens the context menu), a click on the menu's item named text, and the window's reload
-		/// of its tree for the changed settings.
+		/// of its tree for the changed settings; or, with before done ahead of the click, no wait.
 		/// </summary>
-		public void Menu(Control control, Rectangle bounds, string text)
+		public void Menu(Control control, Rectangle bounds, string text, Action before = null)
 		{
 			Point p = new Point(bounds.Left + 4, bounds.Top + bounds.Height / 2);
 			Control under = control is ListView ? (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control) : control;
@@ -143,8 +143,11 @@ namespace AlveRa.Tests
 			ContextMenuStrip menu = control.ContextMenuStrip;
 			menu.Close();
 			TreeNode shown = Tree.Nodes[0];
+			if (before != null)
+				before();
 			menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
-			Wait(() => shown.TreeView == null);
+			if (before == null)
+				Wait(() => shown.TreeView == null);
 		}
 
 		static void Send(Control control, int message, IntPtr wParam, IntPtr lParam)

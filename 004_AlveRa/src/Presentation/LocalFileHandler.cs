@@ -138,13 +138,13 @@ namespace AlveRa.Presentation
 				{
 					// Just skip this file
 				}	
-				
-				
-				// This runs after the catches, so the impersonation also ends when listing failed
-				// with one of the caught errors.
-				if(impersonator != null)
+				finally
 				{
-					impersonator.Dispose();
+					// The impersonation also ends when listing failed, caught or not.
+					if(impersonator != null)
+					{
+						impersonator.Dispose();
+					}
 				}
 			}
 			

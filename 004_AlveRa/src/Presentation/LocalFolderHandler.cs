@@ -188,6 +188,13 @@ namespace AlveRa.Presentation
 								desc = GetFolderDescriptor(fileEntry, folderSettings);
 								desc.DisplayOptions |= DisplayOptions.DirectoryMissing;
 							}
+							finally
+							{
+								if(impersonator != null)
+								{
+									impersonator.Dispose();
+								}
+							}
 							
 							// A top-level node shows its full path as its name, not just the last
 							// part.
@@ -202,11 +209,6 @@ namespace AlveRa.Presentation
 							if(desc != null)
 							{
 								list.Add(desc);
-							}
-							
-							if(impersonator != null)
-							{
-								impersonator.Dispose();
 							}
 						}
 					}
@@ -242,10 +244,12 @@ namespace AlveRa.Presentation
 							{
 								// Could be thrown if we lacked access to one folder in the mapping
 							}
-							
-							if(impersonator != null)
+							finally
 							{
-								impersonator.Dispose();
+								if(impersonator != null)
+								{
+									impersonator.Dispose();
+								}
 							}
 						}
 					}

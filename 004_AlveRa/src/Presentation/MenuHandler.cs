@@ -456,7 +456,9 @@ namespace AlveRa.Presentation
             {
                 ToolStripMenuItem item = (ToolStripMenuItem)sender;
                 ListView list = (ListView)((ContextMenuStrip)item.Owner).SourceControl;
-                // Only the first selected item is used; with no selection this throws.
+                // Only the first selected item is used; with no selection nothing is done.
+                if (list.SelectedItems.Count == 0)
+                    return;
                 ListViewItem viewItem = list.SelectedItems[0];
                 ListViewItemDescriptor descriptor = (ListViewItemDescriptor)viewItem.Tag;
                 FolderSettings setting = ((CustomDataContainer)descriptor.CustomData).FolderSettings;
@@ -485,6 +487,8 @@ namespace AlveRa.Presentation
             {
                 ToolStripMenuItem item = (ToolStripMenuItem)sender;
                 ListView list = (ListView)((ContextMenuStrip)item.Owner).SourceControl;
+                if (list.SelectedItems.Count == 0)
+                    return;
                 ListViewItem viewItem = list.SelectedItems[0];
                 ListViewItemDescriptor descriptor = (ListViewItemDescriptor)viewItem.Tag;
                 FolderSettings setting = ((CustomDataContainer)descriptor.CustomData).FolderSettings;

@@ -235,6 +235,13 @@ namespace AlveRa.Settings
                     throw new IOException("Inställningarna kommer från okänd version", e);
                 }
 
+                // Läs globala inkluderingar
+                this.globalSettings.IncludeList.Clear();
+                foreach (XmlNode includeNode in settings.SelectNodes("/settings/globalIncludes/includePattern"))
+                {
+                    this.globalSettings.IncludeList.Add(includeNode.InnerText);
+                }
+
                 // Läs globala exkluderingar
                 this.globalSettings.ExcludeList.Clear();
                 XmlNodeList excludeNodes = settings.SelectNodes("/settings/globalExcludes/excludePattern");
@@ -582,6 +589,16 @@ namespace AlveRa.Settings
                     }
                 }
 
+                // Sparar globala inkluderingsfilter
+                version = doc.CreateElement("globalIncludes");
+                foreach (string include in this.globalSettings.IncludeList)
+                {
+                    XmlElement includeNode = doc.CreateElement("includePattern");
+                    includeNode.InnerText = include;
+                    version.AppendChild(includeNode);
+                }
+                root.AppendChild(version);
+
                 // Sparar globala exkluderingsfilter
                 if (this.globalSettings.ExcludeList != null)
                 {
@@ -907,10 +924,12 @@ namespace AlveRa.Settings
                     catch (FileNotFoundException)
                     {
                     }
-
-                    if (impersonator != null)
+                    finally
                     {
-                        impersonator.Dispose();
+                        if (impersonator != null)
+                        {
+                            impersonator.Dispose();
+                        }
                     }
                 }
             }

@@ -233,12 +233,14 @@ namespace AlveRa.Synch
 					{
 						// Most likely an valid connection
 					}
-
-					// The impersonation is ended by hand after each folder because it is not
-					// inside a using block.
-					if (ntImpersonator != null) 
+					finally
 					{
-						ntImpersonator.Dispose();
+						// The impersonation is ended by hand after each folder because it is not
+						// inside a using block.
+						if (ntImpersonator != null) 
+						{
+							ntImpersonator.Dispose();
+						}
 					}
 				}
 			}
@@ -1056,9 +1058,12 @@ namespace AlveRa.Synch
 					}
 					catch (Exception ex)
 					{
-						// Upload failures are only logged here and are not counted again, since
-						// changedFiles was already raised.
+						// Counted and marked for retry like a failed new file, unless the failed
+						// hash above already counted it; changedFiles was already raised.
 						Log.Instance.WriteLine(LogLevel.Debug, "Fel när fildata skulle sickas", ex);
+						if (shadowEntry == null)
+							failedSyncs++;
+						MarkFile(true, file.FullName, ex);
 					}
 				}
 			}

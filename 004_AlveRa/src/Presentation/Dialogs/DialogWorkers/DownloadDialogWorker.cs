@@ -110,11 +110,11 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 
 		public void Stop()
 		{
-			if (downloadThread.ThreadState == ThreadState.Running)
+			running = false;
+			if (downloadThread.ThreadState != ThreadState.Unstarted)
 			{
-				running = false;
+				downloadThread.Join();
 			}
-			downloadThread.Join();
 		}
 
 		public void Abort()
@@ -186,29 +186,39 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 		{
 			running = true;
 
-			if (remoteFiles != null)
+			try
 			{
-				foreach (ListViewItemDescriptor lvid in remoteFiles)
+				if (remoteFiles != null)
 				{
-					XmlDocument fileList = Communicator.GetFileList(time, lvid.FileID);
-					DownloadFiles(ShadowHandler.PatchFileList(fileList, true));
+					foreach (ListViewItemDescriptor lvid in remoteFiles)
+					{
+						XmlDocument fileList = Communicator.GetFileList(time, lvid.FileID);
+						DownloadFiles(ShadowHandler.PatchFileList(fileList, true));
+					}
+				}
+
+				if (remoteFolders != null)
+				{
+					int index = 0;
+					foreach (TreeNodeDescriptor fsd in remoteFolders)
+					{
+						if (localRoots != null)
+						{
+							// Each remote folder is restored under the local root at the same index.
+							localRoot = localRoots[index]; index++;
+						}
+
+						XmlDocument fileList = Communicator.GetFileList(time, fsd.FileID);
+						DownloadFiles(ShadowHandler.PatchFileList(fileList, false));
+					}
 				}
 			}
-
-			if (remoteFolders != null)
+			catch (Exception e)
 			{
-				int index = 0;
-				foreach (TreeNodeDescriptor fsd in remoteFolders)
-				{
-					if (localRoots != null)
-					{
-						// Each remote folder is restored under the local root at the same index.
-						localRoot = localRoots[index]; index++;
-					}
-
-					XmlDocument fileList = Communicator.GetFileList(time, fsd.FileID);
-					DownloadFiles(ShadowHandler.PatchFileList(fileList, false));
-				}
+				// A file list that cannot be had ends the restore as aborted, not the process.
+				if (!aborted)
+					downloadDialog.ShowMessageBox("Fel vid återskapning" + Environment.NewLine + "Anledning: " + e.Message, "Fel vid återskapning", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				aborted = true;
 			}
 
 			DownloadDone(this, null);
@@ -277,6 +287,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 					{
 						if (aborted || !running)
 							return;
+						retry = false;
 
 						string newFilePath = CurrentLocalPath + @"\" + StringCryptoHelper.DecodeString(file.Attributes["name"].Value);
 						if (!IsInsideLocalRoot(newFilePath))
@@ -444,9 +455,9 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 						{
 							DialogResult result = downloadDialog.ShowMessageBox("Filen \"" + localPath + "\" finns, men är inte en katalog." + Environment.NewLine + "Vill du avbryta återskapningen?", "Katalogfel", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 
-							// Answering No to "abort?" ends the restore; Yes keeps going and still
-							// descends into the path.
-							if (result == DialogResult.No || result == DialogResult.Cancel || result == DialogResult.Abort)
+							// Answering Yes to "abort?" ends the restore; No keeps going without this
+							// directory, which a file takes the place of.
+							if (result == DialogResult.Yes || result == DialogResult.Cancel || result == DialogResult.Abort)
 							{
 								// Progress is otherwise kept in 0 to 1; this sets 100.
 								this.SetProgress(100.0f);
@@ -455,6 +466,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 								aborted = true;
 								continue;
 							}
+							continue;
 						}
 					}
 
