@@ -90,8 +90,14 @@ namespace Welmelio.Common.LogSystem
             if (Directory.Exists(logPath) == false)
             {
                 LockFile();
-                Directory.CreateDirectory(logPath);
-                UnlockFile();
+                try
+                {
+                    Directory.CreateDirectory(logPath);
+                }
+                finally
+                {
+                    UnlockFile();
+                }
             }
 
             LockFile();
@@ -360,18 +366,23 @@ namespace Welmelio.Common.LogSystem
                     lock (syncObj)
                     {
                         LockFile();
-
-                        string levelDir = SettingsManager.LogPath + level + "_Logs";
-                        if (Directory.Exists(levelDir) == false)
+                        try
                         {
-                            Directory.CreateDirectory(levelDir);
-                        }
+                            string levelDir = SettingsManager.LogPath + level + "_Logs";
+                            if (Directory.Exists(levelDir) == false)
+                            {
+                                Directory.CreateDirectory(levelDir);
+                            }
 
-                        string logLevelFileName = levelDir + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
-                        WriteToFile(logLevelFileName, value);
-                        // Log.txt holds every level's lines; GetMessages and Clear read it.
-                        WriteToFile(logFileName, value);
-                        UnlockFile();
+                            string logLevelFileName = levelDir + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
+                            WriteToFile(logLevelFileName, value);
+                            // Log.txt holds every level's lines; GetMessages and Clear read it.
+                            WriteToFile(logFileName, value);
+                        }
+                        finally
+                        {
+                            UnlockFile();
+                        }
                     }
                 }
             }
@@ -601,9 +612,15 @@ namespace Welmelio.Common.LogSystem
             lock(syncObj)
             {
                 LockFile();
-                //Empty the file by writing a empty string on top of the old file
-                File.WriteAllText(logFileName, Environment.NewLine);
-                UnlockFile();
+                try
+                {
+                    //Empty the file by writing a empty string on top of the old file
+                    File.WriteAllText(logFileName, Environment.NewLine);
+                }
+                finally
+                {
+                    UnlockFile();
+                }
             }
         }
     }

@@ -58,8 +58,11 @@ namespace Welmelio.Common.LogSystem {
 
             if (!Directory.Exists(logPath)) {
                 LockFile();
-                Directory.CreateDirectory(this.logPath);
-                UnlockFile();
+                try {
+                    Directory.CreateDirectory(this.logPath);
+                } finally {
+                    UnlockFile();
+                }
             }
             LockFile();
             try { //try to change directory permissions
@@ -194,32 +197,35 @@ namespace Welmelio.Common.LogSystem {
                 if (level >= logLevel) {
                     lock (syncObj) {
                         LockFile();
-
-                        string exepath = Settings.SettingsManager.LogPath + level + "_Logs";
-
-                        if (!Directory.Exists(exepath)) {
-                            Directory.CreateDirectory(exepath);
-                        }
-
-                        String logFile = @exepath + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
-
-                        if (!File.Exists(logFile)) {
-                            FileInfo fi = new FileInfo(logFile);
-                            StreamWriter sw = fi.CreateText();
-                            sw.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
-                            sw.Close();
-                        }
-
                         try {
-                            StreamWriter sw = File.AppendText(logFile);
-                            sw.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
-                            sw.Close();
+                            string exepath = Settings.SettingsManager.LogPath + level + "_Logs";
 
-                        } catch (Exception e) {
-                            //File might be locked..
+                            if (!Directory.Exists(exepath)) {
+                                Directory.CreateDirectory(exepath);
+                            }
+
+                            String logFile = @exepath + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
+
+                            if (!File.Exists(logFile)) {
+                                FileInfo fi = new FileInfo(logFile);
+                                StreamWriter sw = fi.CreateText();
+                                sw.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
+                                sw.Close();
+                            }
+
+                            try {
+                                StreamWriter sw = File.AppendText(logFile);
+                                sw.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
+                                sw.Close();
+
+                            } catch (Exception e) {
+                                //File might be locked..
+                            }
+                            // Log.txt holds every level's lines; GetMessages and Clear read it.
+                            File.AppendAllText(logFileName, DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value + Environment.NewLine);
+                        } finally {
+                            UnlockFile();
                         }
-
-                        UnlockFile();
                     }
                 }
             } catch (Exception ex) {
@@ -345,7 +351,7 @@ namespace Welmelio.Common.LogSystem {
             StringBuilder sbFormatted = new StringBuilder();
             sbFormatted.AppendFormat(format, arg);
 
-            InnerWriteLine(level, sbFormatted.ToString(), Assembly.GetEntryAssembly().GetName().Name, Assembly.GetCallingAssembly().GetName().Name);
+            InnerWriteLine(level, sbFormatted.ToString(), Assembly.GetEntryAssembly() == null ? "MSI Installer" : Assembly.GetEntryAssembly().GetName().Name, Assembly.GetCallingAssembly().GetName().Name);
         }
 
         public void WriteLine(LogLevel level, string value, Exception ex) {
@@ -356,16 +362,17 @@ namespace Welmelio.Common.LogSystem {
                     value += " :: " + ex.StackTrace;
                 }
             }
-            InnerWriteLine(level, value, Assembly.GetEntryAssembly().GetName().Name, Assembly.GetCallingAssembly().GetName().Name);
+            InnerWriteLine(level, value, Assembly.GetEntryAssembly() == null ? "MSI Installer" : Assembly.GetEntryAssembly().GetName().Name, Assembly.GetCallingAssembly().GetName().Name);
         }
 
         public void Clear() {
             lock (syncObj) {
                 LockFile();
-
-                File.WriteAllText(logFileName, Environment.NewLine);
-
-                UnlockFile();
+                try {
+                    File.WriteAllText(logFileName, Environment.NewLine);
+                } finally {
+                    UnlockFile();
+                }
             }
         }
     }
