@@ -235,6 +235,7 @@ namespace Welmelio.Common.PluginSystem
                     plugin.Dispose();
                 }
                 guiPlugins.Clear();
+                guiLoadedPlugins.Clear();
 
                 return initializedGUIPlugins;
             }
@@ -256,6 +257,7 @@ namespace Welmelio.Common.PluginSystem
                         {
                             guiPlugins[guiLoadedPlugins[file]].Dispose();
                             guiPlugins.Remove(guiLoadedPlugins[file]);
+                            guiLoadedPlugins.Remove(file);
                         }
 
                         continue;
@@ -335,6 +337,7 @@ namespace Welmelio.Common.PluginSystem
                     plugin.Dispose();
                 }
                 monitorPlugins.Clear();
+                monitorLoadedPlugins.Clear();
 
                 return initializedMonitorPlugins;
             }
@@ -356,6 +359,7 @@ namespace Welmelio.Common.PluginSystem
                         {
                             monitorPlugins[monitorLoadedPlugins[file]].Dispose();
                             monitorPlugins.Remove(monitorLoadedPlugins[file]);
+                            monitorLoadedPlugins.Remove(file);
                         }
 
                         continue;
@@ -421,7 +425,8 @@ namespace Welmelio.Common.PluginSystem
                 LoadAndInitializeGUIPlugins();
             }
 
-            SortedList<int, Guid> orderedList = new SortedList<int, Guid>();
+            // Plugins may share a sort order: equal orders are kept, in the order they are added
+            SortedList<int, Guid> orderedList = new SortedList<int, Guid>(Comparer<int>.Create((x, y) => x < y ? -1 : 1));
 
             // Get plugin names and add them to a sortable list
             foreach (IPlugin plugin in guiPlugins.Values)
@@ -449,7 +454,8 @@ namespace Welmelio.Common.PluginSystem
                 LoadAndInitializeMonitorPlugins();
             }
 
-            SortedList<int, Guid> orderedList = new SortedList<int, Guid>();
+            // Plugins may share a sort order: equal orders are kept, in the order they are added
+            SortedList<int, Guid> orderedList = new SortedList<int, Guid>(Comparer<int>.Create((x, y) => x < y ? -1 : 1));
 
             // Get plugin names and add them to a sortable list
             foreach (IPlugin plugin in monitorPlugins.Values)
