@@ -81,12 +81,10 @@ namespace Welmelio.Common.IPC.MonitorInformation
                             }
                         }
                     }
-                    catch (AbandonedMutexException amex)
+                    catch (AbandonedMutexException)
                     {
-                        if (amex.Mutex != null)
-                        {
-                            amex.Mutex.ReleaseMutex();
-                        }
+                        // The wait acquired the mutex that its former owner left
+                        monitorMutex.ReleaseMutex();
                     }
                     System.Xml.XmlNode node = d.SelectSingleNode("descendant::status");
                     mInfo.serviceBusy = node != null && node.InnerText == "busy";
