@@ -209,9 +209,8 @@ namespace MSSQLExpressPlugin
             String md5 = "";
             foreach (byte bt in md5sum)
             {
-                // Each checksum byte becomes lowercase hex; bytes below 0x10 give a single digit,
-                // so 0x0a becomes "a", not "0a".
-                md5 += String.Format("{0,00:x}", bt);
+                // Each checksum byte becomes two lowercase hex digits, so 0x0a becomes "0a".
+                md5 += String.Format("{0:x2}", bt);
             }
             // The same length is passed twice, as both sizes of the file record.
             ulong fileId = Communicator.CreateFile(StringCryptoHelper.EncodeString(filename), parent, length, length, md5);
@@ -228,8 +227,7 @@ namespace MSSQLExpressPlugin
                 byte[] chunk = new byte[chunkSize];
                 Array.Copy(buf, l, chunk, 0, chunkSize);
                 // Each chunk is tried up to six times (limit 5 down to 0). After the last failure
-                // the rest of the file is abandoned with only a log entry, and no exception is
-                // raised.
+                // the rest of the file is abandoned: it is logged and the error is raised.
                 for (int limit = 5; limit >= 0; limit--)
                 {
                     try
@@ -247,7 +245,7 @@ namespace MSSQLExpressPlugin
                         else
                         {
                             Log.Instance.WriteLine(LogLevel.ERROR, "Kunde inte spara block för: " + filename);
-                            return;
+                            throw;
                         }
                     }
                     break;

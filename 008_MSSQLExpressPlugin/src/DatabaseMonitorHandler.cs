@@ -113,6 +113,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
         counter = new Counter_t();
 
         List<string> backedupDatabases = new List<string>();
+        bool allListed = true;
 
         // Hours back to the cutoff before which the last full backup must lie for an incremental
         // to be allowed.
@@ -139,6 +140,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
             } catch (Exception e) {
                 Log.Instance.WriteLine(LogLevel.Critical, "Kunde inte hämta lista över databaser från: " + connector.getDisplayName() + ". Fel: " + e.Message);
                 connector.Dispose();
+                allListed = false;
                 continue;
             }
             foreach (string dbname in databases) {
@@ -158,11 +160,12 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
                             continue; // don't doublebackup!
                         backedupDatabases.Add(serverAndDatabaseUID);
                         counter.databases++;
+                        // After an abort the rest are only kept in the list, not dumped.
+                        if (!continuebackup)
+                            continue;
 
                         // Create a database backup
                         Log.Instance.WriteLine(LogLevel.Info, "Kopierar databasen '" + dbname + "' från " + dbpi.connector + ".");
-                        // Temp names carry DateTime.Now.Ticks, so two calls within the same tick
-                        // would produce the same path.
                         string tofile = getTempFile("databasedump.sql");
                         Log.Instance.WriteLine(LogLevel.Debug, "tofile - " + tofile);
                         string incrementmanifest = getTempFile("incrementmanifest.xml");
@@ -189,8 +192,12 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
                                     Log.Instance.WriteLine(LogLevel.Info, "Starting a full backup of database(s).");
                                 }
                                 // A null manifest makes deltapressImage write a full ("F") set;
-                                // otherwise a delta ("D") set against the fetched manifest.
-                                deltapressImage(tofile, Utils.serverAndDatabaseUID(dbpi.connector, dbname), doPartial ? incrementmanifest : null);
+                                // otherwise a delta ("D") set against the fetched manifest. A
+                                // simulated run uploads nothing.
+                                if (!simulate && !deltapressImage(tofile, Utils.serverAndDatabaseUID(dbpi.connector, dbname), doPartial ? incrementmanifest : null)) {
+                                    counter.erroneous++;
+                                    counter.errors.Add(new Exception(dbname + ": Kunde inte ladda upp säkerhetskopian."));
+                                }
                             }
                             // Remove temp file
                             deleteTemp(tofile);
@@ -210,9 +217,11 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
             connector.Dispose();
             connector = null;
         }
-        // Runs after all connections, so databases that failed to list or back up this run are
-        // absent from backedupDatabases and their whole server directory is removed.
-        CleanUp(backedupDatabases);
+        // Runs after all connections; databases not in backedupDatabases lose their whole server
+        // directory, so it is skipped when a server could not list its databases, or in a
+        // simulated run.
+        if (allListed && !simulate)
+            CleanUp(backedupDatabases);
         deleteTemp(getTempDir("tmp"));
         return true;
     }

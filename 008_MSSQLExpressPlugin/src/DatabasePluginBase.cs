@@ -168,9 +168,10 @@ abstract class DatabasePluginBase : IPlugin {
     }
     /// <summary>
     /// Every temp file goes in "tmp", which Synchronize deletes as a whole at the end of a run.
+    /// A new GUID in each name keeps two calls within one clock tick apart.
     /// </summary>
     public static string getTempFile(string pattern) {
-        return getTempDir("tmp") + DateTime.Now.Ticks + "." + pattern;
+        return getTempDir("tmp") + DateTime.Now.Ticks + "." + Guid.NewGuid().ToString("N") + "." + pattern;
     }
 
     public static Guid guid {

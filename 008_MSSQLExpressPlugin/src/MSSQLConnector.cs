@@ -81,8 +81,10 @@ namespace MSSQLExpressPlugin
                     builder.DataSource = hostname + "\\" + this.instance;
                     builder.IntegratedSecurity = false;
                     builder.ConnectTimeout = 20;
-                    this.connection = new SqlConnection(builder.ConnectionString);
-                    this.connection.Open();
+                    // Kept only once open, so a failed first attempt is built again next time.
+                    SqlConnection opened = new SqlConnection(builder.ConnectionString);
+                    opened.Open();
+                    this.connection = opened;
 
                     this.connection.StateChange += connection_StateChange;
                     // Each time a new connection is built, another ProcessExit handler is added;
@@ -522,8 +524,9 @@ namespace MSSQLExpressPlugin
         {
             long total = 0;
 
-            // size is in 8 KB pages, so 1,000 pages becomes 8,192,000 bytes.
-            string sql = "SELECT (size*8*1024) as size FROM [" + (dbname ?? "").Replace("]", "]]") + "].sys.database_files WHERE type_desc='ROWS'";
+            // size is in 8 KB pages, so 1,000 pages becomes 8,192,000 bytes; bigint, since int
+            // overflows from 2 GB.
+            string sql = "SELECT (CAST(size AS bigint)*8*1024) as size FROM [" + (dbname ?? "").Replace("]", "]]") + "].sys.database_files WHERE type_desc='ROWS'";
 
             SqlCommand cmd = new SqlCommand(sql, getConnection());
 

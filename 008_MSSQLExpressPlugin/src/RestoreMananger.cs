@@ -86,7 +86,7 @@ namespace MSSQLExpressPlugin
 				XmlNodeList xmlNodeList = fileList["filelist"].SelectNodes("child::file[contains(@name,'filemanifest')]");
 				if (xmlNodeList == null || xmlNodeList.Count < 1)
 				{
-					return;
+					throw new FileNotFoundException("Inget filmanifest på servern.");
 				}
 				XmlNode xmlNode = xmlNodeList[0];
 				// Picks the manifest with the newest "date"; on equal dates the earlier node in
@@ -104,12 +104,10 @@ namespace MSSQLExpressPlugin
 			catch (Exception)
 			{
 			}
-			// This is reached even when the download failed, so the UI is always told to ask the
-			// user where to restore.
 			this.Progressing(this, null);
 			// Blocks until the UI sets doRestoreNow or abort; polling every 100 ms keeps the
-			// thread responsive to abort.
-			while (!this.progress.doRestoreNow && !this.progress.abort)
+			// thread responsive to abort. A failed download waits for nothing, so the UI reports it.
+			while (this.progress.restoredToFile != null && !this.progress.doRestoreNow && !this.progress.abort)
 			{
 				Thread.Sleep(100);
 			}
@@ -317,13 +315,15 @@ namespace MSSQLExpressPlugin
 					break;
 				}
 				incremator.Close();
-				// Failures anywhere above are swallowed, leaving restoredToFile null or partial;
-				// run() still goes on to ask the user.
 				DatabasePluginBase.deleteTemp(tempDir);
 				this.Progressing(this, null);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// A partly rebuilt file is dropped, so run() restores nothing and the UI reports it.
+				Log.Instance.WriteLine(LogLevel.ERROR, "Återställning misslyckades: " + ex.Message);
+				DatabasePluginBase.deleteTemp(this.progress.restoredToFile);
+				this.progress.restoredToFile = null;
 			}
 		}
 		/// <summary>
@@ -396,7 +396,7 @@ namespace MSSQLExpressPlugin
 				{
 					foreach (XmlNode node in xmlNodeList2)
 					{
-						if (node.Attributes["name"].Value.Contains(fileBlock.Attributes["owner"].Value))
+						if (node.Attributes["name"].Value.Contains("#" + fileBlock.Attributes["owner"].Value + "#"))
 						{
 							if (list.Count > 0)
 							{

@@ -2,7 +2,8 @@
 # Stand-in for Microsoft SQL Server (and its SQL Browser), which cannot run here. It speaks TDS 7.4
 # on 127.0.0.1 without encryption, enough for Mono's System.Data.SqlClient, and answers the
 # statements 008's MSSQLConnector sends: SQL sign-in (a wrong password gets error 18456),
-# sys.sysdatabases, INFORMATION_SCHEMA.TABLES/VIEWS/ROUTINES, sys.database_files,
+# sys.sysdatabases, INFORMATION_SCHEMA.TABLES/VIEWS/ROUTINES, sys.database_files (int arithmetic
+# overflows as on the real server, CAST(... AS bigint) widens it),
 # BACKUP DATABASE ... TO DISK, RESTORE FILELISTONLY and RESTORE DATABASE ... WITH MOVE, as plain
 # batches or through sp_executesql. Its databases are files in the folder given with --data: each
 # database is a data file (<name>.mdf, JSON with its tables, views and routines) and a log file
@@ -234,6 +235,13 @@ class Parser:
         if t[0] == 'param':
             self.i += 1
             return ('const', self.param(t[1]))
+        if self.is_('CAST') and self.peek(1)[1] == '(':
+            self.i += 2
+            e = self.expr()
+            self.take('AS')
+            kind = self.name().lower()
+            self.take(')')
+            return ('cast', kind, e)
         if t[0] in ('word', 'id') and not (t[0] == 'word' and t[1].upper() in KEYWORDS):
             return ('col', self.objname()[-1])
         self.take('<expression>')
@@ -260,18 +268,32 @@ def evaluate(e, row):
             if k.lower() == e[1].lower():
                 return row[k]
         raise SqlError(207, "Invalid column name '%s'." % e[1])
+    if e[0] == 'cast':
+        v = evaluate(e[2], row)
+        return None if v is None else BigInt(v) if e[1] == 'bigint' else int(v) if e[1] == 'int' else v
     a, b = evaluate(e[2], row), evaluate(e[3], row)
     if a is None or b is None:
         return None
     if e[1] == '+':
-        return a + b
-    if e[1] == '-':
-        return a - b
-    if e[1] == '*':
-        return a * b
-    if e[1] == '%':
-        return a % b
-    return a // b if isinstance(a, int) and isinstance(b, int) else a / b
+        r = a + b
+    elif e[1] == '-':
+        r = a - b
+    elif e[1] == '*':
+        r = a * b
+    elif e[1] == '%':
+        r = a % b
+    else:
+        r = a // b if isinstance(a, int) and isinstance(b, int) else a / b
+    # Integers are int unless one side is bigint (from CAST), as in SQL Server.
+    if isinstance(a, BigInt) or isinstance(b, BigInt):
+        return BigInt(r)
+    if isinstance(r, int) and not -2**31 <= r < 2**31:
+        raise SqlError(8115, "Arithmetic overflow error converting expression to data type int.")
+    return r
+
+
+class BigInt(int):
+    """A bigint value; plain Python ints stand for int."""
 
 
 def compare(op, a, b):

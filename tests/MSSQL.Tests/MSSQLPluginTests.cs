@@ -4,6 +4,10 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Welmelio.Common.Communication;
@@ -79,14 +83,7 @@ namespace MSSQLExpressPlugin.Tests
 		public void BacksUpTheIncludedDatabaseAndRestoresItAsANewOne()
 		{
 			AddConnection("Hemligt1");
-			TreeNodeDescriptor conn = gui.GetLocalFolders(null).Single(n => n.Name == "MSSQL@" + sql);
-			TreeNodeDescriptor shop = gui.GetLocalFolders(conn).Single(n => n.Name == "Shop");
-			TreeNodeDescriptor tables = gui.GetLocalFolders(shop).Single(n => n.Name == "Tabeller");
-			Assert.Equal(new[] { "dbo.Customers", "dbo.Orders" }, gui.GetLocalFolders(tables).Select(n => n.Name).OrderBy(n => n));
-			// What the database node's "Inkludera hela databasen" does, without its restart.
-			object instance = shop.CustomData.GetType().GetField("instance").GetValue(shop.CustomData);
-			instance.GetType().GetMethod("setBackupDataBase").Invoke(instance, new object[] { "Shop", true });
-			Settings("save");
+			TreeNodeDescriptor conn = IncludeShop();
 			Assert.Equal(0, (int)(gui.GetLocalFolders(conn).Single(n => n.Name == "Shop").DisplayOptions & DisplayOptions.BOLD));
 
 			PluginManager.ReloadMonitorPlugins();
@@ -116,6 +113,204 @@ namespace MSSQLExpressPlugin.Tests
 			};
 			gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { remote });
 			Assert.True(new FileInfo(bak).Length > 0);
+			Dictionary<string, string> dataFiles = DataFiles();
+			Assert.Equal(File.ReadAllBytes(dataFiles["Shop"]), File.ReadAllBytes(dataFiles["ShopKopia"]));
+			File.Delete(bak);
+		}
+
+		[Fact]
+		public void SimulatedRunChangesNothingOnTheServerAndAServerThatCannotListKeepsItsBackups()
+		{
+			AddConnection("Hemligt1");
+			IncludeShop();
+			PluginManager.ReloadMonitorPlugins();
+			IMonitorPlugin monitor = PluginManager.GetMonitorPlugin(Id);
+			List<string> before = ServerFiles();
+			Assert.True(monitor.Synchronize(null, true));
+			Assert.Equal(before, ServerFiles());
+			Assert.True(monitor.Synchronize(null));
+			List<string> stored = ServerFiles();
+			Assert.Contains(stored, n => n.EndsWith("#filemanifest") && !before.Contains(n));
+			// The same server refusing the sign-in cannot list its databases; their backups stay.
+			object settings = gui.GetType().GetMethod("getSettings").Invoke(gui, null);
+			List<string> connections = (List<string>)settings.GetType().GetMethod("getList").Invoke(settings, new object[] { "Connections" });
+			connections[0] = "MSSQL$" + sql.Replace('\\', '$') + "$sa$" + StringCryptoHelper.EncryptString(SettingsManager.Crypto, "fel");
+			Settings("save");
+			Assert.True(monitor.Synchronize(null));
+			Assert.Equal(stored, ServerFiles());
+		}
+
+		[Fact]
+		public void RestoreWithoutABackupOnTheServerIsReportedAndEnds()
+		{
+			ulong root = (ulong)Call(gui, "GetDefaultRoot");
+			string empty = "tom " + Guid.NewGuid().ToString("N");
+			Communicator.CreateDirectory(StringCryptoHelper.EncodeString(empty), root);
+			FieldInfo current = gui.GetType().Assembly.GetType("MSSQLExpressPlugin.RestoreMananger").GetField("currentRM", BindingFlags.Static | BindingFlags.NonPublic);
+			// A directory with no file manifest, and one that does not exist.
+			foreach (string name in new[] { empty, "saknas " + Guid.NewGuid().ToString("N") })
+			{
+				messages.Clear();
+				onForm = f =>
+				{
+					System.Windows.Forms.Timer timeout = new System.Windows.Forms.Timer { Interval = 20000 };
+					timeout.Tick += delegate { timeout.Stop(); f.Close(); };
+					timeout.Start();
+					f.ShowDialog();
+					timeout.Stop();
+				};
+				gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { new TreeNodeDescriptor { CustomData = name } });
+				Assert.Equal(new[] { "Säkerhetskopian kunde inte hämtas från servern." }, messages);
+				Assert.True(SpinWait.SpinUntil(() => current.GetValue(null) == null, 5000), "återställningen avslutades inte");
+			}
+		}
+
+		[Fact]
+		public void ConnectorConnectsAfterAFailedFirstAttemptAndSizesADataFileOver2GB()
+		{
+			object connector = Activator.CreateInstance(gui.GetType().Assembly.GetType("MSSQLExpressPlugin.MSSQLConnector"));
+			Call(connector, "setHostname", sql.Split('\\')[0]);
+			Call(connector, "setConnector", sql.Split('\\')[1]);
+			Call(connector, "setUsername", "sa");
+			Call(connector, "setPassword", "fel");
+			Assert.False((bool)Call(connector, "CheckDBConnection"));
+			Call(connector, "setPassword", "Hemligt1");
+			Assert.True((bool)Call(connector, "CheckDBConnection"));
+			string mdf = DataFiles()["Shop"];
+			long length = new FileInfo(mdf).Length;
+			try
+			{
+				using (FileStream fs = File.Open(mdf, FileMode.Open, FileAccess.Write)) fs.SetLength(3L << 30);
+				Assert.Equal((3L << 30) * 3 / 2, (long)Call(connector, "GetBackupSize", "Shop"));
+			}
+			finally
+			{
+				using (FileStream fs = File.Open(mdf, FileMode.Open, FileAccess.Write)) fs.SetLength(length);
+				Call(connector, "Dispose");
+			}
+		}
+
+		[Fact]
+		public void UploadedBlockCarriesItsChecksumAsTwoHexDigitsPerByte()
+		{
+			ulong root = (ulong)Call(gui, "GetDefaultRoot");
+			MD5 md5 = MD5.Create();
+			// Data whose checksum has a byte below 0x10.
+			byte[] data = Enumerable.Range(0, 100).Select(i => Encoding.UTF8.GetBytes("block " + i)).First(d => md5.ComputeHash(d).Any(b => b < 0x10));
+			string name = "block " + Guid.NewGuid().ToString("N");
+			gui.GetType().Assembly.GetType("MSSQLExpressPlugin.CommHelper").GetMethod("putDataAsFile", new[] { typeof(ulong), typeof(string), typeof(byte[]), typeof(long) })
+				.Invoke(null, new object[] { root, name, data, (long)data.Length });
+			XmlNode file = Communicator.GetFileList(DateTime.Now, root)["filelist"].SelectSingleNode("file[@name='" + StringCryptoHelper.EncodeString(name) + "']");
+			Communicator.DeleteEntry(ulong.Parse(file.Attributes["fileListId"].Value));
+			Assert.Equal(string.Concat(md5.ComputeHash(data).Select(b => b.ToString("x2"))), file.Attributes["checksum"].Value);
+		}
+
+		[Fact]
+		public void BlockSynchFindsBlocksAfterAShiftedMatchAndRestoresEachFromItsOwnManifest()
+		{
+			Type incremator = gui.GetType().Assembly.GetType("MSSQLExpressPlugin.BlockSynch.Incremator");
+			string dir = Path.Combine(Path.GetTempPath(), "blocksynch-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			Random random = new Random(7);
+			Func<int, byte[]> bytes = n => { byte[] b = new byte[n]; random.NextBytes(b); return b; };
+			byte[] x = bytes(32768), y = bytes(32768), z = bytes(32768);
+			try
+			{
+				// Two full sets: A holds Y and X, B holds X and Z, so X lies at another offset in each.
+				string[] a = Backup(incremator, dir, y.Concat(x)), b = Backup(incremator, dir, x.Concat(z));
+				// A match three bytes in, then X again five bytes on: only the eight new bytes are stored.
+				Assert.Equal(8, new FileInfo(Backup(incremator, dir, bytes(3).Concat(x).Concat(bytes(5)).Concat(x), new[] { a[0], a[2], null })[1]).Length);
+				// A root file of A and B loaded after A alone still indexes B's blocks.
+				XmlDocument merged = new XmlDocument();
+				merged.AppendChild(merged.CreateElement("root"));
+				foreach (string[] set in new[] { a, b })
+				{
+					XmlDocument manifest = new XmlDocument();
+					manifest.Load(set[2]);
+					merged.DocumentElement.AppendChild(merged.ImportNode(manifest.DocumentElement, true));
+				}
+				merged.Save(Path.Combine(dir, "root.xml"));
+				Assert.Equal(0, new FileInfo(Backup(incremator, dir, z, new[] { a[0], a[2], null }, new[] { null, Path.Combine(dir, "root.xml"), null })[1]).Length);
+				// B's file rebuilt with A loaded first, whose X comes first in the index.
+				object restore = Activator.CreateInstance(incremator);
+				Call(restore, "newRestore", dir + "\\");
+				Call(restore, "loadBlockManifest", a[0], a[2], a[1]);
+				Call(restore, "loadBlockManifest", b[0], b[2], b[1]);
+				XmlDocument files = new XmlDocument();
+				files.LoadXml(b[3]);
+				Call(restore, "restoreBlocks", files["files"]["file"], Path.Combine(dir, "restored"), null);
+				Call(restore, "Close");
+				Assert.Equal(x.Concat(z), File.ReadAllBytes(Path.Combine(dir, "restored")));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
+		/// <summary>
+		/// Backs data up into dir through the plug-in's block syncher, after loading the given block
+		/// manifests (id, manifest file, data file); returns the set's id, data file, block manifest
+		/// file and file manifest.
+		/// </summary>
+		static string[] Backup(Type incremator, string dir, IEnumerable<byte> data, params string[][] loads)
+		{
+			object backup = Activator.CreateInstance(incremator);
+			string bin = (string)Call(backup, "newBackup", dir + "\\");
+			foreach (string[] load in loads) Call(backup, "loadBlockManifest", load[0], load[1], load[2]);
+			string file = Path.Combine(dir, "data");
+			File.WriteAllBytes(file, data.ToArray());
+			Call(backup, "addFile", file);
+			XmlDocument files = new XmlDocument();
+			XmlElement element = (XmlElement)files.AppendChild(files.CreateElement("files")).AppendChild(files.CreateElement("file"));
+			Call(backup, "extractAndClearFileManifest", element);
+			Call(backup, "saveManifest");
+			return new[] { (string)Call(backup, "getId"), bin, (string)incremator.GetProperty("manifestfile").GetValue(backup), files.OuterXml };
+		}
+
+		/// <summary>
+		/// Calls the method of that name whose parameters take the arguments (null fits any).
+		/// </summary>
+		static object Call(object target, string name, params object[] args)
+		{
+			return target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				.Single(m => m.Name == name && m.GetParameters().Length == args.Length
+					&& m.GetParameters().Zip(args, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(ok => ok))
+				.Invoke(target, args);
+		}
+
+		/// <summary>
+		/// Ticks "Inkludera hela databasen" for Shop as its node does, without the restart, and
+		/// saves; returns the connection's node.
+		/// </summary>
+		TreeNodeDescriptor IncludeShop()
+		{
+			TreeNodeDescriptor conn = gui.GetLocalFolders(null).Single(n => n.Name == "MSSQL@" + sql);
+			TreeNodeDescriptor shop = gui.GetLocalFolders(conn).Single(n => n.Name == "Shop");
+			TreeNodeDescriptor tables = gui.GetLocalFolders(shop).Single(n => n.Name == "Tabeller");
+			Assert.Equal(new[] { "dbo.Customers", "dbo.Orders" }, gui.GetLocalFolders(tables).Select(n => n.Name).OrderBy(n => n));
+			object instance = shop.CustomData.GetType().GetField("instance").GetValue(shop.CustomData);
+			instance.GetType().GetMethod("setBackupDataBase").Invoke(instance, new object[] { "Shop", true });
+			Settings("save");
+			return conn;
+		}
+
+		/// <summary>
+		/// "directory/file" for every file the module keeps on the server.
+		/// </summary>
+		static List<string> ServerFiles()
+		{
+			List<string> names = new List<string>();
+			XmlNode root = Child(Communicator.GetFileList(DateTime.Now, null), Id.ToString("B"));
+			if (root == null) return names;
+			foreach (XmlNode dir in Communicator.GetFileList(DateTime.Now, ulong.Parse(root.Attributes["fileListId"].Value))["filelist"].SelectNodes("directory"))
+				foreach (XmlNode file in Communicator.GetFileList(DateTime.Now, ulong.Parse(dir.Attributes["fileListId"].Value))["filelist"].SelectNodes("file"))
+					names.Add(StringCryptoHelper.DecodeString(dir.Attributes["name"].Value) + "/" + StringCryptoHelper.DecodeString(file.Attributes["name"].Value));
+			return names;
+		}
+
+		Dictionary<string, string> DataFiles()
+		{
 			Dictionary<string, string> dataFiles = new Dictionary<string, string>();
 			using (SqlConnection c = new SqlConnection("Data Source=" + sql + ";User ID=sa;Password=Hemligt1"))
 			{
@@ -123,8 +318,7 @@ namespace MSSQLExpressPlugin.Tests
 				using (SqlDataReader r = new SqlCommand("select * from master.sys.sysdatabases;", c).ExecuteReader())
 					while (r.Read()) dataFiles[r["name"].ToString()] = r["filename"].ToString();
 			}
-			Assert.Equal(File.ReadAllBytes(dataFiles["Shop"]), File.ReadAllBytes(dataFiles["ShopKopia"]));
-			File.Delete(bak);
+			return dataFiles;
 		}
 
 		/// <summary>

@@ -351,9 +351,8 @@ namespace MSSQLExpressPlugin.BlockSynch
                     id = ee.Attributes["name"].Value;
                     if (this.owners.ContainsKey(id))
                     {
-                        // Returns as soon as one known id is met, so later manifests in the same
-                        // file are skipped.
-                        return;
+                        // A known id is skipped; later manifests in the same file still load.
+                        continue;
                     }
 
                     // For some reason, the delegator is just used for parsing during a
@@ -458,9 +457,9 @@ namespace MSSQLExpressPlugin.BlockSynch
             
             // Find the block.
             XmlBlock block = (XmlBlock)this.serverfilesCS[smallsum + "." + longsum];
-            // The block is read from the data file of the manifest named in the node's owner
-            // attribute, at the offset stored in the index.
-            FileStream binaryfile = this.owners[ownerID];
+            // The index keeps the first loaded block with these sums, so its offset is read from
+            // the data file of that block's own manifest, which holds the same bytes.
+            FileStream binaryfile = this.owners[block.owner];
            
             // Read it from the disk.
             byte[] buf2 = new byte[block.size];

@@ -298,13 +298,11 @@ namespace MSSQLExpressPlugin.Dialogs
                             string InstanceName = "";
                             if (!string.IsNullOrEmpty(cmbSQLInstance.Text))
                             {
-                                // cmbSQLInstance displays the Server column, so its text is
-                                // matched against Server. If one server has several instances,
-                                // FirstOrDefault takes the first row. For example, rows (PC1,
-                                // SQLEXPRESS) and (PC1, DEV) with "PC1" selected give instance
-                                // SQLEXPRESS. With no matching row sqlServer is null, the indexer
-                                // throws, and the outer catch only logs it.
-                                var sqlServer = dataTable.AsEnumerable().Where(x => Convert.ToString(x["Server"]) == cmbSQLInstance.Text).FirstOrDefault();
+                                // cmbSQLInstance displays the Server column and is bound to
+                                // dataTable, so the selected item is the chosen row itself: rows
+                                // (PC1, SQLEXPRESS) and (PC1, DEV) with the second one selected
+                                // give instance DEV.
+                                var sqlServer = ((DataRowView)cmbSQLInstance.SelectedItem).Row;
                                 serverName = Convert.ToString(sqlServer["Server"]);
                                 InstanceName = Convert.ToString(sqlServer["Instance"]);
                             }
@@ -365,7 +363,7 @@ namespace MSSQLExpressPlugin.Dialogs
                                 string InstanceName = "";
                                 if (!string.IsNullOrEmpty(cmbSQLInstance.Text))
                                 {
-                                    var sqlServer = dataTable.AsEnumerable().Where(x => Convert.ToString(x["Server"]) == cmbSQLInstance.Text).FirstOrDefault();
+                                    var sqlServer = ((DataRowView)cmbSQLInstance.SelectedItem).Row;
                                     serverName = Convert.ToString(sqlServer["Server"]);
                                     InstanceName = Convert.ToString(sqlServer["Instance"]);
                                 }
@@ -408,7 +406,8 @@ namespace MSSQLExpressPlugin.Dialogs
                             // In edit mode currentDBC still holds the old values here, so this
                             // finds the entry stored when the row was selected. In add mode it
                             // finds an entry equal to the typed one, which is then replaced
-                            // instead of added twice. Only the first match is removed.
+                            // instead of added twice. Only the first match is removed, and only
+                            // once the new values are read, so a return or error keeps it.
                             for (i = 0; i < list.Count; i++)
                             {
                                 if (currentDBC.CompareReconstructInfo(list[i]))
@@ -423,10 +422,6 @@ namespace MSSQLExpressPlugin.Dialogs
                                                       MessageBoxButtons.OK,
                                                       MessageBoxIcon.Information);
                             }
-                            else
-                            {
-                                list.RemoveAt(i);
-                            }
 
                             if (rdbFromServer.Checked == true)
                             {
@@ -434,7 +429,7 @@ namespace MSSQLExpressPlugin.Dialogs
                                 string InstanceName = "";
                                 if (!string.IsNullOrEmpty(cmbSQLInstance.Text))
                                 {
-                                    var sqlServer = dataTable.AsEnumerable().Where(x => Convert.ToString(x["Server"]) == cmbSQLInstance.Text).FirstOrDefault();
+                                    var sqlServer = ((DataRowView)cmbSQLInstance.SelectedItem).Row;
                                     serverName = Convert.ToString(sqlServer["Server"]);
                                     InstanceName = Convert.ToString(sqlServer["Instance"]);
                                 }
@@ -455,6 +450,10 @@ namespace MSSQLExpressPlugin.Dialogs
                                 currentDBC.setUsername(this.txtUsername.Text);
                                 currentDBC.setPassword(this.txtPassword.Text);
                                 currentDBC.setHostname(this.txtHostname.Text);
+                            }
+                            if (i < list.Count)
+                            {
+                                list.RemoveAt(i);
                             }
                             // The entry is appended, so after reloadList an edited connection
                             // moves to the end of the stored list and of the list box.
@@ -634,8 +633,8 @@ namespace MSSQLExpressPlugin.Dialogs
                     }
 
                     cmbSQLInstance.DataSource = dataTable;
-                    // The Test and Save lookups match cmbSQLInstance.Text against this column, so
-                    // DisplayMember and those lookups must name the same column.
+                    // The Test and Save lookups take the selected row itself; the list shows its
+                    // Server column.
                     cmbSQLInstance.DisplayMember = "Server";
                     this.ImgLoder.Visible = false;
                 }

@@ -113,7 +113,8 @@ namespace MSSQLExpressPlugin.Restoring
             {
                 lblStatus.Text = "Blockfiler: " + progress.blocks_metadata_ok + " manifest och " + progress.blocks_data_ok + " data av " + progress.neededblocks;
             }
-            if (!progress.restoreManagerDone || this.IsDisposed)
+            // Several calls may be queued when the restore ends; only the first reports and closes.
+            if (!progress.restoreManagerDone || this.IsDisposed || this.DialogResult != DialogResult.None)
             {
                 return;
             }

@@ -124,8 +124,9 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
                 // If we got a last small block we need to recalculate the submitted checksums.
                 // If we didn't get a last size block, we still need to recalculate the checksums
                 // when our block size isn't 100 %.
-                // This happens when we've not got a full block.
-                if ( datafound || datalen != shortchecksum.blocksize || datalen != BLOCKSIZE )
+                // This happens when we've not got a full block, and after a match, whose refill
+                // (offset back at 0) rolled the old bytes out in buffer, not window, order.
+                if ( datafound || offset == 0 || datalen != shortchecksum.blocksize || datalen != BLOCKSIZE )
                 {
                     shortchecksum.calculateSmallChecksum( data, offset, datalen );
                 }
