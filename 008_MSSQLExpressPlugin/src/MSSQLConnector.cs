@@ -232,8 +232,7 @@ namespace MSSQLExpressPlugin
 
                 for (int i = 0 ; i < reader.FieldCount ; i++)
                 {
-                    // Every column is copied into the entry so backupDefinition can read
-                    // ROUTINE_DEFINITION or VIEW_DEFINITION later without another query.
+                    // Every column is copied into the entry, for the list view.
                     entry[reader.GetName(i)] = reader[i].ToString();
                 }
 
@@ -269,10 +268,13 @@ namespace MSSQLExpressPlugin
                     break;
                 case DatabaseCapabilities.PROCEDURES:
                 case DatabaseCapabilities.FUNCTIONS:
-                    result = entry["ROUTINE_DEFINITION"].ToString();
-                    break;
                 case DatabaseCapabilities.VIEWS:
-                    result = entry["VIEW_DEFINITION"].ToString();
+                    // ROUTINE_DEFINITION and VIEW_DEFINITION hold only the first 4000 characters;
+                    // sys.sql_modules holds the whole source.
+                    string quotedDatabase = "[" + (entry.database ?? "").Replace("]", "]]") + "]";
+                    SqlCommand cmd = new SqlCommand("SELECT definition FROM " + quotedDatabase + ".sys.sql_modules WHERE object_id=OBJECT_ID(@name);", getConnection());
+                    cmd.Parameters.AddWithValue("@name", quotedDatabase + ".[" + entry.path[0].Replace("]", "]]") + "].[" + entry.path[1].Replace("]", "]]") + "]");
+                    result = Convert.ToString(cmd.ExecuteScalar());
                     break;
             }
             return result;

@@ -2,7 +2,8 @@
 # Stand-in for Microsoft SQL Server (and its SQL Browser), which cannot run here. It speaks TDS 7.4
 # on 127.0.0.1 without encryption, enough for Mono's System.Data.SqlClient, and answers the
 # statements 008's MSSQLConnector sends: SQL sign-in (a wrong password gets error 18456),
-# sys.sysdatabases, INFORMATION_SCHEMA.TABLES/VIEWS/ROUTINES, sys.database_files (int arithmetic
+# sys.sysdatabases, INFORMATION_SCHEMA.TABLES/VIEWS/ROUTINES (definitions cut at 4000 characters, as
+# there), sys.sql_modules with OBJECT_ID(name) (whole definitions), sys.database_files (int arithmetic
 # overflows as on the real server, CAST(... AS bigint) widens it),
 # BACKUP DATABASE ... TO DISK, RESTORE FILELISTONLY and RESTORE DATABASE ... WITH MOVE, as plain
 # batches or through sp_executesql. Its databases are files in the folder given with --data: each
@@ -14,7 +15,7 @@
 #        [--login sa:Hemligt1 ...] [--create-db NAME:table1,table2,view=V,proc=P,func=F ...]
 #        [--browser-port 1434 | 0 for none]
 # Stdlib only.
-import argparse, base64, datetime, json, os, re, socket, socketserver, struct, sys, threading
+import argparse, base64, datetime, json, os, re, socket, socketserver, struct, sys, threading, zlib
 
 VERSION = (15, 0, 2000)
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_AS
@@ -242,6 +243,11 @@ class Parser:
             kind = self.name().lower()
             self.take(')')
             return ('cast', kind, e)
+        if self.is_('OBJECT_ID') and self.peek(1)[1] == '(':
+            self.i += 2
+            e = self.expr()
+            self.take(')')
+            return ('object_id', e, self.session)
         if t[0] in ('word', 'id') and not (t[0] == 'word' and t[1].upper() in KEYWORDS):
             return ('col', self.objname()[-1])
         self.take('<expression>')
@@ -271,6 +277,8 @@ def evaluate(e, row):
     if e[0] == 'cast':
         v = evaluate(e[2], row)
         return None if v is None else BigInt(v) if e[1] == 'bigint' else int(v) if e[1] == 'int' else v
+    if e[0] == 'object_id':
+        return object_id(evaluate(e[1], row), e[2].database)
     a, b = evaluate(e[2], row), evaluate(e[3], row)
     if a is None or b is None:
         return None
@@ -296,6 +304,25 @@ class BigInt(int):
     """A bigint value; plain Python ints stand for int."""
 
 
+def object_id(name, database):
+    """The id of the table, view or routine [db.][schema.]name, or None."""
+    parts = [a.replace(']]', ']') if a else b for a, b in re.findall(r"\[((?:[^\]]|\]\])*)\]|([^.\[\]]+)", name or '')]
+    db = STORE.find(parts[-3] if len(parts) > 2 else database)
+    if not db or not parts:
+        return None
+    schema = parts[-2] if len(parts) > 1 else 'dbo'
+    content = STORE.content(db['name'])
+    for o in content['tables'] + content['views'] + content['routines']:
+        if o['schema'].lower() == schema.lower() and o['name'].lower() == parts[-1].lower():
+            return module_id(o)
+    return None
+
+
+def module_id(o):
+    """Object ids are stable numbers made from schema and name, unique within a database."""
+    return zlib.crc32(('%s.%s' % (o['schema'], o['name'])).lower().encode()) & 0x7fffffff
+
+
 def compare(op, a, b):
     if isinstance(a, str) and isinstance(b, str):
         a, b = a.lower().rstrip(), b.lower().rstrip()
@@ -311,6 +338,7 @@ class Result:
 def execute(sql, params, session):
     """Runs a batch; yields Result or SqlError per statement (an error ends the batch)."""
     p = Parser(sql, params)
+    p.session = session
     while p.peek()[0] != 'eof':
         if p.maybe(';'):
             continue
@@ -377,6 +405,7 @@ ROUTINES = [('SPECIFIC_CATALOG', 'nvarchar'), ('SPECIFIC_SCHEMA', 'nvarchar'), (
             ('ROUTINE_CATALOG', 'nvarchar'), ('ROUTINE_SCHEMA', 'nvarchar'), ('ROUTINE_NAME', 'nvarchar'),
             ('ROUTINE_TYPE', 'nvarchar'), ('DATA_TYPE', 'nvarchar'), ('ROUTINE_BODY', 'nvarchar'),
             ('ROUTINE_DEFINITION', 'nvarchar'), ('CREATED', 'datetime'), ('LAST_ALTERED', 'datetime')]
+SQL_MODULES = [('object_id', 'int'), ('definition', 'nvarchar(max)')]
 DATABASE_FILES = [('file_id', 'int'), ('type', 'tinyint'), ('type_desc', 'nvarchar'), ('name', 'nvarchar'),
                   ('physical_name', 'nvarchar'), ('state_desc', 'nvarchar'), ('size', 'int'), ('max_size', 'int')]
 FILELIST = [('LogicalName', 'nvarchar'), ('PhysicalName', 'nvarchar'), ('Type', 'nchar'), ('FileGroupName', 'nvarchar'),
@@ -408,13 +437,15 @@ def table(parts, session):
                         for v in content['views']]
     if key == ('information_schema', 'views'):
         return VIEWS, [dict(TABLE_CATALOG=db['name'], TABLE_SCHEMA=v['schema'], TABLE_NAME=v['name'],
-                            VIEW_DEFINITION=v['definition'], CHECK_OPTION='NONE', IS_UPDATABLE='NO') for v in content['views']]
+                            VIEW_DEFINITION=v['definition'][:4000], CHECK_OPTION='NONE', IS_UPDATABLE='NO') for v in content['views']]
     if key == ('information_schema', 'routines'):
         return ROUTINES, [dict(SPECIFIC_CATALOG=db['name'], SPECIFIC_SCHEMA=r['schema'], SPECIFIC_NAME=r['name'],
                                ROUTINE_CATALOG=db['name'], ROUTINE_SCHEMA=r['schema'], ROUTINE_NAME=r['name'],
                                ROUTINE_TYPE=r['type'], DATA_TYPE='int' if r['type'] == 'FUNCTION' else None,
-                               ROUTINE_BODY='SQL', ROUTINE_DEFINITION=r['definition'], CREATED=created, LAST_ALTERED=created)
+                               ROUTINE_BODY='SQL', ROUTINE_DEFINITION=r['definition'][:4000], CREATED=created, LAST_ALTERED=created)
                           for r in content['routines']]
+    if key == ('sys', 'sql_modules'):
+        return SQL_MODULES, [dict(object_id=module_id(o), definition=o['definition']) for o in content['views'] + content['routines']]
     for t in content['tables']:
         if t['schema'].lower() == key[0] and t['name'].lower() == key[1]:
             return [tuple(c) for c in t['columns']], [dict(zip([c[0] for c in t['columns']], r)) for r in t['rows']]
@@ -581,6 +612,8 @@ def colmetadata(columns, rows):
             out += struct.pack('<BB', 0x6F, 8)
         elif t == 'varbinary':
             out += struct.pack('<BH', 0xA5, 8000)
+        elif t == 'nvarchar(max)':
+            out += struct.pack('<BH', 0xE7, 0xFFFF) + COLLATION
         else:
             out += struct.pack('<BH', 0xE7, 8000) + COLLATION
         out += bvar(name)
@@ -600,6 +633,9 @@ def row(values, kinds):
                 days = (d - datetime.datetime(1900, 1, 1)).days
                 ticks = round((d.hour * 3600 + d.minute * 60 + d.second + d.microsecond / 1e6) * 300)
                 out += struct.pack('<Bii', 8, days, ticks)
+        elif t == 'nvarchar(max)':   # PLP: total length, one chunk, terminator
+            b = None if v is None else str(v).encode('utf-16-le')
+            out += b'\xFF' * 8 if b is None else struct.pack('<Q', len(b)) + (struct.pack('<I', len(b)) + b if b else b'') + b'\0\0\0\0'
         else:
             b = None if v is None else v if isinstance(v, bytes) else str(v).encode('utf-16-le')
             out += b'\xFF\xFF' if b is None else struct.pack('<H', len(b)) + b[:8000]

@@ -166,7 +166,7 @@ namespace MSSQLExpressPlugin.Tests
 		}
 
 		[Fact]
-		public void ConnectorConnectsAfterAFailedFirstAttemptAndSizesADataFileOver2GB()
+		public void ConnectorConnectsAfterAFailedFirstAttemptSizesADataFileOver2GBAndKeepsLongDefinitionsWhole()
 		{
 			object connector = Activator.CreateInstance(gui.GetType().Assembly.GetType("MSSQLExpressPlugin.MSSQLConnector"));
 			Call(connector, "setHostname", sql.Split('\\')[0]);
@@ -177,15 +177,31 @@ namespace MSSQLExpressPlugin.Tests
 			Call(connector, "setPassword", "Hemligt1");
 			Assert.True((bool)Call(connector, "CheckDBConnection"));
 			string mdf = DataFiles()["Shop"];
-			long length = new FileInfo(mdf).Length;
+			byte[] saved = File.ReadAllBytes(mdf);
 			try
 			{
 				using (FileStream fs = File.Open(mdf, FileMode.Open, FileAccess.Write)) fs.SetLength(3L << 30);
 				Assert.Equal((3L << 30) * 3 / 2, (long)Call(connector, "GetBackupSize", "Shop"));
+				// A procedure and a view of 5000 characters, put in the stand-in's data file.
+				Dictionary<string, string> definitions = new Dictionary<string, string>
+				{
+					{ "PROCEDURES", "CREATE PROCEDURE [dbo].[LangProc] AS SELECT '" + new string('p', 5000) + "'" },
+					{ "VIEWS", "CREATE VIEW [dbo].[LangVy] AS SELECT '" + new string('v', 5000) + "' AS v" }
+				};
+				File.WriteAllText(mdf, Encoding.UTF8.GetString(saved)
+					.Replace("\"routines\": [", "\"routines\": [{\"definition\": \"" + definitions["PROCEDURES"] + "\", \"name\": \"LangProc\", \"schema\": \"dbo\", \"type\": \"PROCEDURE\"},")
+					.Replace("\"views\": [", "\"views\": [{\"definition\": \"" + definitions["VIEWS"] + "\", \"name\": \"LangVy\", \"schema\": \"dbo\"},"));
+				Type capabilities = gui.GetType().Assembly.GetType("MSSQLExpressPlugin.DatabaseCapabilities");
+				foreach (KeyValuePair<string, string> definition in definitions)
+				{
+					object entry = ((System.Collections.IEnumerable)Call(connector, "listEntriesByType", "Shop", Enum.Parse(capabilities, definition.Key))).Cast<object>()
+						.Single(e => ((string)e.GetType().GetField("name").GetValue(e)).StartsWith("dbo.Lang"));
+					Assert.Equal(definition.Value, Call(connector, "backupDefinition", entry));
+				}
 			}
 			finally
 			{
-				using (FileStream fs = File.Open(mdf, FileMode.Open, FileAccess.Write)) fs.SetLength(length);
+				File.WriteAllBytes(mdf, saved);
 				Call(connector, "Dispose");
 			}
 		}
