@@ -116,8 +116,16 @@ namespace MSSQLExpressPlugin
 			{
 				if (this.progress.doRestoreToFile != null && this.progress.doRestoreToFile.Length > 0)
 				{
-					Welmelio.Common.IO.FileSystemHelper.Copy(this.progress.restoredToFile, this.progress.doRestoreToFile, true);
-					Log.Instance.WriteLine(LogLevel.DEBUG, "Återställning till fil klar.");
+					// A target that cannot be written is logged; thrown here it would end the program.
+					try
+					{
+						Welmelio.Common.IO.FileSystemHelper.Copy(this.progress.restoredToFile, this.progress.doRestoreToFile, true);
+						Log.Instance.WriteLine(LogLevel.DEBUG, "Återställning till fil klar.");
+					}
+					catch (Exception ex)
+					{
+						Log.Instance.WriteLine(LogLevel.ERROR, "Kunde inte återställa till fil " + this.progress.doRestoreToFile + ": " + ex.Message);
+					}
 				}
 				if (this.progress.doRestoreToDatabase != null && this.progress.doRestoreToDatabase.Length > 0)
 				{

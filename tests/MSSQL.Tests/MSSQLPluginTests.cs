@@ -116,6 +116,24 @@ namespace MSSQLExpressPlugin.Tests
 			Dictionary<string, string> dataFiles = DataFiles();
 			Assert.Equal(File.ReadAllBytes(dataFiles["Shop"]), File.ReadAllBytes(dataFiles["ShopKopia"]));
 			File.Delete(bak);
+
+			// A target in a folder that does not exist: the restore ends, the program goes on.
+			FieldInfo current = gui.GetType().Assembly.GetType("MSSQLExpressPlugin.RestoreMananger").GetField("currentRM", BindingFlags.Static | BindingFlags.NonPublic);
+			Assert.True(SpinWait.SpinUntil(() => current.GetValue(null) == null, 5000));
+			string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Shop.bak");
+			onForm = f =>
+			{
+				f.Shown += delegate
+				{
+					((CheckBox)Find(f, "chkFile")).Checked = true;
+					Find(f, "txtFile").Text = missing;
+					((Button)Find(f, "btnRestore")).PerformClick();
+				};
+				Assert.Equal(DialogResult.OK, f.ShowDialog());
+			};
+			gui.RestoreFolders(DateTime.Now, new List<TreeNodeDescriptor> { remote });
+			Assert.True(SpinWait.SpinUntil(() => current.GetValue(null) == null, 5000));
+			Assert.False(File.Exists(missing));
 		}
 
 		[Fact]
