@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Welmelio.Common.LogSystem;
+using Welmelio.Common.Presentation;
 using Welmelio.Common.Report;
 using Welmelio.Common.Security;
 using Welmelio.Common.Settings;
@@ -21,13 +25,63 @@ namespace Common.Tests
             File.WriteAllBytes(dir + "/plain", data);
             byte[] key = new byte[32];
             new Random(2).NextBytes(key);
+            // Longer files already at the output paths are replaced whole.
+            File.WriteAllBytes(dir + "/crypt", new byte[300000]);
+            File.WriteAllBytes(dir + "/back", new byte[300000]);
 
             FileCryptoHelper.EncryptFile(key, dir + "/plain", dir + "/crypt");
             Assert.NotEqual(data, File.ReadAllBytes(dir + "/crypt"));
+            Assert.True(new FileInfo(dir + "/crypt").Length < 100200);
             FileCryptoHelper.DecryptFile(key, dir + "/crypt", dir + "/back");
 
             Assert.Equal(data, File.ReadAllBytes(dir + "/back"));
+
+            // Compressed, with the same path for input and output, as the helper allows.
+            byte[] text = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 20000).Select(i => "rad " + i + "\n")));
+            File.WriteAllBytes(dir + "/same", text);
+            FileCryptoHelper.EncryptFile(key, dir + "/same", dir + "/same", true);
+            Assert.NotEqual(text, File.ReadAllBytes(dir + "/same"));
+            FileCryptoHelper.DecryptFile(key, dir + "/same", dir + "/same");
+            Assert.Equal(text, File.ReadAllBytes(dir + "/same"));
+
+            // A wrong key fails and leaves no file open.
+            Assert.ThrowsAny<IOException>(() => FileCryptoHelper.DecryptFile(new byte[32], dir + "/crypt", dir + "/wrong"));
+            File.Open(dir + "/crypt", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            File.Open(dir + "/wrong", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void EncryptedFileWithItsMiddleCutOutFailsToDecrypt()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "crypto" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            byte[] data = new byte[100000];
+            new Random(3).NextBytes(data);
+            File.WriteAllBytes(dir + "/plain", data);
+            // Plain and compressed: the header is 56 and 64 bytes; the cut keeps whole cipher blocks
+            // and the end marker.
+            foreach (bool compress in new[] { false, true })
+            {
+                FileCryptoHelper.EncryptFile(new byte[32], dir + "/plain", dir + "/crypt", compress);
+                byte[] crypt = File.ReadAllBytes(dir + "/crypt");
+                int kept = (compress ? 64 : 56) + 16 * 100 + 8;
+                File.WriteAllBytes(dir + "/cut", crypt.Take(kept).Concat(crypt.Skip(crypt.Length - 8)).ToArray());
+                Task decrypt = Task.Run(() => FileCryptoHelper.DecryptFile(new byte[32], dir + "/cut", dir + "/back"));
+                Assert.Same(decrypt, Task.WhenAny(decrypt, Task.Delay(30000)).Result);
+                Assert.IsAssignableFrom<IOException>(decrypt.Exception.InnerException);
+            }
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void DescriptorsEqualButForDisplayOptionsAreOneSetKey()
+        {
+            ListViewItemDescriptor a = new ListViewItemDescriptor(), b = new ListViewItemDescriptor();
+            a.Name = b.Name = "a.txt";
+            b.DisplayOptions = DisplayOptions.BOLD;
+            Assert.Equal(a, b);
+            Assert.Single(new HashSet<GenericDescriptor> { a, b });
         }
 
         [Fact]

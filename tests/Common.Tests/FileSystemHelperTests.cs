@@ -39,5 +39,13 @@ namespace Common.Tests
             Assert.Equal(new[] { "h.txt" }, FileSystemHelper.GetEntries(dir, false, false).Select(e => e.Name));
             Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(dir)), true);
         }
+
+        [Fact]
+        public void ExtensionIsTakenFromTheFileNameOnly()
+        {
+            Assert.Equal(".txt", FileSystemHelper.GetExtension(@"C:\data.v2\a.txt"));
+            Assert.Equal("", FileSystemHelper.GetExtension(@"C:\data.v2\README"));
+            Assert.Equal("", FileSystemHelper.GetExtension("/tmp/data.v2/README"));
+        }
     }
 }

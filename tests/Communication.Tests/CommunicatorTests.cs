@@ -66,6 +66,9 @@ namespace Welmelio.Common.Tests
 
 				Communicator.GetFile(local, file, true, null);
 				Assert.Equal(content, File.ReadAllBytes(local));
+				// A download that fails on the way (here in the progress report) leaves no file.
+				Assert.Throws<ObjectDisposedException>(() => Communicator.GetFile(local + ".fel", file, false, p => { throw new ObjectDisposedException("dialog"); }));
+				Assert.False(File.Exists(local + ".fel"));
 
 				DateTime beforeDelete = DateTime.Now;
 				Thread.Sleep(1100);

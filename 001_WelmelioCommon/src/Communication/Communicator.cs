@@ -247,7 +247,7 @@ namespace Welmelio.Common.Communication
 			// the pace is computed on a wire size of 1072 bytes.
 			int wirePacketSize = packetSize + 24 + 24;
 			// Milliseconds a packet should take at the given speed
-			int packetmsec = (int)((double)wirePacketSize / (kbps * 1024) * 1000);
+			double packetmsec = (double)wirePacketSize / (kbps * 1024) * 1000;
 			// Ticks each sent byte should take
 			double packettick = (double)10000 * packetmsec / wirePacketSize;
 			DateTime starttime = DateTime.Now;
@@ -510,8 +510,9 @@ namespace Welmelio.Common.Communication
 					break;
 				}
 				// Reading stops as soon as the declared length has arrived, without waiting for
-				// the connection to signal end of stream.
-				if (totalFileSize >= responseStreamSize)
+				// the connection to signal end of stream. Without a Content-Length (-1) it reads
+				// to the end of the stream.
+				if (responseStreamSize >= 0 && totalFileSize >= responseStreamSize)
 				{
 					break;
 				}
@@ -1779,7 +1780,18 @@ namespace Welmelio.Common.Communication
 				file = FileSystemHelper.Open(localName, FileMode.CreateNew, FileAccess.Write);
 			}
 			// Download response will be saved directly on the file stream
-			XmlDocument xml = SendMessage(postData, file, progressCallback);
+			XmlDocument xml;
+			try
+			{
+				xml = SendMessage(postData, file, progressCallback);
+			}
+			catch (Exception)
+			{
+				// A failed request leaves neither the file open nor the file it created behind
+				file.Close();
+				FileSystemHelper.Delete(localName);
+				throw;
+			}
 			if (xml != null)
 			{
 				XmlElement statusResult = xml["response"]["result"];

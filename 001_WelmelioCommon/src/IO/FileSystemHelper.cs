@@ -154,7 +154,8 @@ namespace Welmelio.Common.IO
                 path = path.Remove(0, 2);
                 path = path.Remove(0, path.IndexOf(@"\"));
             }
-            if (path.LastIndexOf(".") != -1)
+            // A dot before the last separator belongs to a folder name, not to an extension
+            if (path.LastIndexOf(".") > path.LastIndexOfAny(PathSeparatorChars))
             {
                 return path.Substring(path.LastIndexOf("."));
             }

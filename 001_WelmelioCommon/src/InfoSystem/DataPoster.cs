@@ -21,6 +21,9 @@ namespace Welmelio.Common.InfoSystem
 
         public string Commit()
         {
+            // The closing boundary ends the multipart body
+            byte[] closing = Encoding.ASCII.GetBytes("--" + boundary + "--\r\n");
+            reqStream.Write(closing, 0, closing.Length);
             reqStream.Close();
 
             string response;

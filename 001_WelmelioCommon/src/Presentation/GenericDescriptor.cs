@@ -50,8 +50,8 @@ namespace Welmelio.Common.Presentation
             this.LastAccessTimeUtc = DateTime.MinValue.ToUniversalTime();
             this.HandlerGuid = Guid.Empty;
 
-            // Name receives the entry's FullName; FullName itself stays empty.
-            this.Name = fileEntry.FullName;
+            this.Name = fileEntry.Name;
+            this.FullName = fileEntry.FullName;
             this.Size = fileEntry.Size;
             this.CreateTimeUtc = fileEntry.CreationTimeUtc;
             this.LastAccessTimeUtc = fileEntry.LastAccessTimeUtc;
@@ -87,14 +87,12 @@ namespace Welmelio.Common.Presentation
         }
 
         /// <summary>
-        /// The hash includes DisplayOptions, which Equals does not compare, so equal descriptors
-        /// with different DisplayOptions may hash differently.
+        /// The hash covers the fields Equals compares, so equal descriptors hash alike.
         /// </summary>
         public override int GetHashCode() {
             return this.Name.GetHashCode() +
                 this.HandlerGuid.GetHashCode() +
                 this.Size.GetHashCode() +
-                this.DisplayOptions.GetHashCode() + 
                 this.CreateTimeUtc.GetHashCode() +
                 this.LastWriteTimeUtc.GetHashCode() +
                 this.LastAccessTimeUtc.GetHashCode() +

@@ -29,10 +29,11 @@ namespace Welmelio.Common.Security
                     // Default options didn't work out.
                 }
 
-                // Try with additional flags specified explicitly
+                // Try with additional flags specified explicitly; a simple bind only over SSL, as a
+                // plain one would send the password in clear text
                 foreach (ContextOptions options in System.Enum.GetValues(typeof(ContextOptions)))
                 {
-                    ok = ValidCredentials(username, password, options, contextType);
+                    ok = ValidCredentials(username, password, options == ContextOptions.SimpleBind ? options | ContextOptions.SecureSocketLayer : options, contextType);
                     if (ok)
                         break;
                 }

@@ -360,6 +360,9 @@ namespace Welmelio.Common.Security
 					blockSize = (int)inputLength;
 
 				read = compressOrCryptoStream.Read(buffer, 0, blockSize);
+				// Data that ends early stops the loop; the hash and size checks below report it
+				if (read == 0)
+					break;
 				outputStream.Write(buffer, 0, read);
 
 				if (version == CryptoVersion.Version2 || version == CryptoVersion.Version3)
@@ -438,11 +441,11 @@ namespace Welmelio.Common.Security
 
             while (remaining > 0)
             {
-                cryptoStream.Read(blockType, 0, blockType.Length);
+                ReadFully(cryptoStream, blockType, blockType.Length);
 
                 BlockType type = (BlockType)BitConverter.ToUInt16(blockType, 0);
 
-                cryptoStream.Read(buffer, 0, 4);
+                ReadFully(cryptoStream, buffer, 4);
                 blockSize = BitConverter.ToInt32(buffer, 0);
 
                 if (blockSize < 0 || blockSize > BLOCK_SIZE)
@@ -450,20 +453,20 @@ namespace Welmelio.Common.Security
 
                 if (type == BlockType.ZipBlock)
                 {
-                    cryptoStream.Read(buffer, 0, 4);
+                    ReadFully(cryptoStream, buffer, 4);
                     int realSize = BitConverter.ToInt32(buffer, 0);
 
                     if (realSize < 0 || realSize > BLOCK_SIZE)
                         throw new IOException("Data corrupted!");
 
                     byte[] decompressBuf = new byte[blockSize + 4096];
-                    cryptoStream.Read(decompressBuf, 0, blockSize);
+                    ReadFully(cryptoStream, decompressBuf, blockSize);
 
                     using (MemoryStream ms = new MemoryStream(decompressBuf))
                     {
                         using (GZipStream gzipStream = new GZipStream(ms, CompressionMode.Decompress, true))
                         {
-                            read = gzipStream.Read(buffer, 0, realSize);
+                            read = ReadFully(gzipStream, buffer, realSize);
                             
                             hashStream.Write(buffer, 0, read);
                             outputStream.Write(buffer, 0, read);
@@ -472,11 +475,15 @@ namespace Welmelio.Common.Security
                 }
                 else
                 {
-                    read = cryptoStream.Read(buffer, 0, blockSize);
+                    read = ReadFully(cryptoStream, buffer, blockSize);
 
                     hashStream.Write(buffer, 0, read);
                     outputStream.Write(buffer, 0, read);
                 }
+
+                // Data that ends early stops the loop; the hash and size checks below report it
+                if (read == 0)
+                    break;
 
                 remaining -= read;
                 totalRead += read;
@@ -503,7 +510,16 @@ namespace Welmelio.Common.Security
                 progress.Invoke((float)totalRead / (float)inputLength);
         }
 
-
+        /// <summary>
+        /// Reads count bytes, or fewer only where the stream ends; a single Read may return less.
+        /// </summary>
+        private static int ReadFully(Stream stream, byte[] buffer, int count)
+        {
+            int total = 0, read;
+            while (total < count && (read = stream.Read(buffer, total, count - total)) != 0)
+                total += read;
+            return total;
+        }
 
 		/// <summary>
 		/// An utility class which cannot be constructed.

@@ -39,25 +39,39 @@ namespace Welmelio.Common.Security
         /// <returns>The file integrity hash.</returns>
         public static byte[] EncryptFile(byte[] password, string inFullName, string outFullName, bool compress)
         {
+            // The same path for input and output is written to a work file that replaces it at the end
+            string workName = string.Equals(inFullName, outFullName, StringComparison.OrdinalIgnoreCase) ? outFullName + ".tmp" : outFullName;
             FileStream inputStream = FileSystemHelper.Open(inFullName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            FileStream outputStream = FileSystemHelper.Open(outFullName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            FileStream outputStream = null;
 
             byte[] integrityHash;
 
-            if (compress && inputStream.Length <= UInt32.MaxValue)
+            try
             {
-                integrityHash = EncryptDataBlockwise(password, inputStream, outputStream);
-            }
-            else
-            {
-                integrityHash = EncryptData(password, inputStream, outputStream, false);
-            }
-            
-            inputStream.Close();
-            outputStream.Close();
+                outputStream = FileSystemHelper.Open(workName, FileMode.Create, FileAccess.Write, FileShare.None);
 
-            inputStream.Dispose();
-            outputStream.Dispose();
+                if (compress && inputStream.Length <= UInt32.MaxValue)
+                {
+                    integrityHash = EncryptDataBlockwise(password, inputStream, outputStream);
+                }
+                else
+                {
+                    integrityHash = EncryptData(password, inputStream, outputStream, false);
+                }
+            }
+            finally
+            {
+                inputStream.Close();
+                if (outputStream != null)
+                    outputStream.Close();
+
+                inputStream.Dispose();
+                if (outputStream != null)
+                    outputStream.Dispose();
+            }
+
+            if (workName != outFullName)
+                FileSystemHelper.Move(workName, outFullName, true);
 
             return integrityHash;
         }
@@ -83,33 +97,43 @@ namespace Welmelio.Common.Security
         /// <param name="outFullName">The full name to the output file.</param>
         public static void DecryptFile(byte[] password, string inFullName, string outFullName, DecryptionProgress progress)
         {
+            // The same path for input and output is written to a work file that replaces it at the end
+            string workName = string.Equals(inFullName, outFullName, StringComparison.OrdinalIgnoreCase) ? outFullName + ".tmp" : outFullName;
             FileStream inputStream = FileSystemHelper.Open(inFullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            FileStream outputStream = null;
 
-            CryptoVersion cryptoVersion;
-            if (!IsEncryptedData(inputStream, out cryptoVersion))
+            try
+            {
+                CryptoVersion cryptoVersion;
+                if (!IsEncryptedData(inputStream, out cryptoVersion))
+                {
+                    throw new ArgumentException("Data is not encrypted");
+                }
+
+                outputStream = FileSystemHelper.Open(workName, FileMode.Create, FileAccess.Write, FileShare.None);
+
+                if (cryptoVersion < CryptoVersion.Version4)
+                {
+                    DecryptData(password, inputStream, outputStream, progress);
+                }
+                else
+                {
+                    DecryptDataBlockwise(password, inputStream, outputStream, progress);
+                }
+            }
+            finally
             {
                 inputStream.Close();
+                if (outputStream != null)
+                    outputStream.Close();
+
                 inputStream.Dispose();
-                throw new ArgumentException("Data is not encrypted");
+                if (outputStream != null)
+                    outputStream.Dispose();
             }
 
-            FileStream outputStream = FileSystemHelper.Open(outFullName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
-
-            if (cryptoVersion < CryptoVersion.Version4)
-            {
-                DecryptData(password, inputStream, outputStream, progress);
-            }
-            else
-            {
-                DecryptDataBlockwise(password, inputStream, outputStream, progress);
-            }
-
-            inputStream.Close();
-            outputStream.Close();
-
-            inputStream.Dispose();
-            outputStream.Dispose();
-
+            if (workName != outFullName)
+                FileSystemHelper.Move(workName, outFullName, true);
         }
     }
 }

@@ -93,6 +93,10 @@ namespace Welmelio.Common.Communication.BWLimit
             if (transaction.DataSize < handleMinSize)
                 return;
 
+            // A transfer that ends within the clock's resolution has no measurable speed.
+            if (duration.Ticks <= 0)
+                return;
+
             // Ticks / 10000 gives milliseconds, so speed is bytes per millisecond; logs multiply
             // by 1000. Example: 200000 bytes in 100 ms gives 2000, logged as 2000000.
             double speed = transaction.DataSize / (duration.Ticks / 10000.0);

@@ -369,6 +369,10 @@ namespace Welmelio.Common.Security
 
                 int bytesRead = inputPipe.Read(buffer, 0, bytesToRead);
 
+                // data that ends early stops the loop, the checks below report it
+                if (bytesRead == 0)
+                    break;
+
                 outputStream.Write(buffer, 0, bytesRead);
 
                 if (fileVersion == CryptoVersion.Version2 ||
@@ -453,25 +457,25 @@ namespace Welmelio.Common.Security
 
             while (bytesToRead > 0)
             {
-                cryptoStream.Read(bytes, 0, bytes.Length);
+                ReadFully(cryptoStream, bytes, bytes.Length);
                 BlockType blockType = (BlockType)BitConverter.ToUInt16(bytes, 0);
 
-                cryptoStream.Read(buffer, 0, 4);
+                ReadFully(cryptoStream, buffer, 4);
                 blockSize = BitConverter.ToInt32(buffer, 0);
 
                 if (blockType == BlockType.ZipBlock)
                 {
-                    cryptoStream.Read(buffer, 0, 4);
+                    ReadFully(cryptoStream, buffer, 4);
                     int origDataLenght = BitConverter.ToInt32(buffer, 0);
 
                     byte[] compressedData = new byte[blockSize + 4096];
-                    cryptoStream.Read(compressedData, 0, blockSize);
+                    ReadFully(cryptoStream, compressedData, blockSize);
 
                     using (MemoryStream compressedMemoryStream = new MemoryStream(compressedData))
                     {
                         using (GZipStream gzipStream = new GZipStream(compressedMemoryStream, CompressionMode.Decompress, true))
                         {
-                            bytesRead = gzipStream.Read(buffer, 0, origDataLenght);
+                            bytesRead = ReadFully(gzipStream, buffer, origDataLenght);
 
                             checksumStream.Write(buffer, 0, bytesRead);
                             outputStream.Write(buffer, 0, bytesRead);
@@ -481,10 +485,14 @@ namespace Welmelio.Common.Security
                 }
                 else
                 {
-                    bytesRead = cryptoStream.Read(buffer, 0, blockSize);
+                    bytesRead = ReadFully(cryptoStream, buffer, blockSize);
                     checksumStream.Write(buffer, 0, bytesRead);
                     outputStream.Write(buffer, 0, bytesRead);
                 }
+
+                // data that ends early stops the loop, the checks below report it
+                if (bytesRead == 0)
+                    break;
 
                 bytesToRead -= bytesRead;
                 counter += bytesRead;
@@ -510,6 +518,15 @@ namespace Welmelio.Common.Security
             if (progress != null)
                 progress((float)counter / (float)decryptedDataSize);
 
+        }
+
+        // reads count bytes, or fewer only where the stream ends, as one Read may return less
+        private static int ReadFully(Stream stream, byte[] buffer, int count)
+        {
+            int total = 0, read;
+            while (total < count && (read = stream.Read(buffer, total, count - total)) != 0)
+                total += read;
+            return total;
         }
 
     }
