@@ -11,6 +11,7 @@ using Welmelio.Common.IO;
 using Welmelio.Common.LogSystem;
 using Welmelio.Common.Settings;
 using Welmelio.Common.Security;
+using Welmelio.Native.Security;
 
 namespace Welmelio.Common.PluginSystem
 {
@@ -174,14 +175,14 @@ namespace Welmelio.Common.PluginSystem
         /// <summary>
         /// Verify trust of certificate for codesigning
         /// </summary>
-        /// <param name="path">The path of the file for trust verification of certificate serial number.</param>
-        /// <returns>True if the certificate serial number is considered as trusted</returns>
+        /// <param name="path">The path of the file for trust verification of its signature and certificate serial number.</param>
+        /// <returns>True if the certificate serial number is considered as trusted and the file's signature is valid and trusted (Authenticode)</returns>
         private bool VerifyPluginCertificateID(string path)
         {
             string serialNumber = GetFileCertificateID(path);
 
-            // Verify serial number
-            if (serialNumber.Equals("0B:6F:A9:66:2A:20:61:17:F1:40:D0:F5:DA:4F:65:A9", StringComparison.CurrentCultureIgnoreCase))
+            // Verify serial number, and that the signature matches the file and chains to a trusted root
+            if (serialNumber.Equals("0B:6F:A9:66:2A:20:61:17:F1:40:D0:F5:DA:4F:65:A9", StringComparison.CurrentCultureIgnoreCase) && NtCodeTrust.IsFileTrusted(path))
             {
                 return true;
             }
