@@ -66,8 +66,13 @@ namespace Common.Tests
                     restartWrapper.GetEvent("GoAhead").AddEventHandler(wrapper, new EventHandler((s, e) => goAhead++));
                     Assert.InRange(BusySeconds(() => { File.WriteAllText(ipc, "Update available"); Thread.Sleep(2000); }), 0, 0.8);
                     Assert.InRange(BusySeconds(() => { File.WriteAllText(ipc, ""); Thread.Sleep(2000); }), 0, 0.8);
-                    File.WriteAllText(ipc, "Go ahead");
-                    Assert.True(SpinWait.SpinUntil(() => goAhead > 0, 10000));
+                    // "Go ahead" is written again until it is seen, as the updater writes it.
+                    for (int i = 0; i < 10 && goAhead == 0; i++)
+                    {
+                        File.WriteAllText(ipc, "Go ahead");
+                        SpinWait.SpinUntil(() => goAhead > 0, 1000);
+                    }
+                    Assert.True(goAhead > 0);
                 }
                 finally
                 {
