@@ -33,7 +33,9 @@ namespace Common.Tests
             {
                 Log.Instance.WriteLine(LogLevel.Exceptions, "ingen mapp");
                 Assert.True(OtherThreadLogs(() => Log.Instance.WriteLine(LogLevel.Critical, line)));
-                Assert.Contains(line, Log.Instance.GetMessages());
+                // Log.txt itself: a long entry another thread logs after it can push it out of the tail GetMessages gives.
+                using (StreamReader log = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    Assert.Contains(line, log.ReadToEnd());
 
                 // A folder where Log.txt should be: clearing it fails.
                 File.Move(logFile, kept);

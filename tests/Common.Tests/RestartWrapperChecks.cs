@@ -37,6 +37,15 @@ namespace Common.Tests
             return free;
         }
 
+        /// <summary>Writes the file as the programs do, holding the lock.</summary>
+        static void Write(string ipc, string text)
+        {
+            Mutex mutex = new Mutex(false, LockName);
+            mutex.WaitOne();
+            try { File.WriteAllText(ipc, text); }
+            finally { mutex.ReleaseMutex(); }
+        }
+
         static double BusySeconds(Action action)
         {
             TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
@@ -64,12 +73,12 @@ namespace Common.Tests
                     // that failed, leave the watcher idle until the next message.
                     int goAhead = 0;
                     restartWrapper.GetEvent("GoAhead").AddEventHandler(wrapper, new EventHandler((s, e) => goAhead++));
-                    Assert.InRange(BusySeconds(() => { File.WriteAllText(ipc, "Update available"); Thread.Sleep(2000); }), 0, 0.8);
-                    Assert.InRange(BusySeconds(() => { File.WriteAllText(ipc, ""); Thread.Sleep(2000); }), 0, 0.8);
+                    Assert.InRange(BusySeconds(() => { Write(ipc, "Update available"); Thread.Sleep(2000); }), 0, 0.8);
+                    Assert.InRange(BusySeconds(() => { Write(ipc, ""); Thread.Sleep(2000); }), 0, 0.8);
                     // "Go ahead" is written again until it is seen, as the updater writes it.
                     for (int i = 0; i < 10 && goAhead == 0; i++)
                     {
-                        File.WriteAllText(ipc, "Go ahead");
+                        Write(ipc, "Go ahead");
                         SpinWait.SpinUntil(() => goAhead > 0, 1000);
                     }
                     Assert.True(goAhead > 0);
