@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the vendor's backup server, which cannot be had here (see README, "stubs").
-# It speaks what Communicator (001) sends: HTTPS POST, multipart/form-data, XML replies
+# It speaks what Communicator (Welmelio.Common) sends: HTTPS POST, multipart/form-data, XML replies
 # <response><result type="ok|error|challange">...</result></response>, files as
 # application/octet-stream.
 #

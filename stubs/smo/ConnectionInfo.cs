@@ -1,7 +1,7 @@
 // STAND-IN for ServerConnection of SQL Server Management Objects (SMO, Microsoft.SqlServer.ConnectionInfo),
-// compiled into 008's MSSQLExpressPlugin.dll. The NuGet package Microsoft.SqlServer.SqlManagementObjects
+// compiled into MSSQLExpressPlugin.dll. The NuGet package Microsoft.SqlServer.SqlManagementObjects
 // builds but does not work under Mono (its ServerConnection calls Windows-only kernel32 entry points and
-// its server enumeration is not implemented there), so only the members 008 calls are written here.
+// its server enumeration is not implemented there), so only the members the SQL plug-in calls are written here.
 using System.Data.SqlClient;
 
 namespace Microsoft.SqlServer.Management.Common

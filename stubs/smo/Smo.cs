@@ -1,5 +1,5 @@
-// STAND-IN for the members of SQL Server Management Objects (SMO, Microsoft.SqlServer.Smo) that 008
-// calls, compiled into 008's MSSQLExpressPlugin.dll; see ConnectionInfo.cs beside it for why the NuGet
+// STAND-IN for the members of SQL Server Management Objects (SMO, Microsoft.SqlServer.Smo) that the
+// SQL plug-in calls, compiled into MSSQLExpressPlugin.dll; see ConnectionInfo.cs beside it for why the NuGet
 // package is not used. EnumAvailableSqlServers asks the SQL Browser service (SSRP, UDP 1434) as the
 // real one does; Transfer scripts a table's CREATE TABLE from INFORMATION_SCHEMA.COLUMNS.
 using System;

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for Microsoft SQL Server (and its SQL Browser), which cannot run here. It speaks TDS 7.4
 # on 127.0.0.1 without encryption, enough for Mono's System.Data.SqlClient, and answers the
-# statements 008's MSSQLConnector sends: SQL sign-in (a wrong password gets error 18456),
+# statements MSSQLExpressPlugin's MSSQLConnector sends: SQL sign-in (a wrong password gets error 18456),
 # sys.sysdatabases, INFORMATION_SCHEMA.TABLES/VIEWS/ROUTINES (definitions cut at 4000 characters, as
 # there), sys.sql_modules with OBJECT_ID(name) (whole definitions), sys.database_files (int arithmetic
 # overflows as on the real server, CAST(... AS bigint) widens it),

@@ -1,5 +1,5 @@
 // Stand-in for the Win32 call NtCodeTrust imports (wintrust WinVerifyTrust), compiled in place of
-// 009's NtCodeTrustImports.Windows.cs when not building on Windows. Mono.Security's Authenticode
+// Welmelio.Native's NtCodeTrustImports.Windows.cs when not building on Windows. Mono.Security's Authenticode
 // reader verifies the file: the signature must match the file's content and the signing certificate
 // chain to a root in Mono's trusted store (~/.config/.mono/certs/Trust for the user); else it fails
 // with TRUST_E_SUBJECT_NOT_TRUSTED. The close call has nothing to release.

@@ -1,7 +1,7 @@
 // Stand-in for the Win32 file calls that Welmelio.Native imports (kernel32 CreateFileW,
 // Get/SetFileAttributes(Ex)W, SetFileTime, DeleteFileW, MoveFileExW, CreateDirectoryW,
 // FindFirstFileW/FindNextFileW/FindClose, GetVolumePathNameW, DeviceIoControl, CloseHandle,
-// GetLastError; msvcrt malloc/free), compiled in place of 009's NtFileSystemImports.Windows.cs when
+// GetLastError; msvcrt malloc/free), compiled in place of Welmelio.Native's NtFileSystemImports.Windows.cs when
 // not building on Windows. The calls do the real work on the local (Linux) file system: the \\?\
 // prefix is dropped and backslashes are taken as separators, as Win32 does. A file handle is one that
 // Mono's FileStream accepts (Mono refuses a raw descriptor opened elsewhere): the file is opened by a

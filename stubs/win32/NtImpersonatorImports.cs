@@ -1,5 +1,5 @@
 // Stand-in for the Win32 calls NtImpersonator imports (advapi32 LogonUserW, DuplicateToken; kernel32
-// CloseHandle), compiled in place of 009's NtImpersonatorImports.Windows.cs when not building on
+// CloseHandle), compiled in place of Welmelio.Native's NtImpersonatorImports.Windows.cs when not building on
 // Windows. There is no Windows logon here: every logon succeeds and gives the token of the account
 // the process runs as, so impersonating it changes nothing.
 using System;

@@ -1,6 +1,6 @@
 // Stand-in for the Win32 calls NtPrivileges imports (kernel32 GetCurrentProcess, CloseHandle;
 // advapi32 OpenProcessToken, LookupPrivilegeValueW, AdjustTokenPrivileges; msvcrt malloc/free),
-// compiled in place of 009's NtPrivilegesImports.Windows.cs when not building on Windows. Linux has
+// compiled in place of Welmelio.Native's NtPrivilegesImports.Windows.cs when not building on Windows. Linux has
 // no token privileges: the process token is a table of the two privileges' states, which the calls
 // read and change, and they succeed.
 using System;

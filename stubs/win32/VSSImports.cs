@@ -1,5 +1,5 @@
 // Stand-in for the Volume Shadow Copy service that VSSHandler reaches through vssapi
-// (CreateVssBackupComponents and the IVssBackupComponents calls), compiled in place of 009's
+// (CreateVssBackupComponents and the IVssBackupComponents calls), compiled in place of Welmelio.Native's
 // VSSHandlerImports.Windows.cs when not building on Windows. There is no shadow copy here: the
 // "snapshot" of a volume is the volume itself, so its device is the volume's own path. No writers
 // are registered. The calls keep the order VSS demands and fail as VSS would when it is broken.

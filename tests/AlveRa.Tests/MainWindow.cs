@@ -11,7 +11,7 @@ using Xunit;
 namespace AlveRa.Tests
 {
 	/// <summary>
-	/// 005's main window as WelmelioGUI shows it: shown, it loads the plug-ins, puts their items
+	/// The main window as WelmelioGUI shows it: shown, it loads the plug-ins, puts their items
 	/// under "Lägg till" and gives them itself as IMainUI. Its message boxes are answered Yes and
 	/// kept in Messages ("caption: text", the text from Mono's message box form); the plug-in's
 	/// add-folder dialog gets Path typed in and OK.
