@@ -493,8 +493,8 @@ namespace SolleNix
 
 	    private void SetFilePermissions()
 	    {
-            bool everyoneSet = false;
             bool adminSet = false;
+            bool everyoneSet = false;
             SecurityIdentifier adminIdent = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             SecurityIdentifier everyoneIdent = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
@@ -508,7 +508,7 @@ namespace SolleNix
                     adminRule = rule;
                     if ((rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
                     {
-                        everyoneSet = true;
+                        adminSet = true;
                     }
                 }
                 else if (rule.IdentityReference == everyoneIdent)
@@ -516,12 +516,12 @@ namespace SolleNix
                     everyoneRule = rule;
                     if ((rule.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
                     {
-                        adminSet = true;
+                        everyoneSet = true;
                     }
                 }
             }
             bool changed = false;
-            if (!everyoneSet)
+            if (!adminSet)
             {
                 if (adminRule == null)
                 {
@@ -534,7 +534,7 @@ namespace SolleNix
                 }
                 changed = true;
             }
-            if (!adminSet)
+            if (!everyoneSet)
             {
                 if (everyoneRule == null)
                 {
