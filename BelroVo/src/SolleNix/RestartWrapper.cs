@@ -130,8 +130,8 @@ namespace SolleNix
 	    {
             bool createdNew;
             var mutexSec = new MutexSecurity();
-            var mutex = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
-            mutexSec.AddAccessRule(mutex);
+            var rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow);
+            mutexSec.AddAccessRule(rule);
             fileMutex = new Mutex(false, @"Global\0E2DC123-FEB2-4455-807F-1EC8B15AD0A8", out createdNew, mutexSec);
 
 			while (true)
@@ -290,8 +290,8 @@ namespace SolleNix
 
         public void WaitForProcessTermination(List<String> processNames)
         {
-            bool clear = true;
-            while (clear)
+            bool wait = true;
+            while (wait)
             {
                 Process[] processes = Process.GetProcesses();
                 List<string> processList = new List<string>();
@@ -335,7 +335,7 @@ namespace SolleNix
                 }
                 if (processList.Where(p => processNames.Contains(p)).Count() == 0)
                 {
-                    clear = false;
+                    wait = false;
                 }
                 else
                 {
@@ -408,14 +408,14 @@ namespace SolleNix
         {
             fileWatcher.EnableRaisingEvents = false;
             EventHandler handler = null;
-            String val;
+            String content;
             do
             {
                 if (RestartSelf == null && UpdateAvailable == null && GoAhead == null)
                 {
                     break;
                 }
-                val = "";
+                content = "";
                 try
                 {
                     try
@@ -432,7 +432,7 @@ namespace SolleNix
                         stream.Read(data, 0, data.Length);
                         stream.Close();
                         stream.Dispose();
-                        val = Encoding.ASCII.GetString(data).Trim();
+                        content = Encoding.ASCII.GetString(data).Trim();
                     }
                     catch (Exception)
                     {
@@ -447,23 +447,23 @@ namespace SolleNix
                     }
                 }
                 handler = null;
-                if (val == "Update available")
+                if (content == "Update available")
                 {
                     handler = UpdateAvailable;
                 }
-                else if (val == "Restart self")
+                else if (content == "Restart self")
                 {
                     handler = RestartSelf;
                 }
-                else if (val == "Go ahead")
+                else if (content == "Go ahead")
                 {
                     handler = GoAhead;
                 }
-                else if (val == "")
+                else if (content == "")
                 {
                     Thread.Sleep(100);
                 }
-            } while (handler == null && val == "");
+            } while (handler == null && content == "");
             if (handler != null)
             {
                 handler(this, null);
