@@ -380,66 +380,66 @@ namespace SolleNix
 
         private void SetFilePermissions()
         {
-            bool systemFull = false;
-            bool usersRead = false;
+            bool adminsFull = false;
+            bool everyoneRead = false;
 
-            SecurityIdentifier systemSID = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            SecurityIdentifier usersSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            SecurityIdentifier adminsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
             // file permissions
-            FileSystemAccessRule? systemPermissions = null;
-            FileSystemAccessRule? usersPermissions = null;
-            FileSecurity fs = File.GetAccessControl(IPC_FILE);
-            foreach (FileSystemAccessRule e in fs.GetAccessRules(true, true, typeof(SecurityIdentifier)))
+            FileSystemAccessRule? adminsRule = null;
+            FileSystemAccessRule? everyoneRule = null;
+            FileSecurity security = File.GetAccessControl(IPC_FILE);
+            foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
-                if (e.IdentityReference == systemSID)
+                if (rule.IdentityReference == adminsSid)
                 {
-                    systemPermissions = e;
-                    if ((e.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
+                    adminsRule = rule;
+                    if ((rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
                     {
-                        systemFull = true;
+                        adminsFull = true;
                     }
                 }
-                else if (e.IdentityReference == usersSID)
+                else if (rule.IdentityReference == everyoneSid)
                 {
-                    usersPermissions = e;
-                    if ((e.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
+                    everyoneRule = rule;
+                    if ((rule.FileSystemRights & ~FileSystemRights.Synchronize) == FileSystemRights.Read)
                     {
-                        usersRead = true;
+                        everyoneRead = true;
                     }
                 }
             }
 
             bool changed = false;
-            if (systemFull == false)
+            if (adminsFull == false)
             { // not all right set, so remove current (that is not enough) and put new right
-                if (systemPermissions is null)
+                if (adminsRule is null)
                 {
-                    fs.AddAccessRule(new FileSystemAccessRule(systemSID, FileSystemRights.FullControl, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(adminsSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
                 else
                 {
-                    fs.RemoveAccessRule(systemPermissions);
+                    security.RemoveAccessRule(adminsRule);
 
-                    fs.AddAccessRule(new FileSystemAccessRule(systemSID, FileSystemRights.FullControl, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(adminsSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
                 changed = true;
             }
-            if (usersRead == false)
+            if (everyoneRead == false)
             { // not all right set, so remove current (that is not enough) and put new right
-                if (usersPermissions is null)
+                if (everyoneRule is null)
                 {
-                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.Read, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(everyoneSid, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 else
                 {
-                    fs.RemoveAccessRule(usersPermissions);
+                    security.RemoveAccessRule(everyoneRule);
 
-                    fs.AddAccessRule(new FileSystemAccessRule(usersSID, FileSystemRights.Read, AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(everyoneSid, FileSystemRights.Read, AccessControlType.Allow));
                 }
                 changed = true;
             }
-            if (changed) File.SetAccessControl(IPC_FILE, fs);
+            if (changed) File.SetAccessControl(IPC_FILE, security);
         }
     }
 }
