@@ -206,7 +206,7 @@ namespace SolleNix
             while (wait)
             {
                 Process[] processes = Process.GetProcesses();
-                List<string> rProcessNames = new List<string>();
+                List<string> fileNames = new List<string>();
 
                 foreach (Process process in processes)
                 {
@@ -216,7 +216,7 @@ namespace SolleNix
 
                         if (Environment.OSVersion.Version.Major < 6) // if os is older than windows vista
                         {
-                            if (process.MainModule is not null) rProcessNames.Add(Path.GetFileName(process.MainModule.FileName));
+                            if (process.MainModule is not null) fileNames.Add(Path.GetFileName(process.MainModule.FileName));
                         }
                         else
                         {
@@ -230,7 +230,7 @@ namespace SolleNix
                                     int size = buffer.Capacity;
                                     if (QueryFullProcessImageName(hprocess, 0, buffer, out size))
                                     {
-                                        rProcessNames.Add(Path.GetFileName(buffer.ToString()));
+                                        fileNames.Add(Path.GetFileName(buffer.ToString()));
                                     }
                                 }
                                 finally
@@ -245,7 +245,7 @@ namespace SolleNix
                     }
                 }
 
-                int count = (from p in rProcessNames where processNames.Contains(p) select p).Count();
+                int count = (from p in fileNames where processNames.Contains(p) select p).Count();
                 if (count == 0)
                 {
                     wait = false;
