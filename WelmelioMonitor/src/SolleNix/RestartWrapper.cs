@@ -284,18 +284,18 @@ namespace SolleNix
                 throw new ArgumentException("Path does not exist", workingPath);
 
             // File to copy
-            string restartModel = workingPath + @"lbr_" + fileName;
-            // Batch file to launch that runs restart model and deletes it after it has launched.
-            string batchFile = restartModel + "_wrapper.bat";
+            string restarterExePath = workingPath + @"lbr_" + fileName;
+            // Batch file to launch that runs the restarter and deletes it after it has launched.
+            string batchFile = restarterExePath + "_wrapper.bat";
             // Build batch file 
             var batchBuilder = new StringBuilder();
             batchBuilder.AppendLine("@echo off");
-            batchBuilder.AppendLine("\"" + restartModel + "\" %1 %2 %3 %4 %5 %6 %7 %8");
-            batchBuilder.AppendLine("del \"" + restartModel + "\"");
+            batchBuilder.AppendLine("\"" + restarterExePath + "\" %1 %2 %3 %4 %5 %6 %7 %8");
+            batchBuilder.AppendLine("del \"" + restarterExePath + "\"");
             batchBuilder.AppendLine("del %0");
 
             // Copy file
-            File.Copy(Welmelio.Common.Settings.SettingsManager.InstallPath + "SolleNix.exe", restartModel, true);
+            File.Copy(Welmelio.Common.Settings.SettingsManager.InstallPath + "SolleNix.exe", restarterExePath, true);
             File.WriteAllText(batchFile, batchBuilder.ToString());
 
             ProcessStartInfo ps = new ProcessStartInfo();
