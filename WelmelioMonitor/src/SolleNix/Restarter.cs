@@ -57,9 +57,9 @@ namespace SolleNix
 
             if (!string.IsNullOrEmpty(ServiceName))
             {
-                ServiceController SC = new ServiceController(ServiceName);
-                SC.Start();
-                SC.Close();
+                ServiceController controller = new ServiceController(ServiceName);
+                controller.Start();
+                controller.Close();
             }
             else
             {
