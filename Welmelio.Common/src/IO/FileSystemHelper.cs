@@ -32,10 +32,10 @@ namespace Welmelio.Common.IO
                 if (length >= 2 && FileSystemHelper.IsDirectorySeparator(path[1]))
                 {
                     i = 2;
-                    int num2 = 2;
+                    int remainingSeparators = 2;
                     while (i < length)
                     {
-                        if ((path[i] == '\\' || path[i] == '/') && --num2 <= 0)
+                        if ((path[i] == '\\' || path[i] == '/') && --remainingSeparators <= 0)
                         {
                             break;
                         }
@@ -67,14 +67,14 @@ namespace Welmelio.Common.IO
         public static string GetTruePath(string path)
         {
             string volume = FileSystemHelper.GetVolume(path);
-            string[] array = path.Substring(volume.Length).Split(PathSeparatorChars);
-            for (int i = 0; i < array.Length; i++)
+            string[] pathParts = path.Substring(volume.Length).Split(PathSeparatorChars);
+            for (int i = 0; i < pathParts.Length; i++)
             {
                 if (i != 0)
                 {
                     volume += Path.DirectorySeparatorChar;
                 }
-                volume += array[i];
+                volume += pathParts[i];
                 FileSystemEntry entry = FileSystemHelper.GetEntry(volume);
                 if (entry == null)
                 {
@@ -131,10 +131,10 @@ namespace Welmelio.Common.IO
             {
                 throw new ArgumentException("Illegal characters in path", "path");
             }
-            int num = path.LastIndexOfAny(PathSeparatorChars);
-            if (num >= 0)
+            int separatorIndex = path.LastIndexOfAny(PathSeparatorChars);
+            if (separatorIndex >= 0)
             {
-                return path.Substring(num + 1);
+                return path.Substring(separatorIndex + 1);
             }
             return path;
         }
@@ -169,15 +169,15 @@ namespace Welmelio.Common.IO
                 int rootLength = FileSystemHelper.GetRootLength(path);
                 if (path.Length > rootLength)
                 {
-                    int num = path.LastIndexOfAny(new char[]
+                    int separatorIndex = path.LastIndexOfAny(new char[]
 					{
 						Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar
 					});
-                    if (num != -1)
+                    if (separatorIndex != -1)
                     {
-                        if (num > rootLength)
+                        if (separatorIndex > rootLength)
                         {
-                            return path.Substring(0, num);
+                            return path.Substring(0, separatorIndex);
                         }
                         return path.Substring(0, rootLength);
                     }
@@ -329,21 +329,21 @@ namespace Welmelio.Common.IO
         public static bool CreateDirectory(string path)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            string text;
+            string root;
             if (path.StartsWith(@"\\"))
             {
-                int num = path.Substring(2).IndexOf(Path.DirectorySeparatorChar);
-                string text2 = path.Substring(num + 2);
-                if (num < 0 || text2.Length < 0 || text2[0] != Path.DirectorySeparatorChar && text2.Length <= 1)
+                int serverNameLength = path.Substring(2).IndexOf(Path.DirectorySeparatorChar);
+                string share = path.Substring(serverNameLength + 2);
+                if (serverNameLength < 0 || share.Length < 0 || share[0] != Path.DirectorySeparatorChar && share.Length <= 1)
                 {
                     throw new IOException("Bad path name");
                 }
-                text2 = text2.Substring(1, text2.Substring(1).IndexOf(Path.DirectorySeparatorChar));
-                text = path.Substring(0, num + 2) + @"\" + text2 + @"\";
+                share = share.Substring(1, share.Substring(1).IndexOf(Path.DirectorySeparatorChar));
+                root = path.Substring(0, serverNameLength + 2) + @"\" + share + @"\";
             }
             else if (path.StartsWith("/"))
             {
-                text = "/";
+                root = "/";
             }
             else
             {
@@ -351,27 +351,27 @@ namespace Welmelio.Common.IO
                 {
                     throw new IOException("Bad path name");
                 }
-                text = path.Substring(0, 2) + @"\";
+                root = path.Substring(0, 2) + @"\";
             }
-            path = path.Substring(text.Length);
-            string[] array = path.Split(new char[]
+            path = path.Substring(root.Length);
+            string[] directories = path.Split(new char[]
 			{
 				Path.DirectorySeparatorChar
 			});
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < directories.Length; i++)
             {
-                string value = array[i];
+                string directory = directories[i];
                 if (stringBuilder.Length > 0)
                 {
                     stringBuilder.Append(Path.DirectorySeparatorChar);
                 }
-                stringBuilder.Append(value);
-                if (!Exists(text + stringBuilder.ToString()) && !NtFileSystem.CreateDirectory(text + stringBuilder.ToString()))
+                stringBuilder.Append(directory);
+                if (!Exists(root + stringBuilder.ToString()) && !NtFileSystem.CreateDirectory(root + stringBuilder.ToString()))
                 {
                     return false;
                 }
             }
-            return Exists(text + path);
+            return Exists(root + path);
         }
     }
 }
