@@ -148,13 +148,13 @@ namespace Welmelio.Common.LogSystem
         /// </summary>
         void SetFilePermissions()
         {
-            bool foundEssName = false;
+            bool foundAdministratorName = false;
             bool foundWorldName = false;
 
-            SecurityIdentifier logIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            SecurityIdentifier administratorIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             SecurityIdentifier worldIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-            FileSystemAccessRule accessRule = null;
+            FileSystemAccessRule administratorAccessRule = null;
             FileSystemAccessRule worldAccessRule = null;
 
             // Get the security policy associated with this file...
@@ -162,12 +162,12 @@ namespace Welmelio.Common.LogSystem
 
             foreach (FileSystemAccessRule rule in fileSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
-                if (rule.IdentityReference == logIdentifier)
+                if (rule.IdentityReference == administratorIdentifier)
                 {
-                    accessRule = rule;
+                    administratorAccessRule = rule;
                     if ((rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
                     {
-                        foundEssName = true;
+                        foundAdministratorName = true;
                     }
                 }
                 else if (rule.IdentityReference == worldIdentifier)
@@ -181,16 +181,16 @@ namespace Welmelio.Common.LogSystem
             }
 
             bool write = false;
-            if (foundEssName == false)
+            if (foundAdministratorName == false)
             {
-                if (accessRule == null)
+                if (administratorAccessRule == null)
                 {
-                    fileSecurity.AddAccessRule(new FileSystemAccessRule(logIdentifier, FileSystemRights.FullControl, AccessControlType.Allow));
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(administratorIdentifier, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
                 else
                 {
-                    fileSecurity.RemoveAccessRule(accessRule);
-                    fileSecurity.AddAccessRule(new FileSystemAccessRule(logIdentifier, FileSystemRights.FullControl, AccessControlType.Allow));
+                    fileSecurity.RemoveAccessRule(administratorAccessRule);
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(administratorIdentifier, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
 
                 write = true;
@@ -224,13 +224,13 @@ namespace Welmelio.Common.LogSystem
         /// </summary>
         void SetDirectoryPermissions()
         {
-            bool foundEssName = false;
+            bool foundAdministratorName = false;
             bool foundWorldName = false;
 
-            SecurityIdentifier logIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            SecurityIdentifier administratorIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             SecurityIdentifier worldIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-            FileSystemAccessRule accessRule = null;
+            FileSystemAccessRule administratorAccessRule = null;
             FileSystemAccessRule worldAccessRule = null;
 
             // Get the security policy associated with this file...
@@ -238,12 +238,12 @@ namespace Welmelio.Common.LogSystem
 
             foreach (FileSystemAccessRule rule in dirSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
-                if (rule.IdentityReference == logIdentifier)
+                if (rule.IdentityReference == administratorIdentifier)
                 {
-                    accessRule = rule;
+                    administratorAccessRule = rule;
                     if ((rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
                     {
-                        foundEssName = true;
+                        foundAdministratorName = true;
                     }
                 }
                 else if (rule.IdentityReference == worldIdentifier)
@@ -257,13 +257,13 @@ namespace Welmelio.Common.LogSystem
             }
 
             bool write = false;
-            if (foundEssName == false)
+            if (foundAdministratorName == false)
             {
-                if (accessRule == null)
+                if (administratorAccessRule == null)
                 {
                     dirSecurity.AddAccessRule(
                         new FileSystemAccessRule(
-                            logIdentifier,
+                            administratorIdentifier,
                             FileSystemRights.FullControl,
                             InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                             PropagationFlags.None,
@@ -271,10 +271,10 @@ namespace Welmelio.Common.LogSystem
                 }
                 else
                 {
-                    dirSecurity.RemoveAccessRule(accessRule);
+                    dirSecurity.RemoveAccessRule(administratorAccessRule);
                     dirSecurity.AddAccessRule(
                         new FileSystemAccessRule(
-                            logIdentifier,
+                            administratorIdentifier,
                             FileSystemRights.FullControl,
                             InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                             PropagationFlags.None,
@@ -418,7 +418,7 @@ namespace Welmelio.Common.LogSystem
         public string GetMessages()
         {
             DateTime currentDataTime;
-            string text = string.Empty;
+            string recentText = string.Empty;
             string tailText = string.Empty;
             lock(syncObj)
             {
@@ -465,7 +465,7 @@ namespace Welmelio.Common.LogSystem
                     instream.ReadLine();
 
                     //Read the lines in the file (string)
-                    text = instream.ReadToEnd();
+                    recentText = instream.ReadToEnd();
 
                     // Cleanup and close the streams
                     instream.Close();
@@ -483,10 +483,10 @@ namespace Welmelio.Common.LogSystem
             UnlockFile();
             }
 
-            if (text != string.Empty)
+            if (recentText != string.Empty)
             {
                 //Separate the lines, removing the delimeter
-                string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                string[] lines = recentText.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
                 //Go through the lines and add each, provided it has not
                 //been added already (we shouldn't get doubles but we don't want
