@@ -198,13 +198,13 @@ namespace Welmelio.Common.LogSystem {
                     lock (syncObj) {
                         LockFile();
                         try {
-                            string exepath = Settings.SettingsManager.LogPath + level + "_Logs";
+                            string levelDir = Settings.SettingsManager.LogPath + level + "_Logs";
 
-                            if (!Directory.Exists(exepath)) {
-                                Directory.CreateDirectory(exepath);
+                            if (!Directory.Exists(levelDir)) {
+                                Directory.CreateDirectory(levelDir);
                             }
 
-                            String logFile = @exepath + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
+                            String logFile = levelDir + "\\" + level + "_" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
 
                             if (!File.Exists(logFile)) {
                                 FileInfo fi = new FileInfo(logFile);
