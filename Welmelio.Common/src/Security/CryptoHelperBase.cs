@@ -179,7 +179,7 @@ namespace Welmelio.Common.Security
 				compressStream.Close();
 				compressStream.Dispose();
 				// Write a small padding (otherwise we would lose the last bits of the above stream)
-				cryptoStream.Write(buffer, 0, 4096);
+				cryptoStream.Write(buffer, 0, BUFFER_SIZE);
 			}
 
 			cryptoStream.Flush();
@@ -283,16 +283,16 @@ namespace Welmelio.Common.Security
 
 		protected static void DecryptData(byte[] password, Stream inputStream, Stream outputStream, DecryptionProgress progress)
 		{
-			byte[] file = new byte[8];
+			byte[] prefix = new byte[8];
 			byte[] salt = new byte[16];
 			byte[] IV = new byte[16];
 			byte[] integrityHash = new byte[16];
 
-			inputStream.Read(file, 0, file.Length);
-			CryptoVersion version = (CryptoVersion)BitConverter.ToUInt64(file, 0);
+			inputStream.Read(prefix, 0, prefix.Length);
+			CryptoVersion version = (CryptoVersion)BitConverter.ToUInt64(prefix, 0);
 
-			inputStream.Read(IV, 0, 16);
-			inputStream.Read(salt, 0, 16); 
+			inputStream.Read(salt, 0, 16);
+			inputStream.Read(IV, 0, 16); 
 
 
 			HashAlgorithm hashAlgorithm = null;
@@ -309,12 +309,12 @@ namespace Welmelio.Common.Security
 
 			if (version == CryptoVersion.Version3)
 			{
-				byte[] l = new byte[8];
-				inputStream.Read(l, 0, l.Length);
-				inputLength = BitConverter.ToInt64(l, 0);
+				byte[] lengthBytes = new byte[8];
+				inputStream.Read(lengthBytes, 0, lengthBytes.Length);
+				inputLength = BitConverter.ToInt64(lengthBytes, 0);
 			}
 
-			SymmetricAlgorithm algorithm = CreateRijndael(password, IV, salt);
+			SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
 
 			CryptoStream cryptoStream = new CryptoStream(inputStream, algorithm.CreateDecryptor(), CryptoStreamMode.Read);
 
@@ -372,7 +372,7 @@ namespace Welmelio.Common.Security
 				totalRead += read;
 
                 if (progress != null)
-                    progress.Invoke((float)totalRead / (float)origLength);
+                    progress.Invoke((float)totalRead / origLength);
 
 			}
 
@@ -396,7 +396,7 @@ namespace Welmelio.Common.Security
 
             // Make sure progress is completed
             if (progress != null)
-                progress.Invoke((float)totalRead / (float)origLength);
+                progress.Invoke((float)totalRead / origLength);
 		}
 
         protected static void DecryptDataBlockwise(byte[] password, Stream inputStream, Stream outputStream)
@@ -406,26 +406,26 @@ namespace Welmelio.Common.Security
 
         protected static void DecryptDataBlockwise(byte[] password, Stream inputStream, Stream outputStream, DecryptionProgress progress)
         {
-            byte[] file = new byte[8];
+            byte[] prefix = new byte[8];
             byte[] salt = new byte[16];
             byte[] IV = new byte[16];
             byte[] integrityHash = new byte[16];
 
             long inputLength = 0;
 
-            inputStream.Read(file, 0, file.Length);
-            CryptoVersion version = (CryptoVersion)BitConverter.ToUInt64(file, 0);
+            inputStream.Read(prefix, 0, prefix.Length);
+            CryptoVersion version = (CryptoVersion)BitConverter.ToUInt64(prefix, 0);
 
-            inputStream.Read(IV, 0, 16);
             inputStream.Read(salt, 0, 16);
+            inputStream.Read(IV, 0, 16);
 
             inputStream.Read(integrityHash, 0, integrityHash.Length);
 
-            byte[] IOBuffer = new byte[8];
-            inputStream.Read(IOBuffer, 0, IOBuffer.Length);
-            inputLength = BitConverter.ToInt64(IOBuffer, 0);
+            byte[] lengthBytes = new byte[8];
+            inputStream.Read(lengthBytes, 0, lengthBytes.Length);
+            inputLength = BitConverter.ToInt64(lengthBytes, 0);
 
-            SymmetricAlgorithm algorithm = CreateRijndael(password, IV, salt);
+            SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
 
             HashAlgorithm hashAlgorithm = MD5.Create();
             CryptoStream hashStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write);
@@ -489,7 +489,7 @@ namespace Welmelio.Common.Security
                 totalRead += read;
 
                 if (progress != null)
-                    progress.Invoke((float)totalRead / (float)inputLength);
+                    progress.Invoke((float)totalRead / inputLength);
             }
 
             outputStream.Flush();
@@ -507,7 +507,7 @@ namespace Welmelio.Common.Security
                 throw new IOException("Data sizes don't match, " + totalRead.ToString() + " != " + inputLength.ToString());
 
             if (progress != null)
-                progress.Invoke((float)totalRead / (float)inputLength);
+                progress.Invoke((float)totalRead / inputLength);
         }
 
         /// <summary>
