@@ -115,8 +115,8 @@ namespace Welmelio.Common.Security
 
             // write unencrypted header
             outputStream.Write(magic, 0, magic.Length);
-            outputStream.Write(IV, 0, IV.Length);
             outputStream.Write(salt, 0, salt.Length);
+            outputStream.Write(IV, 0, IV.Length);
             outputStream.Write(hashBytes, 0, hashBytes.Length);
 
             // if we are in version 3 our data is compressed
@@ -125,7 +125,7 @@ namespace Welmelio.Common.Security
                 outputStream.Write(BitConverter.GetBytes(inputStream.Length), 0, 8);
 
             // prepare the encryption
-            SymmetricAlgorithm sa = CreateRijndael(password, IV, salt);
+            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
 
             // create the hash
             HashAlgorithm ha = MD5.Create();
@@ -208,8 +208,8 @@ namespace Welmelio.Common.Security
 
             // write unencrypted header
             outputStream.Write(magic, 0, magic.Length);
-            outputStream.Write(IV, 0, IV.Length);
             outputStream.Write(salt, 0, salt.Length);
+            outputStream.Write(IV, 0, IV.Length);
             outputStream.Write(hashBytes, 0, hashBytes.Length);
 
             // write unencrypted data size
@@ -217,7 +217,7 @@ namespace Welmelio.Common.Security
             outputStream.Write(BitConverter.GetBytes(inputStream.Length), 0, 8);
 
             // prepare the encryption
-            SymmetricAlgorithm sa = CreateRijndael(password, IV, salt);
+            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
 
             // create the hash
             HashAlgorithm ha = MD5.Create();
@@ -300,8 +300,8 @@ namespace Welmelio.Common.Security
             inputStream.Read(magic, 0, magic.Length);
             CryptoVersion fileVersion = (CryptoVersion)BitConverter.ToUInt64(magic, 0);
 
-            inputStream.Read(IV, 0, 16);
             inputStream.Read(salt, 0, 16);
+            inputStream.Read(IV, 0, 16);
 
             HashAlgorithm ha = null;
             CryptoStream checksumStream = null;
@@ -328,7 +328,7 @@ namespace Welmelio.Common.Security
             }
 
             // chain our stream
-            SymmetricAlgorithm sa = CreateRijndael(password, IV, salt);
+            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
             CryptoStream cryptoStream = new CryptoStream(inputStream, sa.CreateDecryptor(), CryptoStreamMode.Read);
             Stream inputPipe = cryptoStream;
 
@@ -385,7 +385,7 @@ namespace Welmelio.Common.Security
                 counter += bytesRead;
 
                 if (progress != null)
-                    progress((float)counter / (float)decryptedDataSize);
+                    progress((float)counter / decryptedDataSize);
             }
 
             outputStream.Flush();
@@ -407,7 +407,7 @@ namespace Welmelio.Common.Security
                 throw new IOException("Data sizes don't match, " + counter + " != " + decryptedDataSize);
 
             if (progress != null)
-                progress((float)counter / (float)decryptedDataSize);
+                progress((float)counter / decryptedDataSize);
         }
 
         protected static void DecryptDataBlockwise(byte[] password, Stream inputStream, Stream outputStream)
@@ -425,10 +425,10 @@ namespace Welmelio.Common.Security
             long decryptedDataSize = 0;
 
             inputStream.Read(magic, 0, magic.Length);
-            UInt64 m = BitConverter.ToUInt64(magic, 0);
+            UInt64 fileVersion = BitConverter.ToUInt64(magic, 0);
 
-            inputStream.Read(IV, 0, 16);
             inputStream.Read(salt, 0, 16);
+            inputStream.Read(IV, 0, 16);
             inputStream.Read(checksum, 0, checksum.Length);
 
             byte[] dataSize = new byte[8];
@@ -436,7 +436,7 @@ namespace Welmelio.Common.Security
             decryptedDataSize = BitConverter.ToInt64(dataSize, 0);
 
             // chain our stream
-            SymmetricAlgorithm sa = CreateRijndael(password, IV, salt);
+            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
 
             // create the hash
             HashAlgorithm ha = MD5.Create();
@@ -498,7 +498,7 @@ namespace Welmelio.Common.Security
                 counter += bytesRead;
 
                 if (progress != null)
-                    progress((float)counter / (float)decryptedDataSize);
+                    progress((float)counter / decryptedDataSize);
             }
 
             outputStream.Flush();
@@ -516,7 +516,7 @@ namespace Welmelio.Common.Security
                 throw new IOException("Data sizes don't match, " + counter + " != " + decryptedDataSize);
 
             if (progress != null)
-                progress((float)counter / (float)decryptedDataSize);
+                progress((float)counter / decryptedDataSize);
 
         }
 
