@@ -38,13 +38,13 @@ namespace Welmelio.Common.Security
 
         private static SymmetricAlgorithm CreateRijndael(byte[] password, byte[] salt, byte[] IV)
         {
-            Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, salt, 100);
-            SymmetricAlgorithm sa = Rijndael.Create();
-            sa.KeySize = 256;
-            sa.Key = key.GetBytes(sa.KeySize / 8);
-            sa.Padding = PaddingMode.Zeros;
-            sa.IV = IV;
-            return sa;
+            Rfc2898DeriveBytes keyGenerator = new Rfc2898DeriveBytes(password, salt, 100);
+            SymmetricAlgorithm algorithm = Rijndael.Create();
+            algorithm.KeySize = 256;
+            algorithm.Key = keyGenerator.GetBytes(algorithm.KeySize / 8);
+            algorithm.Padding = PaddingMode.Zeros;
+            algorithm.IV = IV;
+            return algorithm;
         }
 
         public static Boolean IsEncryptedData(Stream inputStream)
@@ -125,14 +125,14 @@ namespace Welmelio.Common.Security
                 outputStream.Write(BitConverter.GetBytes(inputStream.Length), 0, 8);
 
             // prepare the encryption
-            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
+            SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
 
             // create the hash
-            HashAlgorithm ha = MD5.Create();
-            CryptoStream hashStream = new CryptoStream(Stream.Null, ha, CryptoStreamMode.Write);
+            HashAlgorithm hashAlgorithm = MD5.Create();
+            CryptoStream hashStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write);
 
             // chain our encryption stream to our actual data stream
-            CryptoStream encryptedStream = new CryptoStream(outputStream, sa.CreateEncryptor(), CryptoStreamMode.Write);
+            CryptoStream encryptedStream = new CryptoStream(outputStream, algorithm.CreateEncryptor(), CryptoStreamMode.Write);
 
             // and chain a compression stream if necessary
             GZipStream gzipStream = null;
@@ -171,7 +171,7 @@ namespace Welmelio.Common.Security
             hashStream.Close();
 
             // and write the hash
-            hashBytes = ha.Hash;
+            hashBytes = hashAlgorithm.Hash;
 
             if (cryptoVersion == CryptoVersion.Version3)
             {
@@ -217,14 +217,14 @@ namespace Welmelio.Common.Security
             outputStream.Write(BitConverter.GetBytes(inputStream.Length), 0, 8);
 
             // prepare the encryption
-            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
+            SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
 
             // create the hash
-            HashAlgorithm ha = MD5.Create();
-            CryptoStream hashStream = new CryptoStream(Stream.Null, ha, CryptoStreamMode.Write);
+            HashAlgorithm hashAlgorithm = MD5.Create();
+            CryptoStream hashStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write);
 
             // chain our encryption stream to our actual data stream
-            CryptoStream encryptedStream = new CryptoStream(outputStream, sa.CreateEncryptor(), CryptoStreamMode.Write);
+            CryptoStream encryptedStream = new CryptoStream(outputStream, algorithm.CreateEncryptor(), CryptoStreamMode.Write);
 
             // and now write the data, also hash and compress it
             byte[] origData = new byte[BLOCK_SIZE];
@@ -266,7 +266,7 @@ namespace Welmelio.Common.Security
             hashStream.Close();
 
             // and write the hash
-            hashBytes = ha.Hash;
+            hashBytes = hashAlgorithm.Hash;
 
             // flush remaining blocks
             encryptedStream.Flush();
@@ -303,15 +303,15 @@ namespace Welmelio.Common.Security
             inputStream.Read(salt, 0, 16);
             inputStream.Read(IV, 0, 16);
 
-            HashAlgorithm ha = null;
+            HashAlgorithm hashAlgorithm = null;
             CryptoStream checksumStream = null;
 
             if (fileVersion == CryptoVersion.Version2 ||
                 fileVersion == CryptoVersion.Version3)
             {
                 // create the hash
-                ha = MD5.Create();
-                checksumStream = new CryptoStream(Stream.Null, ha, CryptoStreamMode.Write);
+                hashAlgorithm = MD5.Create();
+                checksumStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write);
 
                 inputStream.Read(checksum, 0, 16);
             }
@@ -328,8 +328,8 @@ namespace Welmelio.Common.Security
             }
 
             // chain our stream
-            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
-            CryptoStream cryptoStream = new CryptoStream(inputStream, sa.CreateDecryptor(), CryptoStreamMode.Read);
+            SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
+            CryptoStream cryptoStream = new CryptoStream(inputStream, algorithm.CreateDecryptor(), CryptoStreamMode.Read);
             Stream inputPipe = cryptoStream;
 
             if (fileVersion == CryptoVersion.Version3)
@@ -398,7 +398,7 @@ namespace Welmelio.Common.Security
 
                 for (int i = 0; i < checksum.Length; i++)
                 {
-                    if (checksum[i] != ha.Hash[i])
+                    if (checksum[i] != hashAlgorithm.Hash[i])
                         throw new IOException("Hash missmatch");
                 }
             }
@@ -436,14 +436,14 @@ namespace Welmelio.Common.Security
             decryptedDataSize = BitConverter.ToInt64(dataSize, 0);
 
             // chain our stream
-            SymmetricAlgorithm sa = CreateRijndael(password, salt, IV);
+            SymmetricAlgorithm algorithm = CreateRijndael(password, salt, IV);
 
             // create the hash
-            HashAlgorithm ha = MD5.Create();
-            CryptoStream checksumStream = new CryptoStream(Stream.Null, ha, CryptoStreamMode.Write);
+            HashAlgorithm hashAlgorithm = MD5.Create();
+            CryptoStream checksumStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write);
 
 
-            CryptoStream cryptoStream = new CryptoStream(inputStream, sa.CreateDecryptor(), CryptoStreamMode.Read);
+            CryptoStream cryptoStream = new CryptoStream(inputStream, algorithm.CreateDecryptor(), CryptoStreamMode.Read);
 
             // read it, decrypt it and write it
             byte[] buffer = new byte[BLOCK_SIZE];
@@ -508,7 +508,7 @@ namespace Welmelio.Common.Security
 
             for (int i = 0; i < checksum.Length; i++)
             {
-                if (checksum[i] != ha.Hash[i])
+                if (checksum[i] != hashAlgorithm.Hash[i])
                     throw new IOException("Hash missmatch");
             }
 
