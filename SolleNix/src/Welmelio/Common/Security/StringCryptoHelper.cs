@@ -22,43 +22,43 @@ namespace Welmelio.Common.Security
 
             // here we extract the modulus (N) and the exponent (for RSA we only need those 2 parts) from the x509 key
             BinaryReader br = new BinaryReader(new MemoryStream(PublicKeyInfo));
-            ushort wtf = 0;
+            ushort twobytes = 0;
             try
             {
-                wtf = br.ReadUInt16();
-                if (wtf == 0x8130)		// data read as little endian order (actual data order for Sequence is 30 81)
+                twobytes = br.ReadUInt16();
+                if (twobytes == 0x8130)		// data read as little endian order (actual data order for Sequence is 30 81)
                     br.ReadByte();	// advance 1 byte
-                else if (wtf == 0x8230)
+                else if (twobytes == 0x8230)
                     br.ReadInt16();	// advance 2 bytes
                 else
                     return null;
 
-                wtf = br.ReadUInt16();
+                twobytes = br.ReadUInt16();
                 byte lowbyte = 0x00;
                 byte highbyte = 0x00;
 
-                if (wtf == 0x8102)		// data read as little endian order (actual data order for Integer is 02 81)
+                if (twobytes == 0x8102)		// data read as little endian order (actual data order for Integer is 02 81)
                     lowbyte = br.ReadByte();	// read next bytes which is bytes in modulus
-                else if (wtf == 0x8202) {
+                else if (twobytes == 0x8202) {
                     highbyte = br.ReadByte();
                     lowbyte = br.ReadByte();
                 }
                 else
                     return null;
-                int MODULUSsize = BitConverter.ToInt32(new byte[] { lowbyte, highbyte, 0x00, 0x00 }, 0);
+                int modulusSize = BitConverter.ToInt32(new byte[] { lowbyte, highbyte, 0x00, 0x00 }, 0);
 
                 // for some reason bit gets set (probably sign bit) so we shift it away
                 if (br.PeekChar() == 0x00) {
                     br.ReadByte();    //skip this null byte
-                    MODULUSsize--;
+                    modulusSize--;
                 }
                 
-                Modulus = br.ReadBytes(MODULUSsize);
+                Modulus = br.ReadBytes(modulusSize);
 
                 if (br.ReadByte() != 0x02)			// expect integer
                     return null;
-                int Exponentsize = br.ReadByte();	// should only need one byte for actual exponent data (for all useful values)
-                Exponent = br.ReadBytes(Exponentsize);
+                int exponentSize = br.ReadByte();	// should only need one byte for actual exponent data (for all useful values)
+                Exponent = br.ReadBytes(exponentSize);
                 
                 if (br.PeekChar() != -1)
                     return null;
