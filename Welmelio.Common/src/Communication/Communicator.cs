@@ -206,8 +206,8 @@ namespace Welmelio.Common.Communication
 			// be written before the stream is rewound and its length is taken.
 			StringBuilder sb = new StringBuilder();
 			sb.Append("--" + boundary + "--\r\n");
-			byte[] tmp = Encoding.ASCII.GetBytes(sb.ToString());
-			reqData.Write(tmp, 0, tmp.Length);
+			byte[] closing = Encoding.ASCII.GetBytes(sb.ToString());
+			reqData.Write(closing, 0, closing.Length);
 			// Rewinding is required because the stream was just written. ContentLength is then the
 			// exact body size, which HttpWebRequest insists on before GetRequestStream.
 			reqData.Seek(0, SeekOrigin.Begin);
@@ -504,7 +504,7 @@ namespace Welmelio.Common.Communication
 				totalFileSize += bytesRead;
 				// The fraction is bytes so far divided by Content-Length, for example 524288 /
 				// 2097152 = 0.25 after two blocks of a 2 MB file.
-				if ((progressCallback != null) && (!progressCallback((float)totalFileSize / (float)responseStreamSize)))
+				if ((progressCallback != null) && (!progressCallback((float)totalFileSize / responseStreamSize)))
 				{
 					cancelled = true;
 					break;
@@ -523,7 +523,7 @@ namespace Welmelio.Common.Communication
 				// reported as 1.0.
 				if (responseStreamSize > 0)
 				{
-					progressCallback((float)totalFileSize / (float)responseStreamSize);
+					progressCallback((float)totalFileSize / responseStreamSize);
 				}
 				else
 				{
@@ -1423,9 +1423,7 @@ namespace Welmelio.Common.Communication
 				statusResult = xml["response"]["result"]["index"];
 				try
 				{
-					ulong retVal;
-					retVal = ulong.Parse(statusResult.InnerText);
-					return retVal;
+					return ulong.Parse(statusResult.InnerText);
 				}
 				catch (FormatException e)
 				{
@@ -1735,11 +1733,11 @@ namespace Welmelio.Common.Communication
 					"</filelist>");
 				// Every dated element below the root is marked with synchstate "none", which gives
 				// callers a known starting state to update during synchronisation.
-				foreach (XmlNode n1 in tmpDoc.SelectNodes("descendant::*[attribute::date]"))
+				foreach (XmlNode node in tmpDoc.SelectNodes("descendant::*[attribute::date]"))
 				{
-					if (n1.Name != "filelist")
+					if (node.Name != "filelist")
 					{
-						((XmlElement)n1).SetAttribute("synchstate", "none");
+						((XmlElement)node).SetAttribute("synchstate", "none");
 					}
 				}
 				return tmpDoc;
