@@ -39,22 +39,22 @@ namespace Welmelio.Common.IPC.MonitorInformation
                 MutexRights.FullControl,
                 AccessControlType.Allow);
 
-            MutexSecurity mSec = new MutexSecurity();
-            mSec.AddAccessRule(rule);
-            monitorMutex = new Mutex(false, @"Global\EA289F28-CA78-4d6b-ABC7-0E3DB6E40412", out mutexCreated, mSec);
+            MutexSecurity mutexSecurity = new MutexSecurity();
+            mutexSecurity.AddAccessRule(rule);
+            monitorMutex = new Mutex(false, @"Global\EA289F28-CA78-4d6b-ABC7-0E3DB6E40412", out mutexCreated, mutexSecurity);
 
             serviceController = new ServiceController("WelmelioMonitor");
         }
 
         public MonitorInformation? GetMonitorInformation()
         {
-            bool? runnning = IsServiceRunning();
-            if (!runnning.HasValue) return null;
+            bool? running = IsServiceRunning();
+            if (!running.HasValue) return null;
             MonitorInformation mInfo = new MonitorInformation();
             mInfo.description = string.Empty;
             mInfo.lastSynch = new DateTime(0);
             mInfo.serviceBusy = false;
-            mInfo.serviceRunning = runnning.Value;
+            mInfo.serviceRunning = running.Value;
 
             if (!mInfo.serviceRunning) return mInfo;
 
@@ -62,18 +62,18 @@ namespace Welmelio.Common.IPC.MonitorInformation
             {
                 if (File.Exists(SettingsManager.DataPath + "Monitor.xml"))
                 {
-                    System.Xml.XmlDocument d = new System.Xml.XmlDocument();
+                    System.Xml.XmlDocument statusDocument = new System.Xml.XmlDocument();
                     try
                     {
                         if (monitorMutex.WaitOne(5000, false))
                         {
                             try
                             {
-                                Stream s = File.Open(SettingsManager.DataPath + "Monitor.xml", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                                d.Load(s);
-                                s.Close();
-                                s.Dispose();
-                                s = null;
+                                Stream stream = File.Open(SettingsManager.DataPath + "Monitor.xml", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                                statusDocument.Load(stream);
+                                stream.Close();
+                                stream.Dispose();
+                                stream = null;
                             }
                             finally
                             {
@@ -86,14 +86,14 @@ namespace Welmelio.Common.IPC.MonitorInformation
                         // The wait acquired the mutex that its former owner left
                         monitorMutex.ReleaseMutex();
                     }
-                    System.Xml.XmlNode node = d.SelectSingleNode("descendant::status");
+                    System.Xml.XmlNode node = statusDocument.SelectSingleNode("descendant::status");
                     mInfo.serviceBusy = node != null && node.InnerText == "busy";
-                    node = d.SelectSingleNode("descendant::description");
+                    node = statusDocument.SelectSingleNode("descendant::description");
                     if (node != null)
                     {
-                        mInfo.description = node.InnerText.Replace("\r\n", " ").ToString();
+                        mInfo.description = node.InnerText.Replace("\r\n", " ");
                     }
-                    node = d.SelectSingleNode("descendant::lastSynch");
+                    node = statusDocument.SelectSingleNode("descendant::lastSynch");
                     if (node != null)
                     {
                         mInfo.lastSynch = new DateTime(Int64.Parse(node.InnerText), DateTimeKind.Utc);
