@@ -14,10 +14,10 @@ namespace Welmelio.Common.InfoSystem
 		/// <summary>
 		/// Instansierar ett informationsmeddelande baserat på en innehålls-node
 		/// </summary>
-		public FeedEntry(XmlNode n)
+		public FeedEntry(XmlNode entryNode)
 		{
-			this.updated = DateTime.Parse(n["updated"].InnerText);
-			this.node = n;
+			this.updated = DateTime.Parse(entryNode["updated"].InnerText);
+			this.node = entryNode;
 		}
 
 		/// <summary>
@@ -49,15 +49,15 @@ namespace Welmelio.Common.InfoSystem
 		{
 			get
 			{
-				string s = this.node["summary"].InnerText;
+				string summary = this.node["summary"].InnerText;
 
-				while (s.Contains("\t"))
+				while (summary.Contains("\t"))
 				{
-					int i = s.IndexOf('\t');
-					s = s.Remove(i, 1);
+					int tabIndex = summary.IndexOf('\t');
+					summary = summary.Remove(tabIndex, 1);
 				}
 
-				return s.Trim();
+				return summary.Trim();
 			}
 		}
 	}
