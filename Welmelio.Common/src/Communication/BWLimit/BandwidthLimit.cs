@@ -145,11 +145,11 @@ namespace Welmelio.Common.Communication.BWLimit
                 // The target starts at 75% of the scaled peak. Example: peak 2000, factor 0.5
                 // gives max 1000, target 750.
                 bwlimit = bwmaxlimit * 0.75;
-                string list = "Samples: [";
+                string samplesText = "Samples: [";
                 foreach (double d in samples)
-                    list += (int)(d * 1000.0) + ", ";
-                list += "]";
-                Log.Instance.WriteLine(LogLevel.Trace, list);
+                    samplesText += (int)(d * 1000.0) + ", ";
+                samplesText += "]";
+                Log.Instance.WriteLine(LogLevel.Trace, samplesText);
             }
         }
     }
