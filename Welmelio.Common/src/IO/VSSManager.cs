@@ -109,9 +109,9 @@ namespace Welmelio.Common.IO
             {
                 if (vssHandlers != null)
                 {
-                    foreach (var n in vssHandlers.Values)
+                    foreach (var handler in vssHandlers.Values)
                     {
-                        n.Close();
+                        handler.Close();
                     }
                     vssHandlers.Clear();
                 }
