@@ -79,10 +79,10 @@ namespace Welmelio.Common.InfoSystem
 
         private void AddSection(string name, byte[] value, int length)
         {
-            string sd = "--" + boundary + "\r\n";
-            sd += "Content-Disposition: form-data; name=\"" + name + "\"\r\n\r\n";
+            string header = "--" + boundary + "\r\n";
+            header += "Content-Disposition: form-data; name=\"" + name + "\"\r\n\r\n";
 
-            byte[] namebytes = Encoding.ASCII.GetBytes(sd);
+            byte[] namebytes = Encoding.ASCII.GetBytes(header);
             reqStream.Write(namebytes, 0, namebytes.Length);
 
             reqStream.Write(value, 0, length);
