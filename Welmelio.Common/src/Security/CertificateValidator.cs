@@ -63,23 +63,23 @@ namespace Welmelio.Common.Security
                 return true;
 
              
-            string[] arr = certificate.Issuer.Split(new string[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
+            string[] issuerFields = certificate.Issuer.Split(new string[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
 
             // Check that it is welmelio
             bool commonName = false, organizationName = false;
-            foreach (string s in arr)
+            foreach (string field in issuerFields)
             {
-                if (s.StartsWith("CN=") && s == "CN=Welmelio")
+                if (field.StartsWith("CN=") && field == "CN=Welmelio")
                 {
                     commonName = true;
                 }
 
-                if (s.StartsWith("CN=") && s == "CN=www.welmelio.example")
+                if (field.StartsWith("CN=") && field == "CN=www.welmelio.example")
                 {
                     commonName = true;
                 }
 
-                if (s.StartsWith("OU=") && s == "OU=Welmelio")
+                if (field.StartsWith("OU=") && field == "OU=Welmelio")
                 {
                     organizationName = true;
                 }
