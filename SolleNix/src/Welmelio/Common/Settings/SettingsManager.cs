@@ -1393,24 +1393,24 @@ namespace Welmelio.Common.Settings
                 case UpdateIntervalMethod.Weekly:
                     // Sunday (0) is mapped to 7 so it sorts after the other weekdays, Monday 1 to
                     // Saturday 6. The stored Day of dayInterval is compared against this number.
-                    int wd = (int)now.DayOfWeek;
-                    if (wd == 0) wd = 7;
+                    int weekday = (int)now.DayOfWeek;
+                    if (weekday == 0) weekday = 7;
                     // On the stored weekday, once the stored hour and minute have been reached,
                     // the branch that moves to the next week is taken.
-                    if (wd > Instance.dayInterval.Day || (wd == Instance.dayInterval.Day && now.Hour > Instance.dayInterval.Hour) || (wd == Instance.dayInterval.Day && now.Hour == Instance.dayInterval.Hour && now.Minute >= Instance.dayInterval.Minute))
+                    if (weekday > Instance.dayInterval.Day || (weekday == Instance.dayInterval.Day && now.Hour > Instance.dayInterval.Hour) || (weekday == Instance.dayInterval.Day && now.Hour == Instance.dayInterval.Hour && now.Minute >= Instance.dayInterval.Minute))
                     {
-                        // dd is how many days have passed since the stored weekday. Example: today
-                        // is Thursday (4) and the stored day is 2, so dd is 2 and the result is 5
-                        // days ahead, on the following Tuesday.
-                        int dd = wd - Instance.dayInterval.Day;
-                        now = now.AddDays(7 - dd);
+                        // daysPassed is how many days have passed since the stored weekday. Example:
+                        // today is Thursday (4) and the stored day is 2, so daysPassed is 2 and the result
+                        // is 5 days ahead, on the following Tuesday.
+                        int daysPassed = weekday - Instance.dayInterval.Day;
+                        now = now.AddDays(7 - daysPassed);
                     }
                     else
                     {
                         // When the stored weekday is still ahead in this week, only the difference
                         // is added. Example: today is Monday (1) and the stored day is 3, so the
                         // result is 2 days ahead.
-                        now = now.AddDays(Instance.dayInterval.Day - wd);
+                        now = now.AddDays(Instance.dayInterval.Day - weekday);
                     }
                     now = now.AddHours(-now.Hour);
                     now = now.AddHours(Instance.dayInterval.Hour);
@@ -1492,25 +1492,25 @@ namespace Welmelio.Common.Settings
         /// <summary>
         ///  Lägg till användare och spara inställningarna om de ej finns i listan
         /// </summary>
-        public static void AddUserIfNotExist(string p)
+        public static void AddUserIfNotExist(string accountName)
         {
-            Instance.iAddUserIfNotExist(p);
+            Instance.iAddUserIfNotExist(accountName);
         }
 
-        private void iAddUserIfNotExist(string p)
+        private void iAddUserIfNotExist(string accountName)
         {
             string user = String.Empty;
             // Only the part after the first backslash is checked for "system". Names are stored in
             // lower case, so duplicates that differ only in case are ignored.
-            string[] splitted = p.Split('\\');
+            string[] splitted = accountName.Split('\\');
             if (splitted.Length > 1)
             {
                 user = splitted[1].ToLower();
 
             }
-            if (!users.Contains(p.ToLower()) && user.Equals("system") == false)
+            if (!users.Contains(accountName.ToLower()) && user.Equals("system") == false)
             {
-                users.Add(p.ToLower());
+                users.Add(accountName.ToLower());
                 Save();
             }
         }
