@@ -328,22 +328,22 @@ namespace Welmelio.Common.LogSystem
             {
                 FileInfo logFile = new FileInfo(fileName);
 
-                StreamWriter fs = logFile.CreateText();
+                StreamWriter writer = logFile.CreateText();
 
                 // also write a line to the log about creating the file
-                fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
+                writer.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "-- ----------LOG CREATED.----------");
 
-                fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
+                writer.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
 
-                fs.Close();
+                writer.Close();
             }
             else
             {
                 try
                 {
-                    StreamWriter fs = File.AppendText(fileName);
-                    fs.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
-                    fs.Close();
+                    StreamWriter writer = File.AppendText(fileName);
+                    writer.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss:fff") + "|" + value);
+                    writer.Close();
                 }
                 catch (Exception)
                 {
