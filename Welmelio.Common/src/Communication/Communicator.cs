@@ -1724,23 +1724,23 @@ namespace Welmelio.Common.Communication
 			XmlElement statusResult = xml["response"]["result"];
 			if (statusResult.Attributes["type"].Value == "ok")
 			{
-				XmlDocument tmpDoc = new XmlDocument();
-				tmpDoc.XmlResolver = null;
+				XmlDocument fileListDoc = new XmlDocument();
+				fileListDoc.XmlResolver = null;
 				// The inner file list is wrapped in a new filelist root that carries the server's
 				// date. The document returned is free of the response envelope.
-				tmpDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><filelist date=\"" + xml["response"]["result"]["date"].InnerText + "\">" +
+				fileListDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><filelist date=\"" + xml["response"]["result"]["date"].InnerText + "\">" +
 					xml["response"]["result"]["filelist"].InnerXml +
 					"</filelist>");
 				// Every dated element below the root is marked with synchstate "none", which gives
 				// callers a known starting state to update during synchronisation.
-				foreach (XmlNode node in tmpDoc.SelectNodes("descendant::*[attribute::date]"))
+				foreach (XmlNode node in fileListDoc.SelectNodes("descendant::*[attribute::date]"))
 				{
 					if (node.Name != "filelist")
 					{
 						((XmlElement)node).SetAttribute("synchstate", "none");
 					}
 				}
-				return tmpDoc;
+				return fileListDoc;
 			}
 			else if (statusResult.Attributes["type"].Value == "error")
 			{
