@@ -69,7 +69,7 @@ namespace Welmelio.Common.Security
 
 			// Read in prefix from the start of the stream
 			inputStream.Seek(0, SeekOrigin.Begin);
-			int read = inputStream.Read(buf, 0, buf.Length);
+			inputStream.Read(buf, 0, buf.Length);
 			prefix = BitConverter.ToUInt64(buf, 0);
 
 			// Now the same for the postfix

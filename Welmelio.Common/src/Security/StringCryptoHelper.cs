@@ -78,7 +78,7 @@ namespace Welmelio.Common.Security
 				if (BinReader.ReadByte() != 0x02)			//expect an Integer for the exponent data
 					return null;
 
-				int expbytes = (int)BinReader.ReadByte();		// should only need one byte for actual exponent data (for all useful values)
+				int expbytes = BinReader.ReadByte();		// should only need one byte for actual exponent data (for all useful values)
 				exponent = BinReader.ReadBytes(expbytes);
 
 				if (BinReader.PeekChar() != -1)
