@@ -417,7 +417,7 @@ namespace Welmelio.Common.LogSystem
         /// </summary>
         public string GetMessages()
         {
-            DateTime currentDataTime;
+            DateTime lastWriteTime;
             string recentText = string.Empty;
             string tailText = string.Empty;
             lock(syncObj)
@@ -426,7 +426,7 @@ namespace Welmelio.Common.LogSystem
             //Reads the lastwrite time
             try
             {
-                currentDataTime = File.GetLastWriteTime(logFileName);
+                lastWriteTime = File.GetLastWriteTime(logFileName);
             }
             catch (Exception)
             {
@@ -436,9 +436,9 @@ namespace Welmelio.Common.LogSystem
 
             try
             {
-                if (currentDataTime != lastMessageTime)
+                if (lastWriteTime != lastMessageTime)
                 {
-                    lastMessageTime = currentDataTime;
+                    lastMessageTime = lastWriteTime;
 
                     string tempFile = SettingsManager.TempPath + "WelmelioLastLog.tmp";
                     File.Copy(logFileName, tempFile, true);

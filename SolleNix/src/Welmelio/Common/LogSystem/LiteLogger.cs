@@ -248,24 +248,24 @@ namespace Welmelio.Common.LogSystem {
         }
 
         public string GetMessages() {
-            string newStr = String.Empty;
-            string ret = String.Empty;
+            string recentText = String.Empty;
+            string tailText = String.Empty;
 
             lock (syncObj) {
                 LockFile();
 
-                DateTime getTime;
+                DateTime lastWriteTime;
 
                 try {
-                    getTime = File.GetLastWriteTime(logFileName);
+                    lastWriteTime = File.GetLastWriteTime(logFileName);
                 } catch (Exception ex) {
                     UnlockFile();
                     return String.Empty;
                 }
 
                 try {
-                    if (getTime != lastMessageTime) {
-                        lastMessageTime = getTime;
+                    if (lastWriteTime != lastMessageTime) {
+                        lastMessageTime = lastWriteTime;
 
 
                         string tempFile = Settings.SettingsManager.TempPath + "WelmelioLastLog.tmp";
@@ -278,7 +278,7 @@ namespace Welmelio.Common.LogSystem {
                             sr.BaseStream.Seek(-1024, SeekOrigin.End);
                         }
                         sr.ReadLine();
-                        newStr = sr.ReadToEnd();
+                        recentText = sr.ReadToEnd();
                         sr.Close();
                         sr.Dispose();
 
@@ -293,12 +293,12 @@ namespace Welmelio.Common.LogSystem {
                 UnlockFile();
             }
 
-            if (newStr != String.Empty) {
-                string[] lines = newStr.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            if (recentText != String.Empty) {
+                string[] lines = recentText.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string line in lines) {
                     if (!lastMessages.Contains(line)) {
-                        ret += line + Environment.NewLine;
+                        tailText += line + Environment.NewLine;
 
                         if (lastMessages.Count > 20) {
                             lastMessages.RemoveAt(0);
@@ -309,7 +309,7 @@ namespace Welmelio.Common.LogSystem {
                 }
             }
 
-            return ret;
+            return tailText;
 
         }
 
