@@ -493,12 +493,12 @@ namespace Welmelio.Common.Communication
 			bool cancelled = false;
 			// File download. It copies the body in 256 KB blocks, reports the fraction done, and
 			// stops early if the callback returns false.
-			BinaryReader sr = new BinaryReader(httpResponse.GetResponseStream());
+			BinaryReader reader = new BinaryReader(httpResponse.GetResponseStream());
 			long responseStreamSize = httpResponse.ContentLength;
 			byte[] buffer = new byte[256 * 1024];
 			long totalFileSize = 0;
 			int bytesRead = 0;
-			while ((bytesRead = sr.Read(buffer, 0, buffer.Length)) != 0)
+			while ((bytesRead = reader.Read(buffer, 0, buffer.Length)) != 0)
 			{
 				file.Write(buffer, 0, bytesRead);
 				totalFileSize += bytesRead;
@@ -532,7 +532,7 @@ namespace Welmelio.Common.Communication
 			}
 			// The response and the target file are closed here in every completed case. The caller
 			// must not use the file stream after a file reply.
-			sr.Close();
+			reader.Close();
 			httpResponse.Close();
 			file.Flush();
 			file.Close();
