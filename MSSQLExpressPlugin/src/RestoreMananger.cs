@@ -77,29 +77,29 @@ namespace MSSQLExpressPlugin
 			}
 			try
 			{
-				XmlDocument fileList = CommHelper.GetFileList(notOlderThan, new ulong?(this.dbpb.GetDefaultRoot()));
+				XmlDocument fileList = CommHelper.GetFileList(notOlderThan, this.dbpb.GetDefaultRoot());
 				// serverGUID is placed inside the XPath literal, so a value containing an
 				// apostrophe breaks the query and lands in the catch below.
 				XmlNode node = fileList["filelist"].SelectSingleNode("child::directory[@name='" + this.serverGUID + "']");
-				ulong num = ulong.Parse(node.Attributes["fileListId"].Value);
-				fileList = CommHelper.GetFileList(notOlderThan, new ulong?(num));
-				XmlNodeList xmlNodeList = fileList["filelist"].SelectNodes("child::file[contains(@name,'filemanifest')]");
-				if (xmlNodeList == null || xmlNodeList.Count < 1)
+				ulong serverDirectoryId = ulong.Parse(node.Attributes["fileListId"].Value);
+				fileList = CommHelper.GetFileList(notOlderThan, serverDirectoryId);
+				XmlNodeList fileManifests = fileList["filelist"].SelectNodes("child::file[contains(@name,'filemanifest')]");
+				if (fileManifests == null || fileManifests.Count < 1)
 				{
 					throw new FileNotFoundException("Inget filmanifest på servern.");
 				}
-				XmlNode xmlNode = xmlNodeList[0];
+				XmlNode newestManifest = fileManifests[0];
 				// Picks the manifest with the newest "date"; on equal dates the earlier node in
 				// the list is kept.
-				foreach (XmlNode xmlNode2 in xmlNodeList)
+				foreach (XmlNode manifest in fileManifests)
 				{
-					if (DateTime.Parse(xmlNode2.Attributes["date"].Value) > DateTime.Parse(xmlNode.Attributes["date"].Value))
+					if (DateTime.Parse(manifest.Attributes["date"].Value) > DateTime.Parse(newestManifest.Attributes["date"].Value))
 					{
-						xmlNode = xmlNode2;
+						newestManifest = manifest;
 					}
 				}
 				Thread.Sleep(3000);
-				this.restoreFile(num, xmlNode, fileList);
+				this.restoreFile(serverDirectoryId, newestManifest, fileList);
 			}
 			catch (Exception)
 			{
@@ -181,13 +181,13 @@ namespace MSSQLExpressPlugin
 		{
 			// neededblocks stays -1 until the manifest is parsed, so a callback before then gives
 			// a negative value.
-			this.progress.values[2] = amount / (float)this.progress.neededblocks + (float)this.progress.blocks_metadata_ok / (float)this.progress.neededblocks;
+			this.progress.values[2] = amount / this.progress.neededblocks + (float)this.progress.blocks_metadata_ok / this.progress.neededblocks;
 			this.Progressing(this, null);
 			return !this.progress.abort;
 		}
 		private bool updateProgress3(float amount)
 		{
-			this.progress.values[3] = amount / (float)this.progress.neededblocks + (float)this.progress.blocks_data_ok / (float)this.progress.neededblocks;
+			this.progress.values[3] = amount / this.progress.neededblocks + (float)this.progress.blocks_data_ok / this.progress.neededblocks;
 			this.Progressing(this, null);
 			return !this.progress.abort;
 		}
@@ -223,77 +223,77 @@ namespace MSSQLExpressPlugin
 			{
 				string tempDir = DatabasePluginBase.getTempDir("restoring");
 				CommHelper.GetFile(tempDir + "filemanifest.xml", ulong.Parse(best.Attributes["fileListId"].Value), true, new ProgressCallback(this.updateProgress0));
-				XmlDocument xmlDocument = new XmlDocument();
-				xmlDocument.Load(tempDir + "filemanifest.xml");
-				XmlNode xmlNode = xmlDocument["files"].SelectSingleNode("child::file");
-				if (xmlNode == null)
+				XmlDocument fileManifest = new XmlDocument();
+				fileManifest.Load(tempDir + "filemanifest.xml");
+				XmlNode fileNode = fileManifest["files"].SelectSingleNode("child::file");
+				if (fileNode == null)
 				{
 					return;
 				}
-				XmlNodeList xmlNodeList = xmlNode.SelectNodes("child::block");
-				int count = xmlNodeList.Count;
-				int num = 0;
+				XmlNodeList blockNodes = fileNode.SelectNodes("child::block");
+				int count = blockNodes.Count;
+				int blockNumber = 0;
 				// Progress is reported about 100 times in total, e.g. every 50th of 5000 blocks;
 				// for fewer than 100 blocks it is reported on every one.
-				int num2 = count / 100;
-				if (num2 < 1)
+				int reportInterval = count / 100;
+				if (reportInterval < 1)
 				{
-					num2 = 1;
+					reportInterval = 1;
 				}
-				List<string> list = new List<string>();
-				foreach (XmlNode xmlNode2 in xmlNodeList)
+				List<string> owners = new List<string>();
+				foreach (XmlNode blockNode in blockNodes)
 				{
-					num++;
-					if (num % num2 == 0)
+					blockNumber++;
+					if (blockNumber % reportInterval == 0)
 					{
-						this.updateProgress(1, (float)num / (float)count);
+						this.updateProgress(1, (float)blockNumber / count);
 						Thread.Sleep(1);
 					}
-					string owner = RestoreMananger.checkOwnerName(xmlNode2.Attributes["owner"].Value);
+					string owner = RestoreMananger.checkOwnerName(blockNode.Attributes["owner"].Value);
 					// Many blocks share an owner; each owner's manifest and data are downloaded
 					// only once.
-					if (!list.Contains(owner))
+					if (!owners.Contains(owner))
 					{
-						list.Add(owner);
+						owners.Add(owner);
 					}
 				}
-				this.progress.neededblocks = list.Count;
+				this.progress.neededblocks = owners.Count;
 				this.updateProgress(1, 1f);
 				// All block manifests are fetched before any data so the two progress bars fill in
 				// sequence.
-				foreach (string current in list)
+				foreach (string owner in owners)
 				{
-					XmlNodeList xmlNodeList2 = filelist["filelist"].SelectNodes("child::file[contains(@name,'" + current + "')]");
-					foreach (XmlNode xmlNode3 in xmlNodeList2)
+					XmlNodeList ownerFiles = filelist["filelist"].SelectNodes("child::file[contains(@name,'" + owner + "')]");
+					foreach (XmlNode ownerFile in ownerFiles)
 					{
 						if (this.progress.abort)
 						{
 							break;
 						}
-						string value = xmlNode3.Attributes["name"].Value;
+						string fileName = ownerFile.Attributes["name"].Value;
 						// The contains() query also matches names where the owner appears only as
 						// a substring, so the exact "#owner#" segment and suffix are checked here.
-						if (value.Contains("#" + current + "#") && value.EndsWith("#blockmanifest"))
+						if (fileName.Contains("#" + owner + "#") && fileName.EndsWith("#blockmanifest"))
 						{
-							CommHelper.GetFile(tempDir + current + ".xml", ulong.Parse(xmlNode3.Attributes["fileListId"].Value), true, new ProgressCallback(this.updateProgress2));
+							CommHelper.GetFile(tempDir + owner + ".xml", ulong.Parse(ownerFile.Attributes["fileListId"].Value), true, new ProgressCallback(this.updateProgress2));
 							this.progress.blocks_metadata_ok++;
 							this.updateProgress2(0f);
 						}
 					}
 				}
-				foreach (string current2 in list)
+				foreach (string owner in owners)
 				{
-					XmlNodeList xmlNodeList3 = filelist["filelist"].SelectNodes("child::file[contains(@name,'" + current2 + "')]");
-					foreach (XmlNode xmlNode4 in xmlNodeList3)
+					XmlNodeList ownerFiles = filelist["filelist"].SelectNodes("child::file[contains(@name,'" + owner + "')]");
+					foreach (XmlNode ownerFile in ownerFiles)
 					{
 						if (this.progress.abort)
 						{
 							break;
 						}
-						string value2 = xmlNode4.Attributes["name"].Value;
-						if (value2.Contains("#" + current2 + "#") && value2.EndsWith("#bin"))
+						string fileName = ownerFile.Attributes["name"].Value;
+						if (fileName.Contains("#" + owner + "#") && fileName.EndsWith("#bin"))
 						{
-							CommHelper.GetFile(tempDir + current2 + ".bin", ulong.Parse(xmlNode4.Attributes["fileListId"].Value), true, new ProgressCallback(this.updateProgress3));
+							CommHelper.GetFile(tempDir + owner + ".bin", ulong.Parse(ownerFile.Attributes["fileListId"].Value), true, new ProgressCallback(this.updateProgress3));
 							this.progress.blocks_data_ok++;
 							this.updateProgress3(0f);
 						}
@@ -301,7 +301,7 @@ namespace MSSQLExpressPlugin
 				}
 				MSSQLExpressPlugin.BlockSynch.Incremator incremator = new MSSQLExpressPlugin.BlockSynch.Incremator();
 				incremator.newRestore(tempDir);
-				foreach (string current3 in list)
+				foreach (string owner in owners)
 				{
 					if (this.progress.abort)
 					{
@@ -309,10 +309,10 @@ namespace MSSQLExpressPlugin
 					}
 					// Every manifest must be loaded before restoreBlocks, which can draw blocks
 					// from any owner.
-					incremator.loadBlockManifest(current3, tempDir + current3 + ".xml", tempDir + current3 + ".bin");
+					incremator.loadBlockManifest(owner, tempDir + owner + ".xml", tempDir + owner + ".bin");
 				}
 				this.progress.restoredToFile = DatabasePluginBase.getTempFile("restored.bin");
-				foreach (XmlNode allDataNode in xmlDocument["files"].SelectNodes("child::file"))
+				foreach (XmlNode allDataNode in fileManifest["files"].SelectNodes("child::file"))
 				{
 					if (this.progress.abort)
 					{
@@ -344,77 +344,77 @@ namespace MSSQLExpressPlugin
 			// The root is created on the first run; the listing time is taken after, so it is seen.
 			ulong root = DatabasePluginBase.Instance.GetDefaultRoot();
 			DateTime utcNow = DateTime.UtcNow;
-			XmlDocument fileList = CommHelper.GetFileList(utcNow, new ulong?(root));
+			XmlDocument fileList = CommHelper.GetFileList(utcNow, root);
 			Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlDocument doc: " + fileList.ToString());
 			Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlDocument doc: " + fileList.InnerXml.ToString());
 			bool result;
 			try
 			{
-				XmlNode xmlNode = fileList["filelist"].SelectSingleNode("child::directory[@name='" + serverGUID + "']");
+				XmlNode serverDirectory = fileList["filelist"].SelectSingleNode("child::directory[@name='" + serverGUID + "']");
 				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlDocument doc.OuterXml: " + fileList.OuterXml);
-				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlNode n: " + xmlNode);
-				if (xmlNode == null)
+				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|XmlNode n: " + serverDirectory);
+				if (serverDirectory == null)
 				{
 					Log.Instance.WriteLine(LogLevel.DEBUG, "  Kan inte göra partiell backup, gör istället full backup.");
 					result = false;
 					return result;
 				}
-				ulong num = ulong.Parse(xmlNode.Attributes["fileListId"].Value);
-				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|ulong serverID: " + num);
-				fileList = CommHelper.GetFileList(utcNow, new ulong?(num));
+				ulong serverDirectoryId = ulong.Parse(serverDirectory.Attributes["fileListId"].Value);
+				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|ulong serverID: " + serverDirectoryId);
+				fileList = CommHelper.GetFileList(utcNow, serverDirectoryId);
 				Log.Instance.WriteLine(LogLevel.VERBOSE, "isPartialBackup_AndIfSo_FetchFullFromServer|doc: " + fileList.InnerXml.ToString());
 				// The "#" prefix keeps this match narrower than the one in run().
-				XmlNodeList xmlNodeList = fileList["filelist"].SelectNodes("child::file[contains(@name,'#filemanifest')]");
-				XmlNodeList xmlNodeList2 = fileList["filelist"].SelectNodes("child::file[contains(@name,'#blockmanifest')]");
-				if (xmlNodeList == null || xmlNodeList.Count < 1)
+				XmlNodeList fileManifests = fileList["filelist"].SelectNodes("child::file[contains(@name,'#filemanifest')]");
+				XmlNodeList blockManifests = fileList["filelist"].SelectNodes("child::file[contains(@name,'#blockmanifest')]");
+				if (fileManifests == null || fileManifests.Count < 1)
 				{
 					Log.Instance.WriteLine(LogLevel.VERBOSE, " 'fileManifests == null || fileManifests.Count < 1'");
 					result = false;
 					return result;
 				}
-				if (xmlNodeList2 == null || xmlNodeList2.Count < 1)
+				if (blockManifests == null || blockManifests.Count < 1)
 				{
 					Log.Instance.WriteLine(LogLevel.VERBOSE, " 'blockManifests == null || blockManifests.Count < 1'");
 					result = false;
 					return result;
 				}
-				XmlNode xmlNode2 = xmlNodeList[0];
-				foreach (XmlNode xmlNode3 in xmlNodeList)
+				XmlNode newestManifest = fileManifests[0];
+				foreach (XmlNode manifest in fileManifests)
 				{
-					if (DateTime.Parse(xmlNode3.Attributes["date"].Value) > DateTime.Parse(xmlNode2.Attributes["date"].Value))
+					if (DateTime.Parse(manifest.Attributes["date"].Value) > DateTime.Parse(newestManifest.Attributes["date"].Value))
 					{
-						xmlNode2 = xmlNode3;
+						newestManifest = manifest;
 					}
 				}
 				// Takes the text between the first two '#'; a name without '#' throws and results
 				// in false.
-				string text = xmlNode2.Attributes["name"].Value.Split(new char[]
+				string manifestId = newestManifest.Attributes["name"].Value.Split(new char[]
 				{
 					'#'
 				})[1];
-				if (DateTime.Parse(xmlNode2.Attributes["date"].Value) < notOlderThan)
+				if (DateTime.Parse(newestManifest.Attributes["date"].Value) < notOlderThan)
 				{
 					result = false;
 					return result;
 				}
-				CommHelper.GetFile(savetofile, ulong.Parse(xmlNode2.Attributes["fileListId"].Value), true, pcb);
-				List<string[]> list = new List<string[]>();
+				CommHelper.GetFile(savetofile, ulong.Parse(newestManifest.Attributes["fileListId"].Value), true, pcb);
+				List<string[]> ownerManifests = new List<string[]>();
 				MSSQLExpressPlugin.BlockSynch.FileManifest fileManifest = new MSSQLExpressPlugin.BlockSynch.FileManifest(savetofile);
 				foreach (XmlNode fileBlock in fileManifest.getFileBlock())
 				{
-					foreach (XmlNode node in xmlNodeList2)
+					foreach (XmlNode node in blockManifests)
 					{
 						if (node.Attributes["name"].Value.Contains("#" + fileBlock.Attributes["owner"].Value + "#"))
 						{
-							if (list.Count > 0)
+							if (ownerManifests.Count > 0)
 							{
 								// The list holds one entry per owner, using the first matching
 								// block manifest found.
-								if (list.Exists((string[] a) => a[0] == fileBlock.Attributes["owner"].Value))
+								if (ownerManifests.Exists((string[] a) => a[0] == fileBlock.Attributes["owner"].Value))
 								{
 									break;
 								}
-								list.Add(new string[]
+								ownerManifests.Add(new string[]
 								{
 									fileBlock.Attributes["owner"].Value,
 									node.Attributes["fileListId"].Value
@@ -423,7 +423,7 @@ namespace MSSQLExpressPlugin
 							}
 							else
 							{
-								list.Add(new string[]
+								ownerManifests.Add(new string[]
 								{
 									fileBlock.Attributes["owner"].Value,
 									node.Attributes["fileListId"].Value
@@ -433,27 +433,27 @@ namespace MSSQLExpressPlugin
 						}
 					}
 				}
-				foreach (string[] current in list)
+				foreach (string[] ownerManifest in ownerManifests)
 				{
-					CommHelper.GetFile(Path.Combine(Path.GetDirectoryName(savetofile), RestoreMananger.checkOwnerName(current[0]) + ".xml"), ulong.Parse(current[1]), true, pcb);
+					CommHelper.GetFile(Path.Combine(Path.GetDirectoryName(savetofile), RestoreMananger.checkOwnerName(ownerManifest[0]) + ".xml"), ulong.Parse(ownerManifest[1]), true, pcb);
 				}
 				MSSQLExpressPlugin.BlockSynch.BlockList blockList = new MSSQLExpressPlugin.BlockSynch.BlockList();
-				XmlDocument xmlDocument = new XmlDocument();
-				xmlDocument.InsertBefore(xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null), xmlDocument.DocumentElement);
-				XmlNode xmlNode4 = xmlDocument.CreateElement("root");
-				xmlDocument.AppendChild(xmlNode4);
-				foreach (string[] current2 in list)
+				XmlDocument rootDocument = new XmlDocument();
+				rootDocument.InsertBefore(rootDocument.CreateXmlDeclaration("1.0", "utf-8", null), rootDocument.DocumentElement);
+				XmlNode rootElement = rootDocument.CreateElement("root");
+				rootDocument.AppendChild(rootElement);
+				foreach (string[] ownerManifest in ownerManifests)
 				{
-					string filename = Path.Combine(Path.GetDirectoryName(savetofile), RestoreMananger.checkOwnerName(current2[0])) + ".xml";
-					XmlDocument xmlDocument2 = new XmlDocument();
-					xmlDocument2.Load(filename);
-					XmlNode newChild = xmlDocument.ImportNode(xmlDocument2.DocumentElement, true);
-					xmlNode4.AppendChild(newChild);
+					string filename = Path.Combine(Path.GetDirectoryName(savetofile), RestoreMananger.checkOwnerName(ownerManifest[0])) + ".xml";
+					XmlDocument blockManifest = new XmlDocument();
+					blockManifest.Load(filename);
+					XmlNode importedManifest = rootDocument.ImportNode(blockManifest.DocumentElement, true);
+					rootElement.AppendChild(importedManifest);
 				}
 				// savetofile first holds the downloaded file manifest; it is read above and then
 				// overwritten with the merged block manifests.
 				File.Delete(savetofile);
-				xmlDocument.Save(savetofile);
+				rootDocument.Save(savetofile);
 				result = true;
 				return result;
 			}
