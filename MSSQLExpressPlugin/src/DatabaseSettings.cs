@@ -55,25 +55,25 @@ namespace MSSQLExpressPlugin
 			if (xmlDocument.LastChild["atomic"] != null)
 			{
 				XmlNodeList childNodes = xmlDocument.LastChild["atomic"].ChildNodes;
-				foreach (XmlNode xmlNode in childNodes)
+				foreach (XmlNode itemNode in childNodes)
 				{
-					if (!(xmlNode.Name != "item") && xmlNode.Attributes != null)
+					if (!(itemNode.Name != "item") && itemNode.Attributes != null)
 					{
 						// Stored values are kept encrypted; getAtom decrypts on read.
-						this.atomicsettings[xmlNode.Attributes["name"].Value.Trim()] = xmlNode.InnerText.Trim();
+						this.atomicsettings[itemNode.Attributes["name"].Value.Trim()] = itemNode.InnerText.Trim();
 					}
 				}
 			}
-			foreach (XmlNode xmlNode2 in xmlDocument.LastChild.ChildNodes)
+			foreach (XmlNode listNode in xmlDocument.LastChild.ChildNodes)
 			{
-				if (!(xmlNode2.Name != "list") && xmlNode2.Attributes != null)
+				if (!(listNode.Name != "list") && listNode.Attributes != null)
 				{
-					List<string> list = this.getList(xmlNode2.Attributes["name"].Value);
-					foreach (XmlNode xmlNode3 in xmlNode2.ChildNodes)
+					List<string> list = this.getList(listNode.Attributes["name"].Value);
+					foreach (XmlNode itemNode in listNode.ChildNodes)
 					{
-						if (xmlNode3.Name == "item")
+						if (itemNode.Name == "item")
 						{
-							list.Add(xmlNode3.InnerText);
+							list.Add(itemNode.InnerText);
 						}
 					}
 				}
@@ -82,29 +82,29 @@ namespace MSSQLExpressPlugin
 		public void save()
 		{
 			XmlDocument xmlDocument = new XmlDocument();
-			XmlDeclaration newChild = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
-			XmlElement xmlElement = xmlDocument.CreateElement("conf");
-			xmlDocument.InsertBefore(newChild, xmlDocument.DocumentElement);
-			xmlDocument.AppendChild(xmlElement);
-			XmlElement xmlElement2 = xmlDocument.CreateElement("atomic");
-			xmlElement.AppendChild(xmlElement2);
-			foreach (string current in this.atomicsettings.Keys)
+			XmlDeclaration declaration = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
+			XmlElement root = xmlDocument.CreateElement("conf");
+			xmlDocument.InsertBefore(declaration, xmlDocument.DocumentElement);
+			xmlDocument.AppendChild(root);
+			XmlElement atomic = xmlDocument.CreateElement("atomic");
+			root.AppendChild(atomic);
+			foreach (string key in this.atomicsettings.Keys)
 			{
-				XmlElement xmlElement3 = xmlDocument.CreateElement("item");
-				xmlElement3.SetAttribute("name", current);
-				xmlElement3.InnerText = this.atomicsettings[current];
-				xmlElement2.AppendChild(xmlElement3);
+				XmlElement item = xmlDocument.CreateElement("item");
+				item.SetAttribute("name", key);
+				item.InnerText = this.atomicsettings[key];
+				atomic.AppendChild(item);
 			}
-			foreach (string current2 in this.listsettings.Keys)
+			foreach (string key in this.listsettings.Keys)
 			{
-				XmlElement xmlElement3 = xmlDocument.CreateElement("list");
-				xmlElement.AppendChild(xmlElement3);
-				xmlElement3.SetAttribute("name", current2);
-				foreach (string current3 in this.listsettings[current2])
+				XmlElement list = xmlDocument.CreateElement("list");
+				root.AppendChild(list);
+				list.SetAttribute("name", key);
+				foreach (string value in this.listsettings[key])
 				{
-					XmlElement xmlElement4 = xmlDocument.CreateElement("item");
-					xmlElement4.InnerText = current3;
-					xmlElement3.AppendChild(xmlElement4);
+					XmlElement item = xmlDocument.CreateElement("item");
+					item.InnerText = value;
+					list.AppendChild(item);
 				}
 			}
 			xmlDocument.Save(this.filename);
@@ -119,9 +119,9 @@ namespace MSSQLExpressPlugin
 		/// </summary>
 		public string setAtom(string key, object o)
 		{
-			string text = o.ToString();
-			this.atomicsettings[key] = StringCryptoHelper.EncryptString(SettingsManager.Crypto, text);
-			return text;
+			string value = o.ToString();
+			this.atomicsettings[key] = StringCryptoHelper.EncryptString(SettingsManager.Crypto, value);
+			return value;
 		}
 		public bool getAtomBool(string key)
 		{
