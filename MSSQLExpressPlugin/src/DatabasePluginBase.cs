@@ -103,11 +103,11 @@ abstract class DatabasePluginBase : IPlugin {
             path = getTempDir(null);
         try {
             if (Directory.Exists(path)) {
-                foreach (string subdire in Directory.GetFiles(path)) {
-                    cleanUpTemp(subdire);
+                foreach (string file in Directory.GetFiles(path)) {
+                    cleanUpTemp(file);
                 }
-                foreach (string filii in Directory.GetDirectories(path)) {
-                    cleanUpTemp(filii);
+                foreach (string directory in Directory.GetDirectories(path)) {
+                    cleanUpTemp(directory);
                 }
                 if (Directory.GetLastWriteTime(path).AddDays(7) < DateTime.Now) {
                     Directory.Delete(path);
@@ -131,11 +131,11 @@ abstract class DatabasePluginBase : IPlugin {
     public static void deleteTemp(string path) {
         try {
             if (Directory.Exists(path)) {
-                foreach (string subdire in Directory.GetFiles(path)) {
-                    deleteTemp(subdire);
+                foreach (string file in Directory.GetFiles(path)) {
+                    deleteTemp(file);
                 }
-                foreach (string filii in Directory.GetDirectories(path)) {
-                    deleteTemp(filii);
+                foreach (string directory in Directory.GetDirectories(path)) {
+                    deleteTemp(directory);
                 }
                 Directory.Delete(path);
                 Log.Instance.WriteLine(LogLevel.Debug, "Tog bort katalog: " + path);
