@@ -346,9 +346,9 @@ namespace MSSQLExpressPlugin.BlockSynch
             {
                 XmlNodeList nlist = doc.SelectNodes("root/blockmanifest");
                 // Load all the different block manifests we can.
-                foreach (XmlNode ee in nlist)
+                foreach (XmlNode manifestNode in nlist)
                 {
-                    id = ee.Attributes["name"].Value;
+                    id = manifestNode.Attributes["name"].Value;
                     if (this.owners.ContainsKey(id))
                     {
                         // A known id is skipped; later manifests in the same file still load.
@@ -368,7 +368,7 @@ namespace MSSQLExpressPlugin.BlockSynch
                         this.owners.Add(id, new FileStream(binaryfile, FileMode.Open, FileAccess.Read));
                     }
 
-                    foreach (XmlNode e in ee.SelectNodes("child::block"))
+                    foreach (XmlNode e in manifestNode.SelectNodes("child::block"))
                     {
                         if (abort)
                         {
@@ -462,10 +462,10 @@ namespace MSSQLExpressPlugin.BlockSynch
             FileStream binaryfile = this.owners[block.owner];
            
             // Read it from the disk.
-            byte[] buf2 = new byte[block.size];
+            byte[] buffer = new byte[block.size];
             binaryfile.Seek(block.offset, SeekOrigin.Begin);
-            binaryfile.Read(buf2, 0, block.size);
-            fs.Write(buf2, 0, block.size);
+            binaryfile.Read(buffer, 0, block.size);
+            fs.Write(buffer, 0, block.size);
         }
 
         internal void setDataFileStream(FileStream fileStream)
@@ -520,7 +520,7 @@ namespace MSSQLExpressPlugin.BlockSynch
             {
                 try
                 {
-                    this.smallsum = (long)smallsum;
+                    this.smallsum = smallsum;
                     this.longsum = longsum;
                     this.offset = offset;
                     this.size = size;

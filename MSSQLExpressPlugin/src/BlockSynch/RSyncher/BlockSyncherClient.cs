@@ -100,14 +100,14 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
                     // Each byte is also stored BLOCKSIZE further on, so a window starting at any
                     // offset up to BLOCKSIZE can be read as one contiguous run of data without
                     // wrapping.
-                    int index2 = index + BLOCKSIZE;
+                    int mirrorIndex = index + BLOCKSIZE;
 
                     // First roll the checksums.
                     shortchecksum.move( data[index], (byte)nextbyte );
                     
                     // Roll the data as well.
                     data[index] = (byte)nextbyte;
-                    data[index2] = (byte)nextbyte;
+                    data[mirrorIndex] = (byte)nextbyte;
                     datalen++;
 
                     // Add the statistics.
@@ -134,7 +134,7 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
                 // 3. Check small checksum and large checksum.
                 bool large = false;
                 IBlock block = null;
-                IBlock block2 = null;
+                IBlock bufferedBlock = null;
                 // The cheap small sum filters candidates first; the MD5 sum is only computed when
                 // the small sum is already known.
                 if ( delegates.checkSmallSum( shortchecksum.checksum ) )
@@ -158,12 +158,12 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
 
                         // An unmatched run may still equal a stored block, and in that case it is
                         // reused instead of being written again.
-                        block2 = delegates.findBlock(a_smallsum, a_largesum);
+                        bufferedBlock = delegates.findBlock(a_smallsum, a_largesum);
 
                         // We didn't find the block, so we create it.
-                        if ( block2 == null )
+                        if ( bufferedBlock == null )
                         { 
-                            block2 = delegates.createBlock( blockbuf, blockbufdata, a_smallsum, a_largesum );
+                            bufferedBlock = delegates.createBlock( blockbuf, blockbufdata, a_smallsum, a_largesum );
                             S.bytessent += blockbufdata;
                             S.blockssent++;
                         }
@@ -174,7 +174,7 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
                             S.blockssaved++;
                         }
 
-                        delegates.addBlock(block2);
+                        delegates.addBlock(bufferedBlock);
                         blockbufdata = 0;
                     }
                 }
@@ -227,18 +227,18 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
 
             string result = null;
             ulong present = 0;
-            int count2 = 0;
+            int packedBytes = 0;
             foreach ( byte b in hash )
             {
                 // Bytes are packed big-endian into a ulong, 8 bytes per number, so a 16-byte
                 // digest gives two decimal numbers joined by "-".
                 present = (present * 0x100) + b;
-                if ( (count2 = count2 + 1) == 8 )
+                if ( (packedBytes = packedBytes + 1) == 8 )
                 {
                     result = string.Concat(present);
                     present = 0;
                 }
-                else if ( (count2 % 8) == 0 )
+                else if ( (packedBytes % 8) == 0 )
                 {
                     result = string.Concat(result, "-", present);
                     present = 0;
@@ -280,7 +280,7 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
                 // Must not call it too often the cost is high.
                 if (pcb != null && count % blocksize == 0)
                 {
-                    if ( pcb((float)count/(float)blocks.Count) == false )
+                    if ( pcb((float)count/blocks.Count) == false )
                     {
                         return;
                     }
@@ -296,7 +296,7 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
             {
                 // Full progress is reported only when the loop ran to the end without being
                 // cancelled.
-                pcb((float)1);
+                pcb(1f);
             }
         }
     }
@@ -406,8 +406,7 @@ namespace MSSQLExpressPlugin.BlockSynch.RSyncher
 
         public override string ToString()
         {
-            string s = "a:" + this.a + ", " + "b:" + this.b + ", checksum:" + this.checksum;
-            return s;
+            return "a:" + this.a + ", " + "b:" + this.b + ", checksum:" + this.checksum;
         }
     }
 }
