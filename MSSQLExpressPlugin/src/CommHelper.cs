@@ -20,7 +20,7 @@ namespace MSSQLExpressPlugin
             // The name is encoded before being matched, because stored names are kept encoded on
             // the server.
             XmlNodeList nodel = list["filelist"]?.SelectNodes("child::directory[@name='" + StringCryptoHelper.EncodeString(name) + "']");
-            id = (ulong)(nodel != null && nodel.Count > 0 ? ulong.Parse(nodel[0].Attributes?["fileListId"].Value) : 0);
+            id = nodel != null && nodel.Count > 0 ? ulong.Parse(nodel[0].Attributes?["fileListId"].Value) : 0;
             return (nodel != null && nodel.Count > 0);
         }
 
@@ -28,7 +28,7 @@ namespace MSSQLExpressPlugin
         /// Same lookup as getDirectoryId, but for files. The date lies far in the future so the
         /// listing is not restricted by time.
         /// </summary>
-        public static bool getFilelId(out ulong id, ulong? parent, string name)
+        public static bool getFileId(out ulong id, ulong? parent, string name)
         {
             XmlDocument list = Communicator.GetFileList(DateTime.Now.AddYears(100), parent);
             XmlNodeList nodel = list["filelist"]?.SelectNodes("child::file[@name='" + StringCryptoHelper.EncodeString(name) + "']");
@@ -214,27 +214,27 @@ namespace MSSQLExpressPlugin
             }
             // The same length is passed twice, as both sizes of the file record.
             ulong fileId = Communicator.CreateFile(StringCryptoHelper.EncodeString(filename), parent, length, length, md5);
-            long l = 0;
-            while (l < length)
+            long offset = 0;
+            while (offset < length)
             {
                 // Uploads go in 300 KB chunks (307200 bytes). For length 700000, the chunks start
                 // at 0, 307200 and 614400, and the last one is 85600 bytes.
                 long chunkSize = 307200;
-                if (l + chunkSize > length)
+                if (offset + chunkSize > length)
                 {
-                    chunkSize = length - l;
+                    chunkSize = length - offset;
                 }
                 byte[] chunk = new byte[chunkSize];
-                Array.Copy(buf, l, chunk, 0, chunkSize);
+                Array.Copy(buf, offset, chunk, 0, chunkSize);
                 // Each chunk is tried up to six times (limit 5 down to 0). After the last failure
                 // the rest of the file is abandoned: it is logged and the error is raised.
                 for (int limit = 5; limit >= 0; limit--)
                 {
                     try
                     {
-                        // The end offset is inclusive, so a chunk covers l through l + chunkSize -
-                        // 1.
-                        Communicator.UploadFileChunk(fileId, l, l + chunkSize - 1, chunk, (int)chunkSize);
+                        // The end offset is inclusive, so a chunk covers offset through offset +
+                        // chunkSize - 1.
+                        Communicator.UploadFileChunk(fileId, offset, offset + chunkSize - 1, chunk, (int)chunkSize);
                     }
                     catch (Exception)
                     {
@@ -250,7 +250,7 @@ namespace MSSQLExpressPlugin
                     }
                     break;
                 }
-                l += chunkSize;
+                offset += chunkSize;
             }
         }
     }
