@@ -56,7 +56,7 @@ namespace MSSQLExpressPlugin
         {
             // For example DisplayOptions 33 has bit 32 set and returns the include menu, while 1
             // returns the exclude menu.
-            if (((int)tnd.DisplayOptions & 32) == 32)
+            if ((tnd.DisplayOptions & DisplayOptions.BOLD) == DisplayOptions.BOLD)
             {
                 return localDatabaseContexMenuAdd;
             }
