@@ -301,21 +301,21 @@ namespace MSSQLExpressPlugin
                 Microsoft.SqlServer.Management.Smo.ScriptingOptions options = new Microsoft.SqlServer.Management.Smo.ScriptingOptions();
                 options.ScriptData = false;
                 options.WithDependencies = true;
-                Microsoft.SqlServer.Management.Smo.Transfer t = new Microsoft.SqlServer.Management.Smo.Transfer(database);
-                t.CopyAllTables = false;
-                t.CopyAllObjects = false;
+                Microsoft.SqlServer.Management.Smo.Transfer transfer = new Microsoft.SqlServer.Management.Smo.Transfer(database);
+                transfer.CopyAllTables = false;
+                transfer.CopyAllObjects = false;
 
-                t.ObjectList.Clear();
+                transfer.ObjectList.Clear();
                 // The SMO indexer takes name then schema, so path is read in reverse order.
-                t.ObjectList.Add(database.Tables[entry.path[1], entry.path[0]]);
+                transfer.ObjectList.Add(database.Tables[entry.path[1], entry.path[0]]);
 
-                t.Options = options;
+                transfer.Options = options;
 
                 // the magic function:
-                System.Collections.Specialized.StringCollection l = t.ScriptTransfer();
+                System.Collections.Specialized.StringCollection statements = transfer.ScriptTransfer();
 
                 // this prints the definition of the table
-                foreach (string s in l)
+                foreach (string s in statements)
                 {
                     Log.Instance.WriteLine(LogLevel.INFO, "Definition for " + entry.name + ": " + s);
 
@@ -402,7 +402,7 @@ namespace MSSQLExpressPlugin
 
         public bool restoreDatabase(string filename, string database)
         {
-            string logfrom = null, dbfrom = null, logto = null, dbto = null;
+            string logFile = null, dataFile = null, logLogicalName = null, dataLogicalName = null;
             try
             {
                 // Reads the logical and physical file names in the backup so they can be moved
@@ -416,35 +416,35 @@ namespace MSSQLExpressPlugin
                 {
                     if (reader["Type"].ToString().ToLower().Trim() == "d")
                     {
-                        dbto = reader["LogicalName"].ToString();
-                        dbfrom = reader["PhysicalName"].ToString();
+                        dataLogicalName = reader["LogicalName"].ToString();
+                        dataFile = reader["PhysicalName"].ToString();
                     }
                     else if (reader["Type"].ToString().ToLower().Trim() == "l")
                     {
-                        logto = reader["LogicalName"].ToString();
-                        logfrom = reader["PhysicalName"].ToString();
+                        logLogicalName = reader["LogicalName"].ToString();
+                        logFile = reader["PhysicalName"].ToString();
                     }
                 }
                 reader.Close();
-                if (dbfrom != null)
+                if (dataFile != null)
                 {
                     // Keeps the original folder and renames the file after the target, for example
                     // "C:\Data\Old.mdf" to "C:\Data\New.mdf".
-                    dbfrom = dbfrom.Substring(0, dbfrom.LastIndexOf("\\") + 1) + database + ".mdf";
-                    if (logfrom != null)
-                        logfrom = logfrom.Substring(0, logfrom.LastIndexOf("\\") + 1) + database + ".ldf";
+                    dataFile = dataFile.Substring(0, dataFile.LastIndexOf("\\") + 1) + database + ".mdf";
+                    if (logFile != null)
+                        logFile = logFile.Substring(0, logFile.LastIndexOf("\\") + 1) + database + ".ldf";
 
                     cmd = new SqlCommand("RESTORE DATABASE @todb FROM DISK=@tmpfile WITH MOVE @dbname TO @dbfile, MOVE @logname TO @logfile", getConnection());
                     cmd.CommandTimeout = 3600;
                     cmd.Parameters.AddWithValue("@todb", database);
                     cmd.Parameters.AddWithValue("@tmpfile", filename);
-                    cmd.Parameters.AddWithValue("@dbname", dbto);
-                    cmd.Parameters.AddWithValue("@dbfile", dbfrom);
+                    cmd.Parameters.AddWithValue("@dbname", dataLogicalName);
+                    cmd.Parameters.AddWithValue("@dbfile", dataFile);
                 }
                 // These are added outside the if block, so when no data file was found they go
                 // onto the FILELISTONLY command.
-                cmd.Parameters.AddWithValue("@logname", logto);
-                cmd.Parameters.AddWithValue("@logfile", logfrom);
+                cmd.Parameters.AddWithValue("@logname", logLogicalName);
+                cmd.Parameters.AddWithValue("@logfile", logFile);
 
                 reader = cmd.ExecuteReader();
 
