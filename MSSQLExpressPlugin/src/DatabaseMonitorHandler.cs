@@ -117,7 +117,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
 
         // Hours back to the cutoff before which the last full backup must lie for an incremental
         // to be allowed.
-        int deltadelta = GetDeltaHours(DateTime.UtcNow, dayNumForFullBackup);
+        int deltaHours = GetDeltaHours(DateTime.UtcNow, dayNumForFullBackup);
 
         // For each server/instance name in list
         foreach (string connectionInfo in DatabasePluginBase.Instance.getSettings().getList("Connections")) {
@@ -183,7 +183,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
                             // True when a usable full backup exists on the server after the
                             // cutoff; its manifest is then written to incrementmanifest so only
                             // changed blocks are stored.
-                            bool doPartial = RestoreMananger.isPartialBackup_AndIfSo_FetchFullFromServer(DateTime.UtcNow.AddHours(-deltadelta), serverAndDatabaseUID, incrementmanifest, aborter());
+                            bool doPartial = RestoreMananger.isPartialBackup_AndIfSo_FetchFullFromServer(DateTime.UtcNow.AddHours(-deltaHours), serverAndDatabaseUID, incrementmanifest, aborter());
                             Log.Instance.WriteLine(LogLevel.Debug, "doPartial - " + doPartial.ToString());
                             // See if there is a previous manifest from a full backup
                             if (continuebackup) {
@@ -288,13 +288,13 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
                 string name = filenode.Attributes["name"].Value;
                 // Remote names read "time#manifestId#F|D#kind", as built in deltapressImage; fewer
                 // than four parts throw IndexOutOfRange.
-                string[] tmp = name.Split('#');
+                string[] nameParts = name.Split('#');
                 long dummy;
-                if (long.TryParse(tmp[0], out dummy) && tmp[2] != null && tmp[3] != null) {
+                if (long.TryParse(nameParts[0], out dummy) && nameParts[2] != null && nameParts[3] != null) {
                     // The first full set met while walking newest first fixes the chain to keep;
                     // deltas newer than it are kept as they come first.
-                    if ((oldestManifestUID == null) && (tmp[2] == "F"))
-                        oldestManifestUID = tmp[1];
+                    if ((oldestManifestUID == null) && (nameParts[2] == "F"))
+                        oldestManifestUID = nameParts[1];
                 } else {
                     Log.Instance.WriteLine(LogLevel.Critical, "Felaktigt format på filnamn i databasbackup. Kontakta support. Tar inte bort filer. Namn: " + name);
                     // Stops deleting in this directory on any malformed name, so nothing is
@@ -305,7 +305,7 @@ class DatabaseMonitorHandler : DatabasePluginBase, IMonitorPlugin {
                 // Once a file with another manifest id is seen, the flag stays set and every older
                 // file is deleted too.
                 if ((oldestManifestUID != null) && !incrementChainError)
-                    incrementChainError = tmp[1] != oldestManifestUID;
+                    incrementChainError = nameParts[1] != oldestManifestUID;
 
                 if (incrementChainError) {
                     Communicator.DeleteEntry(UInt64.Parse(filenode.Attributes["fileListId"].Value));
