@@ -50,12 +50,12 @@ namespace Welmelio.Native.IO {
 		// ------ file system specific methods ---------
 
 		static public unsafe String GetExtension(String path) {
-			Int32 i, j;
+			Int32 dotIndex, separatorIndex;
 			String r;
 			// A dot counts only if it follows the last separator and is not the final character.
 			// x.txt gives .txt, while x. and C:\a.b\c both give an empty string.
-			if((i = path.LastIndexOf('.')) > (j = path.LastIndexOfAny(PathSeparatorChars)) && i < path.Length - 1) {
-				r = path.Substring(i);
+			if((dotIndex = path.LastIndexOf('.')) > (separatorIndex = path.LastIndexOfAny(PathSeparatorChars)) && dotIndex < path.Length - 1) {
+				r = path.Substring(dotIndex);
 			} else {
 				r = String.Empty;
 			}
@@ -66,8 +66,8 @@ namespace Welmelio.Native.IO {
 		/// Returns whatever follows the prefix that GetVolume reports for the path.
 		/// </summary>
 		static public unsafe String GetFilePath(String path) {
-			String s = GetVolume(path);
-			return path.Substring(s.Length, path.Length - s.Length);
+			String volume = GetVolume(path);
+			return path.Substring(volume.Length, path.Length - volume.Length);
 		}
 
 		static public unsafe FileStream Open(String path, FileMode mode, FileAccess access, FileShare share) {

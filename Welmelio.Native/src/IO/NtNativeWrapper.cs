@@ -128,10 +128,10 @@ namespace Welmelio.Native.IO {
 		
 		// -------------- CreateFile Disposition ----------------
 
-		static public UInt32 GetFileMode(FileMode ntFileMode) {
+		static public UInt32 GetFileMode(FileMode fileMode) {
 			// Append opens or creates like OpenOrCreate, and Open then seeks to the end. Unknown
 			// modes open only existing files.
-			switch(ntFileMode) {
+			switch(fileMode) {
 				case FileMode.CreateNew:
 					return FILE_MODE_CREATE_NEW;
 				case FileMode.Create:

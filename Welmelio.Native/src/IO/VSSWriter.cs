@@ -92,9 +92,9 @@ namespace Welmelio.Native.IO {
 				var component = components[i];
 				for(k = 0; k < components.Count; k++) {
 					if(k != i) {
-						var mayBe = components[k];
-						if(mayBe.IsParentOf(component)) {
-							component.Parent = mayBe;
+						var candidate = components[k];
+						if(candidate.IsParentOf(component)) {
+							component.Parent = candidate;
 							break;
 						}
 					}
