@@ -93,8 +93,8 @@ namespace AlveRa.Synch
             // Averages the byte-based and count-based progress; e.g. 40 of 100 MB inspected and 30
             // of 50 files gives (40 + 60) / 2 = 50 %. With nothing counted the divisions are 0/0
             // on doubles, so the cast yields an undefined integer rather than an exception.
-            int inspectedSizePercent = (int)(((double)inspectedSize / (double)totalBackupSize) * 100);
-            int inspectedCountPercent = (int)(((double)inspectedCount / (double)nrOfFilesUnderSync) * 100);
+            int inspectedSizePercent = (int)(((double)inspectedSize / totalBackupSize) * 100);
+            int inspectedCountPercent = (int)(((double)inspectedCount / nrOfFilesUnderSync) * 100);
             statusMessage = "(" + ((inspectedSizePercent + inspectedCountPercent) / 2) + " %) " + message;
             StatusMessageChanged(this, null);
         }
@@ -313,12 +313,12 @@ namespace AlveRa.Synch
 		/// Failures keep the first exception recorded for a path. Successes take the path off the
 		/// retry list, so later ExaminePath calls no longer select it.
 		/// </summary>
-		private void MarkFile(bool failed, string fullPath, Exception exeption)
+		private void MarkFile(bool failed, string fullPath, Exception exception)
 		{
 			if (failed)
 			{
 				if (!failList.ContainsKey(fullPath))
-					failList.Add(fullPath, exeption);
+					failList.Add(fullPath, exception);
 			}
 			else
 			{
@@ -339,8 +339,8 @@ namespace AlveRa.Synch
 				return true;
 
 			// The backslash that marks a folder stands for the system's separator when paths are compared.
-			Func<string, string> folder = p => p.EndsWith(@"\") ? p.Substring(0, p.Length - 1) + Path.DirectorySeparatorChar : p;
-			fullPath = folder(fullPath);
+			Func<string, string> normalizeFolder = p => p.EndsWith(@"\") ? p.Substring(0, p.Length - 1) + Path.DirectorySeparatorChar : p;
+			fullPath = normalizeFolder(fullPath);
 			foreach (string file in retryList)
 			{
 				//File
@@ -356,7 +356,7 @@ namespace AlveRa.Synch
 				else
 				{
 					//Retry folder or file inside folder
-					if (fullPath.StartsWith(folder(file)))
+					if (fullPath.StartsWith(normalizeFolder(file)))
 						return true;
 				}
 			}
@@ -864,23 +864,23 @@ namespace AlveRa.Synch
 
 			Log.Instance.WriteLine(LogLevel.Debug, "Skapar ny katalog \"" + directory.FullName + "\" på server");
 
-			ulong localParentID;
+			ulong newDirectoryID;
 
 			try
 			{
 				if (!parentID.HasValue)
 				{
 					if (simulate)
-						localParentID = (ulong)randomizer.Next();
+						newDirectoryID = (ulong)randomizer.Next();
 					else
-						localParentID = Communicator.CreateDirectory(StringCryptoHelper.EncodeString(directory.FullName), GetDefaultRoot());
+						newDirectoryID = Communicator.CreateDirectory(StringCryptoHelper.EncodeString(directory.FullName), GetDefaultRoot());
 				}
 				else
 				{
 					if (simulate)
-						localParentID = (ulong)randomizer.Next();
+						newDirectoryID = (ulong)randomizer.Next();
 					else
-						localParentID = Communicator.CreateDirectory(StringCryptoHelper.EncodeString(directory.Name), parentID);
+						newDirectoryID = Communicator.CreateDirectory(StringCryptoHelper.EncodeString(directory.Name), parentID);
 				}
 				newFolders++;
 			}
@@ -892,7 +892,7 @@ namespace AlveRa.Synch
 				return;
 			}
 
-			SynchNode(directory, localParentID, folderSettings);
+			SynchNode(directory, newDirectoryID, folderSettings);
 			MarkFile(false, directory.FullName+@"\", null);
 		}
 
