@@ -101,17 +101,17 @@ namespace AlveRa.Settings
             bool createdNew = false;
 
             // Skapa mutex som tillåter alla
-            MutexAccessRule mar = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+            MutexAccessRule everyoneRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                 MutexRights.FullControl,
                 AccessControlType.Allow);
             
             // The "Global\" name shares the mutex across sessions, and the Everyone full-control
             // rule lets processes under other accounts open and wait on it.
-            MutexSecurity ms = new MutexSecurity();
-            ms.AddAccessRule(mar);
+            MutexSecurity mutexSecurity = new MutexSecurity();
+            mutexSecurity.AddAccessRule(everyoneRule);
 
             // Skapa filmutex
-            this.fileMutex = new Mutex(false, "Global\\" + guid.ToString("D"), out createdNew, ms);
+            this.fileMutex = new Mutex(false, "Global\\" + guid.ToString("D"), out createdNew, mutexSecurity);
 
             // Skapa egenskapsmutex
             this.propertyMutex = new Mutex(false);
@@ -457,9 +457,9 @@ namespace AlveRa.Settings
                 doc.AppendChild(root);
 
                 // Version
-                XmlElement version = doc.CreateElement("version");
-                version.InnerText = "1.5";
-                root.AppendChild(version);
+                XmlElement element = doc.CreateElement("version");
+                element.InnerText = "1.5";
+                root.AppendChild(element);
 
                 // Merges the pending changes into one list: loaded entries that were neither
                 // removed nor replaced, followed by every new entry.
@@ -492,12 +492,12 @@ namespace AlveRa.Settings
                 foreach (FolderSettings settings in saveData)
                 {
                     // Mapp
-                    version = doc.CreateElement("folder");
+                    element = doc.CreateElement("folder");
 
                     // Sökväg
-                    XmlElement folderName = doc.CreateElement("path");
-                    folderName.InnerText = StringCryptoHelper.EncodeString(settings.FolderName);
-                    version.AppendChild(folderName);
+                    XmlElement childElement = doc.CreateElement("path");
+                    childElement.InnerText = StringCryptoHelper.EncodeString(settings.FolderName);
+                    element.AppendChild(childElement);
 
                     // Only true flags are written as attributes. The reader treats a missing
                     // attribute as false and a network folder only gets its flag when removable is
@@ -507,7 +507,7 @@ namespace AlveRa.Settings
                         // Undermappar
                         XmlAttribute subDirsAttribute = doc.CreateAttribute("includeSubDirs");
                         subDirsAttribute.Value = true.ToString();
-                        version.Attributes.Append(subDirsAttribute);
+                        element.Attributes.Append(subDirsAttribute);
                     }
 
                     if (settings.Options.HasFlag(FolderOptions.RemotelyAdministered))
@@ -515,7 +515,7 @@ namespace AlveRa.Settings
                         // Fjärradministrerbar
                         XmlAttribute remoteAdminAttribute = doc.CreateAttribute("remotelyAdministered");
                         remoteAdminAttribute.Value = true.ToString();
-                        version.Attributes.Append(remoteAdminAttribute);
+                        element.Attributes.Append(remoteAdminAttribute);
                     }
 
                     if (settings.Options.HasFlag(FolderOptions.RedirectedFolder))
@@ -523,17 +523,17 @@ namespace AlveRa.Settings
                         // Ommappad
                         XmlAttribute redirectedAttribute = doc.CreateAttribute("redirectedFolder");
                         redirectedAttribute.Value = true.ToString();
-                        version.Attributes.Append(redirectedAttribute);
+                        element.Attributes.Append(redirectedAttribute);
 
                         // Användernamn
-                        folderName = doc.CreateElement("username");
-                        folderName.InnerText = StringCryptoHelper.EncodeString(settings.UserName);
-                        version.AppendChild(folderName);
+                        childElement = doc.CreateElement("username");
+                        childElement.InnerText = StringCryptoHelper.EncodeString(settings.UserName);
+                        element.AppendChild(childElement);
 
                         // Lösenord
-                        folderName = doc.CreateElement("password");
-                        folderName.InnerText = StringCryptoHelper.EncodeString(settings.Password);
-                        version.AppendChild(folderName);
+                        childElement = doc.CreateElement("password");
+                        childElement.InnerText = StringCryptoHelper.EncodeString(settings.Password);
+                        element.AppendChild(childElement);
                     }
 
                     if (settings.Options.HasFlag(FolderOptions.RemovableMedia))
@@ -541,24 +541,24 @@ namespace AlveRa.Settings
                         // Flyttbar volym
                         XmlAttribute removableAttribute = doc.CreateAttribute("removable");
                         removableAttribute.Value = true.ToString();
-                        version.Attributes.Append(removableAttribute);
+                        element.Attributes.Append(removableAttribute);
                     }
                     else if (settings.Options.HasFlag(FolderOptions.NetworkFolder))
                     {
                         // Nätverksenhet
                         XmlAttribute networkAttribute = doc.CreateAttribute("network");
                         networkAttribute.Value = true.ToString();
-                        version.Attributes.Append(networkAttribute);
+                        element.Attributes.Append(networkAttribute);
 
                         // Användernamn
-                        folderName = doc.CreateElement("username");
-                        folderName.InnerText = StringCryptoHelper.EncodeString(settings.UserName);
-                        version.AppendChild(folderName);
+                        childElement = doc.CreateElement("username");
+                        childElement.InnerText = StringCryptoHelper.EncodeString(settings.UserName);
+                        element.AppendChild(childElement);
 
                         // Lösenord
-                        folderName = doc.CreateElement("password");
-                        folderName.InnerText = StringCryptoHelper.EncodeString(settings.Password);
-                        version.AppendChild(folderName);
+                        childElement = doc.CreateElement("password");
+                        childElement.InnerText = StringCryptoHelper.EncodeString(settings.Password);
+                        element.AppendChild(childElement);
                     }
                     
                     // Sparar inkluderingsfilter
@@ -567,9 +567,9 @@ namespace AlveRa.Settings
                         foreach (string include in settings.IncludeList)
                         {
                             // Med filter
-                            folderName = doc.CreateElement("includePattern");
-                            folderName.InnerText = StringCryptoHelper.EncodeString(include);
-                            version.AppendChild(folderName);
+                            childElement = doc.CreateElement("includePattern");
+                            childElement.InnerText = StringCryptoHelper.EncodeString(include);
+                            element.AppendChild(childElement);
                         }
                     }
 
@@ -579,40 +579,40 @@ namespace AlveRa.Settings
                         foreach (string exclude in settings.ExcludeList)
                         {
                             // Med filter
-                            folderName = doc.CreateElement("excludePattern");
-                            folderName.InnerText = StringCryptoHelper.EncodeString(exclude);
-                            version.AppendChild(folderName);
+                            childElement = doc.CreateElement("excludePattern");
+                            childElement.InnerText = StringCryptoHelper.EncodeString(exclude);
+                            element.AppendChild(childElement);
                         }
                         // Folders are attached to root only inside this check. ExcludeList's
                         // setter never stores null, so every folder is attached.
-                        root.AppendChild(version);
+                        root.AppendChild(element);
                     }
                 }
 
                 // Sparar globala inkluderingsfilter
-                version = doc.CreateElement("globalIncludes");
+                element = doc.CreateElement("globalIncludes");
                 foreach (string include in this.globalSettings.IncludeList)
                 {
                     XmlElement includeNode = doc.CreateElement("includePattern");
                     includeNode.InnerText = include;
-                    version.AppendChild(includeNode);
+                    element.AppendChild(includeNode);
                 }
-                root.AppendChild(version);
+                root.AppendChild(element);
 
                 // Sparar globala exkluderingsfilter
                 if (this.globalSettings.ExcludeList != null)
                 {
-                    version = doc.CreateElement("globalExcludes");
+                    element = doc.CreateElement("globalExcludes");
 
                     foreach (string exclude in this.globalSettings.ExcludeList)
                     {
                         // Med filter
                         XmlElement excludeNode = doc.CreateElement("excludePattern");
                         excludeNode.InnerText = exclude;
-                        version.AppendChild(excludeNode);
+                        element.AppendChild(excludeNode);
                     }
 
-                    root.AppendChild(version);
+                    root.AppendChild(element);
                 }
 
                 // Events are paused so this process's own write does not make
@@ -902,13 +902,9 @@ namespace AlveRa.Settings
 
                         foreach (FileSystemEntry file in files)
                         {
-                            string filename = file.FullName;
-
-                            if (Filter.FileValid(filename, folderSetting, globalSettings))
+                            if (Filter.FileValid(file.FullName, folderSetting, globalSettings))
                             {
-                                long filesize = file.Size;
-
-                                retval += filesize;
+                                retval += file.Size;
                             }
                         }
                     }
