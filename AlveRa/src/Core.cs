@@ -207,13 +207,11 @@ namespace AlveRa
                                 // "redirect:\documents" also matches the document branch below.
                                 if (path.StartsWith("redirect:\\desktop") && !Welmelio.Common.Security.ADServices.IsLocalUser(u))
                                 {
-                                    string as1 = redirectedPath(u, "Desktop");
-                                    toAdd.Add(as1);
+                                    toAdd.Add(redirectedPath(u, "Desktop"));
                                 }
                                 else if (path.StartsWith("redirect:\\document") && !Welmelio.Common.Security.ADServices.IsLocalUser(u))
                                 {
-                                    string as2 = redirectedPath(u, "My Documents");
-                                    toAdd.Add(as2);
+                                    toAdd.Add(redirectedPath(u, "My Documents"));
                                 }
                             }
                            
@@ -259,8 +257,7 @@ namespace AlveRa
         private string redirectedPath(string username, string path)
         {
             string redirectPath = Welmelio.Common.Settings.SettingsManager.RedirectPath;
-            string result = redirectPath + "\\" + username.Substring(username.IndexOf('\\') + 1).ToLower() + "\\" + path;
-            return result;
+            return redirectPath + "\\" + username.Substring(username.IndexOf('\\') + 1).ToLower() + "\\" + path;
         }
 
         private bool ContainsRedirectedFolders(Welmelio.Common.Communication.EnterpriseConfig config)
