@@ -110,9 +110,9 @@ namespace AlveRa.Presentation
 
             // Only direct file children of the root filelist element are listed.
             XmlNodeList lastSavedFiles = doc["filelist"].SelectNodes("child::file");
-            foreach (XmlNode remoteFile2 in lastSavedFiles)
+            foreach (XmlNode savedFile in lastSavedFiles)
             {
-                fileInfos.Add(GetFileDescriptor(remoteFile2, parent));
+                fileInfos.Add(GetFileDescriptor(savedFile, parent));
             }
 
             fileInfos.Sort();

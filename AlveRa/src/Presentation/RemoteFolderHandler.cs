@@ -94,13 +94,13 @@ namespace AlveRa.Presentation
                 try
                 {
                     XmlElement rootElement = response["filelist"];
-                    XmlNode temp;
+                    XmlNode machineFolder;
                     // A folder named after this machine's identifier, if present, holds the real
                     // roots, so the listing is fetched again from that folder's file list id; any
                     // failure here falls back to the first listing.
-                    if ((temp = rootElement.SelectSingleNode("child::directory[@name='" + StringCryptoHelper.EncodeString(CoreSettings.Instance.GetGuid().ToString("B")) + "']")) != null)
+                    if ((machineFolder = rootElement.SelectSingleNode("child::directory[@name='" + StringCryptoHelper.EncodeString(CoreSettings.Instance.GetGuid().ToString("B")) + "']")) != null)
                     {
-                        response = Communicator.GetFileList(time, ulong.Parse(temp.Attributes["fileListId"].Value));
+                        response = Communicator.GetFileList(time, ulong.Parse(machineFolder.Attributes["fileListId"].Value));
                     }
                 }
                 catch (Exception) { }
@@ -168,7 +168,7 @@ namespace AlveRa.Presentation
             if (mainUI.ShowForm(dialog) == DialogResult.OK)
             {
                 List<FileSystemEntry> destinations = new List<FileSystemEntry>();
-                bool exists = false;
+                bool creationFailed = false;
 
                 // Each chosen folder gets its own folder picker; cancelling any one of them
                 // abandons the whole restore and returns false without downloading.
@@ -178,15 +178,15 @@ namespace AlveRa.Presentation
                     foreach (TreeNodeDescriptor folder in dialog.ChosenFolders)
                     {
                         string sourcePath = ((CustomDataContainer)folder.CustomData).FullName;
-                        FolderBrowserDialog dial = new FolderBrowserDialog();
-                        dial.Description = i + " av " + dialog.ChosenFolders.Count + Environment.NewLine + "Välj katalog att återskapa '" + sourcePath + "' i.";
-                        dial.ShowNewFolderButton = true;
-                        if (mainUI.ShowDialog(dial) == DialogResult.OK)
+                        FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+                        folderDialog.Description = i + " av " + dialog.ChosenFolders.Count + Environment.NewLine + "Välj katalog att återskapa '" + sourcePath + "' i.";
+                        folderDialog.ShowNewFolderButton = true;
+                        if (mainUI.ShowDialog(folderDialog) == DialogResult.OK)
                         {
                             string restoreDest = Path.GetFileName(folder.Name);
                             // The restored folder is created under the picked location with the
                             // folder's own name.
-                            string fullRestoreDest = dial.SelectedPath + @"\" + restoreDest;
+                            string fullRestoreDest = folderDialog.SelectedPath + @"\" + restoreDest;
                             FileSystemHelper.CreateDirectory(fullRestoreDest);
                             FileSystemEntry dest = FileSystemHelper.GetDirectory(fullRestoreDest);
                             destinations.Add(dest);
@@ -223,11 +223,11 @@ namespace AlveRa.Presentation
                         {
                             // If the original path still cannot be created, no download starts and
                             // an error message is shown.
-                            exists = true;
+                            creationFailed = true;
                         }
                     }
                 }
-                if (!exists)
+                if (!creationFailed)
                 {
                     // The download receives the destinations in the same order as the chosen
                     // folders, together with the folders to exclude.
