@@ -65,12 +65,12 @@ namespace AlveRa.Presentation
         {
             List<ToolStripMenuItem> menuStrips = new List<ToolStripMenuItem>();
 
-            ToolStripMenuItem ownerMenu = new ToolStripMenuItem();
-            ownerMenu.Text = "Lokal katalog";
-            ownerMenu.Image = Properties.Resources.fixed_icon.ToBitmap();
-            ownerMenu.ImageScaling = ToolStripItemImageScaling.None;
-            ownerMenu.Click += new EventHandler(this.addLocalFolder_Click);
-            menuStrips.Add(ownerMenu);
+            ToolStripMenuItem localFolderItem = new ToolStripMenuItem();
+            localFolderItem.Text = "Lokal katalog";
+            localFolderItem.Image = Properties.Resources.fixed_icon.ToBitmap();
+            localFolderItem.ImageScaling = ToolStripItemImageScaling.None;
+            localFolderItem.Click += new EventHandler(this.addLocalFolder_Click);
+            menuStrips.Add(localFolderItem);
 
             ToolStripMenuItem removableMediaItem = new ToolStripMenuItem();
             removableMediaItem.Text = "Löstagbar media";
@@ -302,21 +302,21 @@ namespace AlveRa.Presentation
                         if (folderName.StartsWith(fs.FolderName) &&
                             (fs.Options & FolderOptions.IncludeSubDirs) == FolderOptions.IncludeSubDirs)
                         {
-                            string[] subDir = fs.FolderName.Split(new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
-                            string[] dir = folderName.Split(new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] existingParts = fs.FolderName.Split(new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] newParts = folderName.Split(new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 
                             int counter;
-                            // dir has at least as many components as subDir because folderName
-                            // starts with fs.FolderName, so dir[counter] stays in range.
-                            for (counter = 0; counter < subDir.Length; counter++)
+                            // newParts has at least as many components as existingParts because
+                            // folderName starts with fs.FolderName, so newParts[counter] stays in range.
+                            for (counter = 0; counter < existingParts.Length; counter++)
                             {
-                                if (subDir[counter] != dir[counter])
+                                if (existingParts[counter] != newParts[counter])
                                     break;
                             }
-                            // counter reaching subDir.Length means every component of the existing
+                            // counter reaching existingParts.Length means every component of the existing
                             // folder matched, so the new folder sits inside it or is the same
                             // folder.
-                            if (counter >= subDir.Length)
+                            if (counter >= existingParts.Length)
                             {
                                 mainUI.ShowMessageBox("Vald katalog inkluderas via tidigare vald katalog och kommer därför inte att läggas till",
                                                       "Katalog redan vald",
@@ -364,9 +364,7 @@ namespace AlveRa.Presentation
             DialogResult result = this.mainUI.ShowForm(dialog);
             if (result == DialogResult.OK)
             {
-                bool changed = dialog.FiltersChanged;
-
-                if (changed)
+                if (dialog.FiltersChanged)
                 {
                     // The same settings object is updated in place and passed back, so the filter
                     // lists are replaced only when the dialog reports a change.
@@ -399,9 +397,7 @@ namespace AlveRa.Presentation
                 DialogResult result = this.mainUI.ShowForm(dialog);
                 if (result == DialogResult.OK)
                 {
-                    bool changed = dialog.FiltersChanged;
-
-                    if (changed)
+                    if (dialog.FiltersChanged)
                     {
                         // The folder is stored again under its existing name, options and
                         // credentials; only the two filter lists come from the dialog.
@@ -474,7 +470,7 @@ namespace AlveRa.Presentation
                     // The file pattern is anchored at both ends, so only this exact full path is
                     // excluded.
                     string regEx = "^" + target + "$";
-                    setting.ExcludeList.Add(@regEx);
+                    setting.ExcludeList.Add(regEx);
                     
                     CoreSettings.Instance.UpdateFolder(setting.FolderName, setting.Options, setting.UserName, setting.Password, setting.IncludeList, setting.ExcludeList);
                 }
@@ -505,7 +501,7 @@ namespace AlveRa.Presentation
                     // An empty extension gives ^.*\$, which needs a literal dollar sign at the end
                     // of the path.
                     string regEx = "^.*" + @"\" + extension + "$";
-                    setting.ExcludeList.Add(@regEx);
+                    setting.ExcludeList.Add(regEx);
 
                     CoreSettings.Instance.UpdateFolder(setting.FolderName, setting.Options, setting.UserName, setting.Password, setting.IncludeList, setting.ExcludeList);
                 }
