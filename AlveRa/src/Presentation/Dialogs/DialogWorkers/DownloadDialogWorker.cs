@@ -41,7 +41,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 		/// </summary>
 		List<ulong?> excludeFolders;
 
-		bool skippAll;
+		bool skipAll;
 		bool overwriteAll;
 
 		float progress;
@@ -94,7 +94,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 			downloadThread = new Thread(Main);
 			downloadThread.Name = "AlveRaDownloadThread";
 
-			skippAll = false;
+			skipAll = false;
 			overwriteAll = false;
 		}
 
@@ -190,9 +190,9 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 			{
 				if (remoteFiles != null)
 				{
-					foreach (ListViewItemDescriptor lvid in remoteFiles)
+					foreach (ListViewItemDescriptor remoteFile in remoteFiles)
 					{
-						XmlDocument fileList = Communicator.GetFileList(time, lvid.FileID);
+						XmlDocument fileList = Communicator.GetFileList(time, remoteFile.FileID);
 						DownloadFiles(ShadowHandler.PatchFileList(fileList, true));
 					}
 				}
@@ -200,7 +200,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 				if (remoteFolders != null)
 				{
 					int index = 0;
-					foreach (TreeNodeDescriptor fsd in remoteFolders)
+					foreach (TreeNodeDescriptor remoteFolder in remoteFolders)
 					{
 						if (localRoots != null)
 						{
@@ -208,7 +208,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 							localRoot = localRoots[index]; index++;
 						}
 
-						XmlDocument fileList = Communicator.GetFileList(time, fsd.FileID);
+						XmlDocument fileList = Communicator.GetFileList(time, remoteFolder.FileID);
 						DownloadFiles(ShadowHandler.PatchFileList(fileList, false));
 					}
 				}
@@ -305,7 +305,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 						// Kolla om filen existerar! Hantera det testet!
 						if (FileSystemHelper.Exists(newFilePath))
 						{
-							if (skippAll == true)
+							if (skipAll == true)
 							{
 								SetProgress(1.0f);
 								continue;
@@ -313,8 +313,8 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 
 							if (!overwriteAll)
 							{
-								MemoryBoxResult fileExists = downloadDialog.ShowMemoryBox("Filen \"" + newFilePath + "\" finns redan, vill du skriva över den?", "Skriva över?", MemoryBoxButtons.YesNoAll);
-								switch (fileExists)
+								MemoryBoxResult answer = downloadDialog.ShowMemoryBox("Filen \"" + newFilePath + "\" finns redan, vill du skriva över den?", "Skriva över?", MemoryBoxButtons.YesNoAll);
+								switch (answer)
 								{
 									case MemoryBoxResult.No:
 										// A single No skips this file without setting its
@@ -322,7 +322,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 										continue;
 
 									case MemoryBoxResult.AllNo:
-										skippAll = true;
+										skipAll = true;
 										continue;
 
 									case MemoryBoxResult.AllYes:
@@ -341,12 +341,12 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 								// download may be in progress at a time.
 								Communicator.GetFile(Welmelio.Common.Settings.SettingsManager.TempPath + @"recreate.lb.tmp", ulong.Parse(file.Attributes["fileListId"].Value), true, new ProgressCallback(ProgressCallback));
 
-								FileStream refileStream = FileSystemHelper.Open(SettingsManager.TempPath + "recreate.lb.tmp", FileMode.Open, FileAccess.Read);
-								if (CryptoHelperBase.IsEncryptedData(refileStream))
+								FileStream downloadedStream = FileSystemHelper.Open(SettingsManager.TempPath + "recreate.lb.tmp", FileMode.Open, FileAccess.Read);
+								if (CryptoHelperBase.IsEncryptedData(downloadedStream))
 								{
 									SetInformation("Verifierar och dekrypterar fildata...");
 
-									refileStream.Close();
+									downloadedStream.Close();
 
 									// Decrypts to a sibling .lb.tmp file first so the target is
 									// replaced only once decryption has finished.
@@ -358,14 +358,14 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 								{
 									SetInformation("Verifierar fildata...");
 
-									if (Hash.VerifyHash(refileStream, file.Attributes["checksum"].Value))
+									if (Hash.VerifyHash(downloadedStream, file.Attributes["checksum"].Value))
 									{
-										refileStream.Close();
+										downloadedStream.Close();
 										FileSystemHelper.Move(SettingsManager.TempPath + "recreate.lb.tmp", newFilePath, true);
 									}
 									else
 									{
-										refileStream.Close();
+										downloadedStream.Close();
 										errorMessage = "kunde inte verifiera checksumma";
 										errorFlag = true;
 									}
@@ -417,7 +417,7 @@ namespace AlveRa.Presentation.Dialogs.DialogWorkers
 				{
 					try
 					{
-						ulong? id = new ulong?(Convert.ToUInt64(directory.Attributes["fileListId"].Value));
+						ulong? id = Convert.ToUInt64(directory.Attributes["fileListId"].Value);
 
 						// List<ulong?>.Contains compares values, so a boxed copy of the id
 						// matches.
