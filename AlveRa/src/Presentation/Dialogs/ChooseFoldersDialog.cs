@@ -237,7 +237,7 @@ namespace AlveRa.Presentation.Dialogs
                 bool alreadyListed = false;
                 foreach (TreeNodeDescriptor folder in this.remoteExpandedNodes)
                 {
-                    if (parentFolder.Name.Equals((folder).Name))
+                    if (parentFolder.Name.Equals(folder.Name))
                     {
                         alreadyListed = true;
                         break;
@@ -377,7 +377,7 @@ namespace AlveRa.Presentation.Dialogs
                             updateNode.Nodes.Clear();
                         }
                         // if descriptor displayoption changed to nodispaly
-                        if ((oldFD.DisplayOptions & (DisplayOptions.EnableView | DisplayOptions.InBackupAndKeepHistory)) != (DisplayOptions.None)
+                        if ((oldFD.DisplayOptions & (DisplayOptions.EnableView | DisplayOptions.InBackupAndKeepHistory)) != DisplayOptions.None
                                 && (newFD.DisplayOptions & (DisplayOptions.EnableView | DisplayOptions.InBackupAndKeepHistory)) == DisplayOptions.None)
                         {
                             updateNode.NodeFont = Control.DefaultFont;
@@ -472,19 +472,19 @@ namespace AlveRa.Presentation.Dialogs
                 string[] splitName = folderFullname.Split(Path.DirectorySeparatorChar);
                 // Prefixes are built from the second element on. For C:\a\b the tried prefixes are
                 // C:\a and C:\a\b; C: alone is never tested.
-                string pathNotFinal = splitName[0];
+                string pathPrefix = splitName[0];
                 for (int i = 1; i < splitName.Length; i++)
                 {
-                    pathNotFinal += Path.DirectorySeparatorChar + splitName[i];
+                    pathPrefix += Path.DirectorySeparatorChar + splitName[i];
                     // A matching prefix without the folder's Name is treated as an ancestor and
                     // expanded; one containing it is treated as the folder and checked. Contains
                     // tests the whole prefix, not just its last segment.
-                    if (pathNotFinal.Equals(fullname) && !pathNotFinal.Contains(folder.Name))
+                    if (pathPrefix.Equals(fullname) && !pathPrefix.Contains(folder.Name))
                     {
                         node.Expand();
                         return;
                     }
-                    else if (pathNotFinal.Equals(fullname) && pathNotFinal.Contains(folder.Name))
+                    else if (pathPrefix.Equals(fullname) && pathPrefix.Contains(folder.Name))
                     {
                         node.Checked = true;
                         return;
