@@ -27,22 +27,22 @@ namespace AlveRa.Presentation
 		/// </summary>
 		ListViewItemDescriptor GetFileDescriptor(FileSystemEntry fileEntry, FolderSettings folderSettings)
 		{
-			CustomDataContainer fileInfo = new CustomDataContainer();
-			fileInfo.FullName = fileEntry.FullName;
-			fileInfo.FolderSettings = folderSettings;
+			CustomDataContainer customData = new CustomDataContainer();
+			customData.FullName = fileEntry.FullName;
+			customData.FolderSettings = folderSettings;
 			
 			ListViewItemDescriptor desc = new ListViewItemDescriptor(fileEntry);
 			desc.Name = FileSystemHelper.GetFileName(fileEntry.FullName);
 			
 			desc.HandlerGuid = CoreSettings.Instance.GetGuid();
 			// Add file properties to the tag.
-			desc.CustomData = fileInfo;
+			desc.CustomData = customData;
 			
 			desc.DisplayOptions |= DisplayOptions.CanDelete;
 			desc.ContextMenu = menuHandler.GetLocalFileListMenu();
 			
 			// Get the file extension
-			string extension = FileSystemHelper.GetExtension(fileInfo.FullName);
+			string extension = FileSystemHelper.GetExtension(customData.FullName);
 			// A file without an extension falls back to one shared "defaultIcon" key, so all such
 			// files share one cached icon.
 			if(extension != string.Empty)

@@ -31,18 +31,18 @@ namespace AlveRa.Presentation
 		{
 			TreeNodeDescriptor desc = new TreeNodeDescriptor(fileEntry);
 			
-			CustomDataContainer fileInfo = new CustomDataContainer();
-			fileInfo.FullName = fileEntry.FullName;
-			fileInfo.FolderSettings = folderSettings;
+			CustomDataContainer customData = new CustomDataContainer();
+			customData.FullName = fileEntry.FullName;
+			customData.FolderSettings = folderSettings;
 			
 			desc.Name = FileSystemHelper.GetFileName(fileEntry.FullName);
 			desc.HandlerGuid = CoreSettings.Instance.GetGuid();
 			// Add file properties to the tag.
-			desc.CustomData = fileInfo;
+			desc.CustomData = customData;
 					
 			// Only the configured folder itself gets the root menu. Folders below it get the
 			// sub-folder menu.
-			if(fileInfo.FullName == folderSettings.FolderName)
+			if(customData.FullName == folderSettings.FolderName)
 			{
 				// Top
 				desc.ContextMenu = menuHandler.GetLocalRootFolderMenu();
@@ -59,14 +59,14 @@ namespace AlveRa.Presentation
 			
 			// Assigning DisplayOptions here replaces any options the descriptor had before. Flags
 			// added afterwards are combined with the new value.
-			if(FileSystemHelper.Exists(fileInfo.FullName))
+			if(FileSystemHelper.Exists(customData.FullName))
 			{
 				desc.DisplayOptions = DisplayOptions.CanDelete;
 				try
 				{
 					// LazyExpand is set only when sub-folders are included and at least one
 					// exists. A denied listing marks the node AccessDenied instead.
-					if((folderSettings.Options & FolderOptions.IncludeSubDirs) == FolderOptions.IncludeSubDirs && FileSystemHelper.GetDirectories(fileInfo.FullName, false, false).Count > 0)
+					if((folderSettings.Options & FolderOptions.IncludeSubDirs) == FolderOptions.IncludeSubDirs && FileSystemHelper.GetDirectories(customData.FullName, false, false).Count > 0)
 					{
 						desc.DisplayOptions |= DisplayOptions.LazyExpand;
 					}
