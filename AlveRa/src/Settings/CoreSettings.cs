@@ -216,16 +216,16 @@ namespace AlveRa.Settings
                     string version = settings["settings"]["version"].InnerText;
                     string[] versionParts = version.Split('.');
 
-                    int versionNumber1 = int.Parse(versionParts[0]);
-                    int versionNumber2 = int.Parse(versionParts[1]);
+                    int majorVersion = int.Parse(versionParts[0]);
+                    int minorVersion = int.Parse(versionParts[1]);
 
                     // Example: "1.3" sets wasV13, "1.5" reads as the current format, "1.6" and
                     // "2.0" are rejected.
-                    if (versionNumber1 != 1 || (versionNumber1 == 1 && versionNumber2 > 5))
+                    if (majorVersion != 1 || (majorVersion == 1 && minorVersion > 5))
                     {
                         throw new IOException("Inställningarna kommer från en nyare version");
                     }
-                    else if (versionNumber1 == 1 && versionNumber2 == 3)
+                    else if (majorVersion == 1 && minorVersion == 3)
                     {
                         wasV13 = true;
                     }
