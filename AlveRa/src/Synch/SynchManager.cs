@@ -1120,7 +1120,7 @@ namespace AlveRa.Synch
 					//Check if its suitable to compress file
 					bool doCompress = ShouldCompress(originalFile);
 
-					byte[] tmpChecksum = FileCryptoHelper.EncryptFile(
+					byte[] checksum = FileCryptoHelper.EncryptFile(
 						SettingsManager.Crypto, 
 						originalFile .FullName,
 						workFileName, doCompress);
@@ -1129,7 +1129,7 @@ namespace AlveRa.Synch
 					StringBuilder checksumBuilder = new StringBuilder();
 					// The checksum returned by the encryption is turned into lower-case hex, two
 					// characters per byte.
-					foreach (byte checksumByte in tmpChecksum)
+					foreach (byte checksumByte in checksum)
 						checksumBuilder.Append(checksumByte.ToString("x2"));
 					hash = checksumBuilder.ToString();
 					compSize = localFile.Size;
