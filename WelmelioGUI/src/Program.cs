@@ -30,7 +30,7 @@ namespace Welmelio
             bool hasUpdateMethod = false;
             Common.Settings.AutoUpdaterMethod updateMethod = Common.Settings.AutoUpdaterMethod.Automatic;
             bool showReport = false;
-            bool dbLogSetup = false;
+            bool enterpriseSetup = false;
             bool requestPassword = false;
             string enterpriseKey = "";
 
@@ -78,7 +78,7 @@ namespace Welmelio
                 }
                 else if (arg == "-enterpriseSetup")
                 {
-                    dbLogSetup = true;
+                    enterpriseSetup = true;
                 }
                 else if (arg == "-requestPassword")
                 {
@@ -156,7 +156,7 @@ namespace Welmelio
                 return 0;
             }
             
-            if (dbLogSetup)
+            if (enterpriseSetup)
             {
                 // Unlike the install path, this sends command 188 without a status check; a
                 // failure, such as a stopped or missing service, gives exit code 1.
