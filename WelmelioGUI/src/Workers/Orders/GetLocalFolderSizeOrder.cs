@@ -60,8 +60,8 @@ namespace Welmelio.Workers.Orders
         private void Run()
         {
             this.Execute();
-            GetLocalFolderSizeOrderResult e = (GetLocalFolderSizeOrderResult)this.GetResult();
-            this.eventHandler(this.caller, new WorkerSizeEventArgs(e.Size, e.Exception, this.Ctx));
+            GetLocalFolderSizeOrderResult sizeResult = (GetLocalFolderSizeOrderResult)this.GetResult();
+            this.eventHandler(this.caller, new WorkerSizeEventArgs(sizeResult.Size, sizeResult.Exception, this.Ctx));
         }
     }
 
