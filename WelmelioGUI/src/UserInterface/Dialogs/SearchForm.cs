@@ -119,14 +119,14 @@ namespace Welmelio.UserInterface.Dialogs
 			{
 				progressDescription.Text = "Hittade " + list.Count + " matcher på " + finder.stateInfo.execTime + "ms";
 
-				List<ListViewItem> slugs = new List<ListViewItem>();
+				List<ListViewItem> items = new List<ListViewItem>();
 				foreach (GenericDescriptor file in list)
 				{
 					ListViewItem item = new ListViewItem(file.FullName);
 					item.Tag = file;
-					slugs.Add(item);
+					items.Add(item);
 				}
-				resultView.Items.AddRange(slugs.ToArray());
+				resultView.Items.AddRange(items.ToArray());
 				if (resultView.Columns.Count > 0)
 				{
 					// A width of -1 sizes the column to its widest item.
@@ -159,7 +159,7 @@ namespace Welmelio.UserInterface.Dialogs
 				info = new StateInfo();
 			}
 			
-			SearchState state = (info.state);
+			SearchState state = info.state;
 			// Building has no percentage, so a marquee is shown instead.
 			if (state == SearchState.Buildning)
 			{
@@ -238,8 +238,7 @@ namespace Welmelio.UserInterface.Dialogs
 			{
 				if (item.Tag is ListViewItemDescriptor)
 				{
-					ListViewItemDescriptor t = (item.Tag as ListViewItemDescriptor);
-					list.Add(t);
+					list.Add(item.Tag as ListViewItemDescriptor);
 				}
 			}
 			if (list.Count > 0)
@@ -258,8 +257,7 @@ namespace Welmelio.UserInterface.Dialogs
 			{
 				if (item.Tag is TreeNodeDescriptor)
 				{
-					TreeNodeDescriptor t = (item.Tag as TreeNodeDescriptor);
-					list.Add(t);
+					list.Add(item.Tag as TreeNodeDescriptor);
 				}
 			}
 			if (list.Count > 0)
