@@ -42,8 +42,8 @@ namespace Welmelio
         /// </summary>
         private void Run(ReadOnlyCollection<string> commandLineArgs)
         {
-            ArrayList col = new ArrayList(commandLineArgs);
-            string[] args = (string[])col.ToArray(typeof(string));
+            ArrayList argList = new ArrayList(commandLineArgs);
+            string[] args = (string[])argList.ToArray(typeof(string));
             base.Run(args);
         }
     }
