@@ -14,8 +14,7 @@ namespace WelmelioNotifier
         /// </summary>
         internal static IMonitorReceiver getMonitor()
         {
-            MonitorReceiverClient comm = new MonitorReceiverClient();
-            return comm;
+            return new MonitorReceiverClient();
         }
     }
 }
