@@ -299,8 +299,8 @@ namespace WelmelioNotifier
             {
                 using (CredentialManager cman = new CredentialManager(SettingsManager.getCredentialsPath()))
                 {
-                    CredentialDialog cd = new CredentialDialog(username, cman);
-                    cd.ShowDialog();
+                    CredentialDialog dialog = new CredentialDialog(username, cman);
+                    dialog.ShowDialog();
                 }
             }
         }
@@ -326,9 +326,9 @@ namespace WelmelioNotifier
         }
         private void ShowUpdateGUI()
         {
-            AutoUpdaterAskMeFirstDialog auaf = new AutoUpdaterAskMeFirstDialog();
-            auaf.ShowInTaskbar = true;
-            DialogResult res = auaf.ShowDialog();
+            AutoUpdaterAskMeFirstDialog askDialog = new AutoUpdaterAskMeFirstDialog();
+            askDialog.ShowInTaskbar = true;
+            DialogResult res = askDialog.ShowDialog();
             if (res == System.Windows.Forms.DialogResult.OK)
             {
 
