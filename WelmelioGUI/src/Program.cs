@@ -339,8 +339,7 @@ namespace Welmelio
                         }
                         else
                         {
-                            string StartTime = Convert.ToString(childNode.InnerText);
-                            Welmelio.Common.LogSystem.Log.Instance.WriteLine(Common.LogSystem.LogLevel.Verbose, "Backup Startup time is - " + StartTime);
+                            Welmelio.Common.LogSystem.Log.Instance.WriteLine(Common.LogSystem.LogLevel.Verbose, "Backup Startup time is - " + childNode.InnerText);
                         }
 
                     }
